@@ -1,0 +1,239 @@
+using System;
+using System.Reflection;
+
+using ODTBase;
+using O2cmd.commands;
+
+namespace O2cmd
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            int x;
+            Commander cmder;
+            bool f;
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            AssemblyName assemblyName = assembly.GetName();
+            Version ver = assemblyName.Version;
+            string copyright = "";
+            string descr = "";
+
+            foreach (Attribute attr in Attribute.GetCustomAttributes(assembly))
+            {
+                // Compares the exact type, so a subclass of the attribute would not be picked up.
+                if (attr.GetType() == typeof(AssemblyCopyrightAttribute))
+                {
+                    copyright = ((AssemblyCopyrightAttribute)attr).Copyright;
+                }
+                if (attr.GetType() == typeof(AssemblyDescriptionAttribute))
+                {
+                    descr = ((AssemblyDescriptionAttribute)attr).Description;
+                }
+            }
+            Console.WriteLine("+----------------------------------------------------------------+");
+            Console.Write("| " + descr);
+            for (int i = 2 + descr.Length; i < 64 - ver.ToString().Length - 1; i++)
+            {
+                Console.Write(" ");
+            }
+            Console.WriteLine("v" + ver.ToString() + " |");
+            Console.WriteLine("+----------------------------------------------------------------+");
+            Console.WriteLine("Copyright © Evtelor Development Tools GmbH, 2013");
+            Console.WriteLine(copyright);
+            Console.WriteLine("");
+            // With no arguments only the help is shown, and the stick is never opened.
+            if (args.Length == 0)
+            {
+                ShowHelp();
+            }
+            else
+            {
+                cmder = new Commander();
+                // If the stick cannot be opened, no command runs and the closing rule is not
+                // printed.
+                if (cmder.Open() == false)
+                {
+                    return;
+                }
+                // x is advanced only inside the body. Each command takes its own name plus as many
+                // following arguments as it consumes, so the next pass starts at the next command
+                // word.
+                for (x = 0; x < args.Length; )
+                {
+                    // Reset on every pass so that only a command that reports success keeps the
+                    // loop going.
+                    f = false;
+                    string actA = args[x++];
+
+                    switch (actA)
+                    {
+                        case "reset":
+                            f = cmder.Reset();
+                            break;
+                        case "uid-search":
+                            // Counts the arguments left before indexing, so a trailing command
+                            // without its parameter prints an error instead of running past the
+                            // end of args.
+                            if (args.Length - x < 1)
+                            {
+                                Console.WriteLine("ERROR: missing channel for UID search!");
+                                break;
+                            }
+                            f = cmder.UidSearch(args[x]);
+                            x++;
+                            break;
+                        case "select":
+                            if (args.Length - x < 1)
+                            {
+                                Console.WriteLine("ERROR: missing index for select!");
+                                break;
+                            }
+                            f = cmder.Select(args[x]);
+                            x++;
+                            break;
+                        case "read-nvm":
+                            // Two-parameter commands need both values present. x moves on by 2
+                            // only after the call.
+                            if ((args.Length - x) < 2)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for NVM read!");
+                                break;
+                            }
+                            f = cmder.NvmRead(args[x], args[x + 1]);
+                            x += 2;
+                            break;
+                        case "write-nvm":
+                            if ((args.Length - x) < 2)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for NVM write!");
+                                break;
+                            }
+                            f = cmder.NvmWrite(args[x], args[x + 1]);
+                            x += 2;
+                            break;
+                        case "write-nvm-verify":
+                            if ((args.Length - x) < 2)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for NVM write and verify via MAC!");
+                                break;
+                            }
+                            f = cmder.NvmVerify(args[x], args[x + 1]);
+                            x += 2;
+                            break;
+                        case "read-temp":
+                            f = cmder.TempRead();
+                            break;
+                        case "authenticate":
+                            if ((args.Length - x) < 2)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for authenticate!");
+                                break;
+                            }
+                            f = cmder.Authenticate(args[x], args[x + 1]);
+                            x += 2;
+                            break;
+                        case "odc":
+                            f = cmder.Odc();
+                            break;
+                        case "show-lifespan":
+                            f = cmder.Lifespan();
+                            break;
+                        case "dec-lifespan":
+                            f = cmder.LifespanDec();
+                            break;
+                        case "inc-lifespan":
+                            f = cmder.LifespanInc();
+                            break;
+                        case "reset-lifespan":
+                            if ((args.Length - x) < 1)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for reset-lifespan!");
+                                break;
+                            }
+                            f = cmder.LifespanReset(args[x]);
+                            x++;
+                            break;
+                        case "inc-transition":
+                            f = cmder.TransitionInc();
+                            break;
+                        case "lock-lifespan":
+                            f = cmder.LifespanLock();
+                            break;
+                        case "lock-nvm":
+                            if ((args.Length - x) < 1)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for lock-nvm!");
+                                break;
+                            }
+                            f = cmder.NvmLock(args[x]);
+                            x++;
+                            break;
+                        case "unlock-nvm":
+                            if ((args.Length - x) < 1)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for unlock-nvm!");
+                                break;
+                            }
+                            f = cmder.NvmUnlock(args[x]);
+                            x++;
+                            break;
+                        case "setpwd":
+                            if ((args.Length - x) < 2)
+                            {
+                                Console.WriteLine("ERROR: missing parameter for setpwd!");
+                                break;
+                            }
+                            f = cmder.SetPassword(args[x], args[x+1]);
+                            x += 2;
+                            break;
+                        // f stays false here, so "help" shows the table and then stops any
+                        // commands after it.
+                        case "help":
+                            ShowHelp();
+                            break;
+                        default:
+                            Console.WriteLine("ERROR: unknown command " + actA + " -> ignore");
+                            break;
+                    }
+                    // Any case that leaves f false ends the run, and later arguments are never
+                    // looked at. This includes a missing parameter, an unknown word and "help".
+                    if (!f)
+                    {
+                        break;
+                    }
+                }
+                // Printed after the loop, both when every command succeeded and when one stopped
+                // the run.
+                Console.WriteLine("------------------------------------------------------------------");
+            }
+        }
+        private static void ShowHelp()
+        {
+            Console.WriteLine("Command          Parameter(s)     Description");
+            Console.WriteLine("-------          ------------     ---------------------------------");
+            Console.WriteLine("reset            ---              reset stick ");
+            Console.WriteLine("uid-search       channel          search for UIDs");
+            Console.WriteLine("select           index            select ORIGA on the selected channel");
+            Console.WriteLine("read-nvm         address size     read NVM content");
+            Console.WriteLine("write-nvm        address data     write NVM content");
+            Console.WriteLine("write-nvm-verify address data     write NVM content and verify via MAC");
+            Console.WriteLine("read-temp        ---              read temperature");
+            Console.WriteLine("authenticate     ID bitcount      generate challenge");
+            Console.WriteLine("odc              ---              read/check ODC");
+            Console.WriteLine("");
+            Console.WriteLine("Description of the parameters");
+            Console.WriteLine("-----------------------------");
+            Console.WriteLine("channel          1:ORIGA, 2:ORIGA2");
+            Console.WriteLine("index            index from UID search result (1 or 2)");
+            Console.WriteLine("address          NVM address as hex (0x...) or decimal number");
+            Console.WriteLine("size             a hex (0x...) or decimal number");
+            Console.WriteLine("size             a hex (0x...) or decimal number");
+            Console.WriteLine("data             byte string containing hex numbers (example 00A543bb0044711)");
+            Console.WriteLine("ID               byte string containing hex numbers (example 00A543bb0044711)");
+            Console.WriteLine("bitcount         ID size as bits (decimal number)");
+            Console.WriteLine("");
+        }
+    }
+
+}
