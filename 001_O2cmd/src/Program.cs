@@ -1,7 +1,6 @@
 using System;
 using System.Resources;
 
-using Origa2.Commands;
 
 namespace O2cmd
 {

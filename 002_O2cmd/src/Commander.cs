@@ -79,7 +79,7 @@ namespace O2cmd
         public bool Reset()
         {
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.reset;
+            cr.code = CommandRecord.CommandCode.xmcReset;
             cr.sendOnly = true;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -105,7 +105,7 @@ namespace O2cmd
             selectedIndex = -1;
             origas.Clear();
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.count;
+            cr.code = CommandRecord.CommandCode.detectUID;
             // The count command takes the channel number as its only data byte.
             cr.data = new byte[] { (byte)red };
             cr.address = 0;
@@ -114,7 +114,7 @@ namespace O2cmd
             int origaCount = ans.data[0];
             for ( int i=0; i<origaCount; i++)
             {
-                cr.code = CommandRecord.CommandCode.uid;
+                cr.code = CommandRecord.CommandCode.uniqueID;
                 // UIDs are fetched by zero-based position, 0 to count-1.
                 cr.data = new byte[] { (byte)i };
                 ans = com.ExecuteCommand(cr);
@@ -154,7 +154,7 @@ namespace O2cmd
             // Cleared first so that any failure below leaves no chip selected. It is set again
             // only after every step succeeds.
             selectedIndex = -1;
-            if ( red>=origas.Count)
+            if ( red<0 || red>=origas.Count)
             {
                 Console.WriteLine("ERROR: invalid index " + index);
                 return false;
@@ -165,19 +165,19 @@ namespace O2cmd
             LoadDefaultParam();
             
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.special;
+            cr.code = CommandRecord.CommandCode.powerTrain;
             cr.data = new byte[2] { 0x01, 0x01 };
             ans = com.ExecuteCommand(cr);
 
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.mklt;
+            cr.code = CommandRecord.CommandCode.adcMeasureMode;
             cr.data = new byte[1] { 0 };
             ans = com.ExecuteCommand(cr);
             
             if (IsErrorAnswer(ans)) return false;
 
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.pkey;
+            cr.code = CommandRecord.CommandCode.getPublicKey;
             int dummy=0;
             // The key comes from the Configurations section: KEY2 on channel 2, KEY1 otherwise.
             // Its bit size is not needed here.
@@ -187,7 +187,7 @@ namespace O2cmd
             if (IsErrorAnswer(ans)) return false;
 
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.rpub;
+            cr.code = CommandRecord.CommandCode.getPublicKey;
             cr.data = null;
             cr.callback = null;
             ans = com.ExecuteCommand(cr);
@@ -262,7 +262,7 @@ namespace O2cmd
                 return false;
             }
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.write;
+            cr.code = CommandRecord.CommandCode.writeNVM;
             cr.address = uaddr;
             // Data is hex text with two characters per byte, so "A1B2C3" gives 3 bytes.
             cr.data = Util.HexToByteArray(data, data.Length/2);
@@ -293,7 +293,7 @@ namespace O2cmd
                 return false;
             }
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.verify;
+            cr.code = CommandRecord.CommandCode.writeNVM_with_MAC_verify;
             cr.data = Util.HexToByteArray(data, data.Length / 2);
             cr.address = uaddr;
             ans = com.ExecuteCommand(cr);
@@ -316,7 +316,7 @@ namespace O2cmd
                 return false;
             }
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.temperature;
+            cr.code = CommandRecord.CommandCode.adcReadValue;
             cr.data = null;
             CommandRecord ret = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ret)) return false;
@@ -336,7 +336,7 @@ namespace O2cmd
                 return false;
             }
             CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
+            request.code = CommandRecord.CommandCode.xmcReset;
             ans = com.ExecuteCommand(request);
             Console.WriteLine("ERROR: " + com.ErrorText(request.result));
             return false;
@@ -366,7 +366,7 @@ namespace O2cmd
             Console.Write(" - send public key:      ");
             cr = new CommandRecord();
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.pkey;
+            cr.code = CommandRecord.CommandCode.getPublicKey;
             // The byte count comes from the bit count rounded up, e.g. 163 bits gives 21 bytes.
             // The id is hex text and gets a "0x" prefix before conversion.
             cr.data = Util.HexToByteArray("0x" + id, (int)((bitSize + 7) / 8));
@@ -379,7 +379,7 @@ namespace O2cmd
 
             Console.Write(" - generate challenge:   ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.gchall;
+            cr.code = CommandRecord.CommandCode.genChallenge;
             cr.data = null;
             // Generating the challenge can take longer than the usual 1000 ms. The shared timeout
             // is raised to 6000 ms for this one command and restored right after.
@@ -395,7 +395,7 @@ namespace O2cmd
 
             Console.Write(" - get random:           ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.grnd;
+            cr.code = CommandRecord.CommandCode.randomChallenge;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -403,7 +403,7 @@ namespace O2cmd
          
             Console.Write(" - get challenge:        ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.grux;
+            cr.code = CommandRecord.CommandCode.challengeValue;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -411,7 +411,7 @@ namespace O2cmd
 
             Console.Write(" - generate check value: ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.gcval;
+            cr.code = CommandRecord.CommandCode.genCheckValue;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -422,14 +422,14 @@ namespace O2cmd
             Console.Write(" - get check value:      ");
             cr = new CommandRecord();
             cr.data = null;
-            cr.code = CommandRecord.CommandCode.grcv;
+            cr.code = CommandRecord.CommandCode.checkValValue;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
             Console.WriteLine(Util.ByteArrayToHex(ans.data, ans.data.Length));
 
             Console.Write(" - send challenge:       ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.synd;
+            cr.code = CommandRecord.CommandCode.sendChallenge;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -439,7 +439,7 @@ namespace O2cmd
 
             Console.Write(" - get response X value: ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.rspv;
+            cr.code = CommandRecord.CommandCode.responseValue;
             // The rspv data byte selects the response part: 0 for X and 1 for Z. The Origa2
             // sequence uses 2 for the MAC.
             cr.data = new byte[1] { 0 };
@@ -449,7 +449,7 @@ namespace O2cmd
 
             Console.Write(" - get response Z value: ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.rspv;
+            cr.code = CommandRecord.CommandCode.responseValue;
             cr.data = new byte[1] { 1 };
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -457,7 +457,7 @@ namespace O2cmd
 
             Console.Write(" - verify response:      ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.vrfy;
+            cr.code = CommandRecord.CommandCode.responseVerify;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -481,7 +481,7 @@ namespace O2cmd
             Console.WriteLine("");
             Console.Write(" - ODC read:             ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.odcread;
+            cr.code = CommandRecord.CommandCode.odcRead;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -492,7 +492,7 @@ namespace O2cmd
 
             Console.Write(" - ODC verify:           ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.odcverify;
+            cr.code = CommandRecord.CommandCode.odcVerify;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -505,7 +505,7 @@ namespace O2cmd
 
             Console.Write(" - generate challenge:   ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.gchall;
+            cr.code = CommandRecord.CommandCode.genChallenge;
             cr.data = null;
             // Same temporary timeout raise as in the channel 1 sequence.
             Communicator.DefaultTimeout = 6000;
@@ -518,7 +518,7 @@ namespace O2cmd
 
             Console.Write(" - get random:           ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.grnd;
+            cr.code = CommandRecord.CommandCode.randomChallenge;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -526,7 +526,7 @@ namespace O2cmd
 
             Console.Write(" - get challenge:        ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.grux;
+            cr.code = CommandRecord.CommandCode.challengeValue;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -534,7 +534,7 @@ namespace O2cmd
 
             Console.Write(" - generate check value: ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.gcval;
+            cr.code = CommandRecord.CommandCode.genCheckValue;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -545,14 +545,14 @@ namespace O2cmd
             Console.Write(" - get check value:      ");
             cr = new CommandRecord();
             cr.data = null;
-            cr.code = CommandRecord.CommandCode.grcv;
+            cr.code = CommandRecord.CommandCode.checkValValue;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
             Console.WriteLine(Util.ByteArrayToHex(ans.data, ans.data.Length));
 
             Console.Write(" - send challenge:       ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.synd;
+            cr.code = CommandRecord.CommandCode.sendChallenge;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -562,7 +562,7 @@ namespace O2cmd
                         
             Console.Write(" - get response MAC:     ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.rspv;
+            cr.code = CommandRecord.CommandCode.responseValue;
             // Data byte 2 asks for the MAC instead of the X value used on channel 1.
             cr.data = new byte[1] { 2};
             ans = com.ExecuteCommand(cr);
@@ -571,7 +571,7 @@ namespace O2cmd
 
             Console.Write(" - get response Z value: ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.rspv;
+            cr.code = CommandRecord.CommandCode.responseValue;
             cr.data = new byte[1] { 1 };
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -579,7 +579,7 @@ namespace O2cmd
 
             Console.Write(" - verify response:      ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.vrfy;
+            cr.code = CommandRecord.CommandCode.responseVerify;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -609,7 +609,7 @@ namespace O2cmd
             Console.WriteLine("");
             Console.Write(" - ODC read:             ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.odcread;
+            cr.code = CommandRecord.CommandCode.odcRead;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -620,7 +620,7 @@ namespace O2cmd
 
             Console.Write(" - ODC verify:           ");
             cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.odcverify;
+            cr.code = CommandRecord.CommandCode.odcVerify;
             cr.data = null;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -634,58 +634,62 @@ namespace O2cmd
 
         public bool Lifespan()
         {
+            Console.Write("show-lifespan :          ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            return ReadCounter(CommandRecord.CommandCode.lifespanRead);
         }
 
         public bool LifespanDec()
         {
+            Console.Write("dec-lifespan :           ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.lifespanDecrement;
+            cr.data = null;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            // The counter is read again after the change, as the NVM pages do.
+            return ReadCounter(CommandRecord.CommandCode.lifespanRead);
         }
 
         public bool LifespanInc()
         {
+            Console.Write("inc-lifespan :           ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.lifespanIncrement;
+            cr.data = null;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            return ReadCounter(CommandRecord.CommandCode.lifespanRead);
         }
 
         public bool TransitionInc()
         {
+            Console.Write("inc-transition :         ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.transitionIncrement;
+            cr.data = null;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            return ReadCounter(CommandRecord.CommandCode.transitionRead);
         }
 
         public bool LifespanLock()
@@ -696,7 +700,7 @@ namespace O2cmd
                 return false;
             }
             CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
+            request.code = CommandRecord.CommandCode.xmcReset;
             ans = com.ExecuteCommand(request);
             Console.WriteLine("ERROR: " + com.ErrorText(request.result));
             return false;
@@ -704,58 +708,113 @@ namespace O2cmd
 
         public bool LifespanReset(string password)
         {
+            Console.Write("reset-lifespan " + password + " : ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.lifespanReset;
+            cr.data = new byte[4];
+            if (!ToPassword(password, cr.data, 0)) return false;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            Console.WriteLine("success");
+            return true;
         }
 
         public bool NvmLock(string offset)
         {
+            Console.Write("lock-nvm " + offset + " : ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            uint uoffset;
+            if (!Util.ToUint(offset, out uoffset))
+            {
+                Console.WriteLine("ERROR: invalid offset used by NVM lock " + offset);
+                return false;
+            }
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.lockNVM;
+            // The offset goes out as 4 bytes in the order Util.ConvertToBytes writes, the order the
+            // NVM page uses for the lock too.
+            cr.data = new byte[4];
+            Util.ConvertToBytes(uoffset, cr.data, 4, 0);
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            Console.WriteLine("success");
+            return true;
         }
 
         public bool NvmUnlock(string password)
         {
+            Console.Write("unlock-nvm " + password + " : ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.lockResetNVM;
+            cr.data = new byte[4];
+            if (!ToPassword(password, cr.data, 0)) return false;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            Console.WriteLine("success");
+            return true;
         }
 
         public bool SetPassword(string oldPassword, string newPassword)
         {
+            Console.Write("setpwd " + oldPassword + " " + newPassword + " : ");
             if (selectedIndex == -1)
             {
                 Console.WriteLine("ERROR: no ORIGA device selected");
                 return false;
             }
-            CommandRecord request = new CommandRecord();
-            request.code = CommandRecord.CommandCode.reset;
-            ans = com.ExecuteCommand(request);
-            Console.WriteLine("ERROR: " + com.ErrorText(request.result));
-            return false;
+            cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.setPassword;
+            // The old password comes first, then the new one, 4 bytes each.
+            cr.data = new byte[8];
+            if (!ToPassword(oldPassword, cr.data, 0) || !ToPassword(newPassword, cr.data, 4)) return false;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            Console.WriteLine("success");
+            return true;
+        }
+
+        /// <summary>
+        /// Sends a counter read and prints the 4-byte answer, read big-endian.
+        /// </summary>
+        private bool ReadCounter(CommandRecord.CommandCode code)
+        {
+            cr = new CommandRecord();
+            cr.code = code;
+            cr.data = null;
+            ans = com.ExecuteCommand(cr);
+            if (IsErrorAnswer(ans)) return false;
+            Console.WriteLine(Util.ConvertBytes(ans.data, 4, 0));
+            return true;
+        }
+
+        /// <summary>
+        /// Puts a password, a number as the other parameters, into data at offset as 4 bytes in
+        /// the order Util.ConvertToBytes writes, the order of the lock offset.
+        /// </summary>
+        private bool ToPassword(string password, byte[] data, int offset)
+        {
+            uint value;
+            if (!Util.ToUint(password, out value))
+            {
+                Console.WriteLine("ERROR: invalid password " + password);
+                return false;
+            }
+            Util.ConvertToBytes(value, data, 4, offset);
+            return true;
         }
 
         /// <summary>
@@ -786,7 +845,7 @@ namespace O2cmd
                 Console.WriteLine("ERROR: " + com.ErrorText(ans.result));
                 return true;
             }
-            if (ans.code == CommandRecord.CommandCode.fail)
+            if (ans.code == CommandRecord.CommandCode.error)
             {
                 Console.WriteLine("ERROR: " + ans.ErroText());
                 return true;
@@ -801,10 +860,7 @@ namespace O2cmd
         /// </summary>
         private void LoadDefaultParam()
         {
-            string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-            // GetDirectoryName leaves a CodeBase URI as "file:\..." with a single backslash. It is
-            // turned back into "file:\\..." so the reader can open it as a file URI.
-            if (dir.StartsWith(@"file:\") && !dir.StartsWith(@"file:\\")) dir = @"file:\\" + dir.Substring(6);
+            string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             string xmlFile = System.IO.Path.Combine(dir, "Config.xml");
             // open the xml file
             XmlDocument xmlDoc = null;
@@ -955,7 +1011,7 @@ namespace O2cmd
                 // The command carries the parameter code in byte 0, followed by the key bytes. For
                 // example, a 163-bit xP_163 sends code 1 plus 21 bytes.
                 cr = new CommandRecord();
-                cr.code = CommandRecord.CommandCode.param;
+                cr.code = CommandRecord.CommandCode.configuration;
                 cr.data = new byte[1 + key.Length / 2];
                 cr.data[0] = code;
                 keyData.CopyTo(cr.data, 1);
@@ -979,8 +1035,7 @@ namespace O2cmd
             byte[] ret = null;
             int orgI_bits = 0;
             int orgII_bits = 0;
-            string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-            if (dir.StartsWith(@"file:\") && !dir.StartsWith(@"file:\\")) dir = @"file:\\" + dir.Substring(6);
+            string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             string xmlFile = System.IO.Path.Combine(dir, "Config.xml");
             // open the xml file
             XmlDocument xmlDoc = null;

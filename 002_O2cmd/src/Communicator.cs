@@ -139,7 +139,7 @@ namespace O2cmd
 
         /// <summary>
         /// Only chips 0 and 1 exist. SELECT is sent only when index differs from the last
-        /// successful select, so selecting the current chip again sends nothing and returns false.
+        /// successful select, so selecting the current chip again sends nothing and succeeds.
         /// </summary>
         public bool Select(int index)
         {
@@ -154,7 +154,7 @@ namespace O2cmd
             {
 
                 CommandRecord cr = new CommandRecord(); 
-                cr.code = CommandRecord.CommandCode.SELECT;
+                cr.code = CommandRecord.CommandCode.selectOriga;
                 cr.data = new byte[] { (byte)index };
                 CommandRecord answer = ExecuteCommand(cr);
                 if (answer.result == 0)
@@ -162,6 +162,10 @@ namespace O2cmd
                     lastIndex = index;
                     result = true;
                 }
+            }
+            else
+            {
+                result = true;
             }
 
             return result;
@@ -177,24 +181,26 @@ namespace O2cmd
             {
                 // RESET is sent with no data and no reply is read. Its result is 0 whatever the
                 // write returned.
-                case CommandRecord.CommandCode.RESET:
+                case CommandRecord.CommandCode.xmcReset:
                     // special case first byte in data is 0x00
                     cr.DataLength = 0;
                     _writeCommand(cr);
-                    cr.state = CommandRecord.CommandState.DONE;
+                    cr.state = CommandRecord.CommandState.ready;
                     cr.result = 0;
                     cr.RawData = null;
                     cr.data = null;
                     break;
 
-                case CommandRecord.CommandCode.OCMODE:
+                case CommandRecord.CommandCode.detectUID:
                     // Answer-Len = 1
                     Execute(cr, 1, 1);
+                    // A new search forgets the selected chip, so the next Select always sends.
+                    lastIndex = -1;
                     break;
 
                 // With no data, a 4-byte reply is expected. With data, 4 bytes are sent and an
                 // empty reply is expected. GET_LIFECYCLE follows the same rule.
-                case CommandRecord.CommandCode.PERSIST: // 73
+                case CommandRecord.CommandCode.tempThreshold: // 73
                     // Data-Len = 4
                     // set-A and set-B or NVM page (0-3)
                     if (cr.data == null)
@@ -208,16 +214,16 @@ namespace O2cmd
                     break;
 
 
-                case CommandRecord.CommandCode.NVM_R:
+                case CommandRecord.CommandCode.readNVM:
                     _command_readNVM(cr);
                     break;
 
                 // Nothing is sent; a pending frame is read for up to 10 ms. cr.code is replaced by
                 // the reply's command. Data length is CL - 5, so CL 9 gives 4 bytes from [4..7].
-                case CommandRecord.CommandCode.GET_ANSWER:
+                case CommandRecord.CommandCode.read_only:
                     cr.RawData = new byte[64];
                     len = _readAnswer(64, cr.RawData, 10);
-                    cr.state = CommandRecord.CommandState.DONE;
+                    cr.state = CommandRecord.CommandState.ready;
 
                     if (len < 3)
                     {
@@ -249,18 +255,18 @@ namespace O2cmd
                     }
                     break;
 
-                case CommandRecord.CommandCode.READ_NVM_UD:
-                case CommandRecord.CommandCode.READ_NVM_BP:
-                case CommandRecord.CommandCode.VERIFY_READ:
+                case CommandRecord.CommandCode.readUnprotectedNVM_GUI:
+                case CommandRecord.CommandCode.readProtectedNVM_GUI:
+                case CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI:
                     _readNVM(cr);
                     break;
 
-                case CommandRecord.CommandCode.WRITE_NVM_UD:
-                case CommandRecord.CommandCode.WRITE_NVM_BP:
+                case CommandRecord.CommandCode.writeNVM:
+                case CommandRecord.CommandCode.writeNVM_with_MAC_verify:
                     _writeNVM(cr);
                     break;
 
-                case CommandRecord.CommandCode.GET_LIFECYCLE: // 0x56
+                case CommandRecord.CommandCode.lockNVM: // 0x56
                     if (cr.data == null)
                     {
                         Execute(cr, 0, 4);
@@ -273,11 +279,11 @@ namespace O2cmd
                     break;
 
                 // SET_LIFECYCLE has no case of its own and uses the category dispatch.
-                case CommandRecord.CommandCode.SET_LIFECYCLE: // 0x55
+                case CommandRecord.CommandCode.writeProtectedNVM: // 0x55
                 default:
                     switch (cr.GetCat())
                 {
-                    case CommandRecord.CommandCat.l0ln:
+                    case CommandRecord.CommandCat.l0l0:
                         Execute(cr, 0, 0);
                         break;
                     case CommandRecord.CommandCat.l0l1:
@@ -295,7 +301,7 @@ namespace O2cmd
                     case CommandRecord.CommandCat.l0l8:
                         Execute(cr, 0, 8);
                         break;
-                    case CommandRecord.CommandCat.l1ln:
+                    case CommandRecord.CommandCat.l1l0:
                         Execute(cr, 1, 0);
                         break;
                     case CommandRecord.CommandCat.l1l1:
@@ -313,30 +319,30 @@ namespace O2cmd
                         Execute(cr, 4, 0);
                         break;
 
-                    case CommandRecord.CommandCat.l0LN:
+                    case CommandRecord.CommandCat.l0ln:
                         Executel0ln(cr);
                         break;
 
-                    case CommandRecord.CommandCat.lNl0:
+                    case CommandRecord.CommandCat.lnl0:
                         Executelnl0(cr);
                         break;
                     
-                    case CommandRecord.CommandCat.lNl1:
+                    case CommandRecord.CommandCat.lnl1:
                         Executelnl1(cr);
                         break;
 
-                    case CommandRecord.CommandCat.l1LN:
+                    case CommandRecord.CommandCat.l1ln:
                         Executel1ln(cr);
                         break;
 
-                    case CommandRecord.CommandCat.lNLN:
+                    case CommandRecord.CommandCat.tbd:
                         Executetbd(cr);
                         break;
 
                     // ErrorText shows this as "unknown error code (-9999)".
                     default:
                         cr.result = -9999;
-                        cr.state = CommandRecord.CommandState.DONE;
+                        cr.state = CommandRecord.CommandState.ready;
                         break;
                 }
                 break;
@@ -407,9 +413,9 @@ namespace O2cmd
             cr.data = Util.PopulateByteArray((int)len, 0x00);
             cr.address = address;
             cr.callback = null;
-            cr.state = CommandRecord.CommandState.BUSY;
+            cr.state = CommandRecord.CommandState.busy;
             if (mac_verify)
-                cr.code = CommandRecord.CommandCode.VERIFY_READ;
+                cr.code = CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI;
 
             return result;
         }
@@ -429,9 +435,9 @@ namespace O2cmd
             CommandRecord cr = new CommandRecord();
             cr.data = null;
             cr.address = address;
-            cr.code = CommandRecord.CommandCode.READ_NVM_UD;
+            cr.code = CommandRecord.CommandCode.readUnprotectedNVM_GUI;
             cr.callback = null;
-            cr.state = CommandRecord.CommandState.BUSY;
+            cr.state = CommandRecord.CommandState.busy;
 
             // first unprotected area
             CommandRecord cr1 = _readNVM(cr);
@@ -447,9 +453,9 @@ namespace O2cmd
                 cr = new CommandRecord();
                 cr.data = null;
                 cr.address = address;
-                cr.code = CommandRecord.CommandCode.READ_NVM_BP;
+                cr.code = CommandRecord.CommandCode.readProtectedNVM_GUI;
                 cr.callback = null;
-                cr.state = CommandRecord.CommandState.BUSY;
+                cr.state = CommandRecord.CommandState.busy;
 
                 cr2 = _readNVM(cr);
 
@@ -521,7 +527,7 @@ namespace O2cmd
 
 
             CommandRecord sendCr = new CommandRecord();
-            sendCr.code = CommandRecord.CommandCode.NVM_R;
+            sendCr.code = CommandRecord.CommandCode.readNVM;
             sendCr.DataLength = 0x01;
             sendCr.data = new byte[] { area };
             sendCr.callback = callback;
@@ -529,7 +535,7 @@ namespace O2cmd
             {
                 cr.result = 0x03;
                 cr.data = null;
-                cr.state = CommandRecord.CommandState.DONE;
+                cr.state = CommandRecord.CommandState.ready;
 
                 return;
             }
@@ -553,7 +559,7 @@ namespace O2cmd
 
                 if (ret > 0)
                 {
-                    if (readCr.code == CommandRecord.CommandCode.READ_NVM_DATA_REPLY)
+                    if (readCr.code == CommandRecord.CommandCode.nvmData)
                     {
                         if (ret < 8)
                         {
@@ -596,9 +602,9 @@ namespace O2cmd
                     else
                     {
                         _logInfo(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                            readCr.RawData[2], CommandRecord.CommandCode.READ_NVM_DATA_REPLY, CommandRecord.CommandCode.NVM_R));
+                            readCr.RawData[2], CommandRecord.CommandCode.nvmData, CommandRecord.CommandCode.readNVM));
                         Console.WriteLine(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                            readCr.RawData[2], CommandRecord.CommandCode.READ_NVM_DATA_REPLY, CommandRecord.CommandCode.NVM_R));
+                            readCr.RawData[2], CommandRecord.CommandCode.nvmData, CommandRecord.CommandCode.readNVM));
                         readCr.result = 2;
                         callback(readCr);
                     }
@@ -611,7 +617,7 @@ namespace O2cmd
                 }
             }
 
-            cr.state = CommandRecord.CommandState.DONE;
+            cr.state = CommandRecord.CommandState.ready;
         }
 
         /// <summary>
@@ -633,13 +639,13 @@ namespace O2cmd
 
             switch (cr.code)
             {
-                case CommandRecord.CommandCode.READ_NVM_UD:
+                case CommandRecord.CommandCode.readUnprotectedNVM_GUI:
                     area = 0;
                     break;
-                case CommandRecord.CommandCode.READ_NVM_BP:
+                case CommandRecord.CommandCode.readProtectedNVM_GUI:
                     area = 1;
                     break;
-                case CommandRecord.CommandCode.VERIFY_READ:
+                case CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI:
                     area = 2;
                     break;
             }
@@ -652,7 +658,7 @@ namespace O2cmd
                 tries--;
 
                 CommandRecord sendCr = new CommandRecord();
-                sendCr.code = CommandRecord.CommandCode.NVM_R;
+                sendCr.code = CommandRecord.CommandCode.readNVM;
                 sendCr.DataLength = 0x01;
                 sendCr.data = new byte[] { area };
                 sendCr.callback = cr.callback;
@@ -660,7 +666,7 @@ namespace O2cmd
                 {
                     cr.result = 0x03;
                     cr.data = null;
-                    cr.state = CommandRecord.CommandState.DONE;
+                    cr.state = CommandRecord.CommandState.ready;
 
                     return cr;
                 }
@@ -696,7 +702,7 @@ namespace O2cmd
                         if (mis)
                             break;
 
-                        if (readCr.RawData[2] == (byte)CommandRecord.CommandCode.READ_NVM_DATA_REPLY)
+                        if (readCr.RawData[2] == (byte)CommandRecord.CommandCode.nvmData)
                         {
                             if (ret < 8)
                             {
@@ -742,13 +748,13 @@ namespace O2cmd
                             _logInfo(
                                 String.Format(
                                     "unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                                    readCr.RawData[2], CommandRecord.CommandCode.READ_NVM_DATA_REPLY,
-                                    CommandRecord.CommandCode.NVM_R));
+                                    readCr.RawData[2], CommandRecord.CommandCode.nvmData,
+                                    CommandRecord.CommandCode.readNVM));
                             Console.WriteLine(
                                 String.Format(
                                     "unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                                    readCr.RawData[2], CommandRecord.CommandCode.READ_NVM_DATA_REPLY,
-                                    CommandRecord.CommandCode.NVM_R));
+                                    readCr.RawData[2], CommandRecord.CommandCode.nvmData,
+                                    CommandRecord.CommandCode.readNVM));
                             readCr.result = 2;
                         }
                     }
@@ -801,8 +807,8 @@ namespace O2cmd
             } while (mis);
 
             // VERIFY_READ (area 2) is reported back as READ_NVM_BP.
-            cr.code = area == 0 ? CommandRecord.CommandCode.READ_NVM_UD : CommandRecord.CommandCode.READ_NVM_BP;
-            cr.state = CommandRecord.CommandState.DONE;
+            cr.code = area == 0 ? CommandRecord.CommandCode.readUnprotectedNVM_GUI : CommandRecord.CommandCode.readProtectedNVM_GUI;
+            cr.state = CommandRecord.CommandState.ready;
 
             return cr;
         }
@@ -848,7 +854,7 @@ namespace O2cmd
                     }
 
                     sendCr.DataLength = length;
-                    sendCr.code = CommandRecord.CommandCode.WRITE_NVM_DATA_CMD;
+                    sendCr.code = CommandRecord.CommandCode.nvmData;
 
                     finish = false;
 
@@ -906,6 +912,12 @@ namespace O2cmd
                             {
                                 cr.result = 0;
                                 _logInfo("WRITE NVM FINISHED");
+                            }
+                            else if (IsErrorAnswer(answer.RawData))
+                            {
+                                cr.result = 0;
+                                cr.code = CommandRecord.CommandCode.error;
+                                cr.data = new byte[] { answer.RawData[4] };
                             }
                             else if (l > 0)
                             {
@@ -1108,7 +1120,7 @@ namespace O2cmd
                 {
                     _log(b, b[1], true);
 
-                    if (b[2] == (byte)CommandRecord.CommandCode.ERROR)
+                    if (b[2] == (byte)CommandRecord.CommandCode.error)
                     {
                         logError(b);
                     }
@@ -1152,12 +1164,12 @@ namespace O2cmd
         }
 
         /// <summary>
-        /// Counts as an error reply only when the command byte is 0x88 and CL equals the whole
-        /// buffer length.
+        /// Counts as an error reply only when the command byte is 0x88 and the frame, CL bytes,
+        /// fits in the buffer.
         /// </summary>
         private bool IsErrorAnswer(byte[] data)
         {
-            if (data[2] == 0x88 && data.Length == data[1])
+            if (data[2] == 0x88 && data[1] <= data.Length)
             {
                 return true;
             }
@@ -1218,7 +1230,7 @@ namespace O2cmd
             
             // WRITE_NVM_DATA_CMD replies carry no offset field, so they are checked with the short
             // layout.
-            bool mis = IsMisaligned(cr.RawData, cr.code == CommandRecord.CommandCode.WRITE_NVM_DATA_CMD);
+            bool mis = IsMisaligned(cr.RawData, cr.code == CommandRecord.CommandCode.nvmData);
             
             if (mis)
             {
@@ -1259,10 +1271,10 @@ namespace O2cmd
             // with the constructor's 1000.
             switch (cr.code)
             {
-                case CommandRecord.CommandCode.OCMODE:
+                case CommandRecord.CommandCode.detectUID:
                     timeout = 2 * DefaultTimeout;
                     break;
-                case CommandRecord.CommandCode.GET_CONFIGURATION:
+                case CommandRecord.CommandCode.performAuthentication:
                     timeout = 3 * DefaultTimeout;
                     break;
             }
@@ -1284,7 +1296,7 @@ namespace O2cmd
                     {
                         cr.result = 0;
                         cr.RawData = null;
-                        cr.state = CommandRecord.CommandState.DONE;
+                        cr.state = CommandRecord.CommandState.ready;
                     }
                     else
                     {
@@ -1318,12 +1330,13 @@ namespace O2cmd
                                 {
                                     len = 60; // error on length
                                 }
-                                // An error reply ends with result 0, and its bytes are placed in
-                                // cr.data.
+                                // An error reply ends with result 0 and the error code, and its
+                                // bytes are placed in cr.data.
                                 if (IsErrorAnswer(cr.RawData))
                                 {
                                     len = cr.RawData[3];
                                     cr.result = 0;
+                                    cr.code = CommandRecord.CommandCode.error;
                                 }
                                 else if (cr.RawData[2] == (byte)cr.code)
                                 {
@@ -1386,7 +1399,7 @@ namespace O2cmd
                     {
                         cr.result = 0;
                         cr.RawData = null;
-                        cr.state = CommandRecord.CommandState.DONE;
+                        cr.state = CommandRecord.CommandState.ready;
                         return;
                     }
                     else
@@ -1414,6 +1427,10 @@ namespace O2cmd
                         }
                         else
                         {
+                            if (IsErrorAnswer(cr.RawData))
+                            {
+                                cr.code = CommandRecord.CommandCode.error;
+                            }
                             if (cr.RawData[2] == (byte)cr.code)
                             {
                                 cr.result = 0;
@@ -1461,7 +1478,7 @@ namespace O2cmd
                     {
                         cr.result = 0;
                         cr.RawData = null;
-                        cr.state = CommandRecord.CommandState.DONE;
+                        cr.state = CommandRecord.CommandState.ready;
                         return;
                     }
                     else
@@ -1487,6 +1504,10 @@ namespace O2cmd
                         }
                         else
                         {
+                            if (IsErrorAnswer(cr.RawData))
+                            {
+                                cr.code = CommandRecord.CommandCode.error;
+                            }
                             if (cr.RawData[2] == (byte)cr.code)
                             {
                                 cr.result = 0;
@@ -1555,6 +1576,11 @@ namespace O2cmd
                     {
                         cr.data = null;
 
+                        if (IsErrorAnswer(cr.RawData))
+                        {
+                            cr.code = CommandRecord.CommandCode.error;
+                            cr.data = new byte[] { cr.RawData[4] };
+                        }
                         if (cr.RawData[2] == (byte)cr.code)
                         {
                             cr.result = 0;
@@ -1615,6 +1641,10 @@ namespace O2cmd
                     {
                         cr.data = null;
 
+                        if (IsErrorAnswer(cr.RawData))
+                        {
+                            cr.code = CommandRecord.CommandCode.error;
+                        }
                         if (cr.RawData[2] == (byte)cr.code)
                         {
                             cr.data = new byte[] { cr.RawData[4] };

@@ -1,8 +1,6 @@
 using System;
 using System.Reflection;
 
-using ODTBase;
-using O2cmd.commands;
 
 namespace O2cmd
 {
@@ -221,6 +219,14 @@ namespace O2cmd
             Console.WriteLine("read-temp        ---              read temperature");
             Console.WriteLine("authenticate     ID bitcount      generate challenge");
             Console.WriteLine("odc              ---              read/check ODC");
+            Console.WriteLine("show-lifespan    ---              read lifespan counter");
+            Console.WriteLine("dec-lifespan     ---              decrement lifespan counter");
+            Console.WriteLine("inc-lifespan     ---              increment lifespan counter");
+            Console.WriteLine("reset-lifespan   password         reset lifespan counter");
+            Console.WriteLine("inc-transition   ---              increment transition counter");
+            Console.WriteLine("lock-nvm         offset           lock NVM area [0-offset]");
+            Console.WriteLine("unlock-nvm       password         unlock NVM");
+            Console.WriteLine("setpwd           old-pwd new-pwd  set password");
             Console.WriteLine("");
             Console.WriteLine("Description of the parameters");
             Console.WriteLine("-----------------------------");
@@ -232,6 +238,10 @@ namespace O2cmd
             Console.WriteLine("data             byte string containing hex numbers (example 00A543bb0044711)");
             Console.WriteLine("ID               byte string containing hex numbers (example 00A543bb0044711)");
             Console.WriteLine("bitcount         ID size as bits (decimal number)");
+            Console.WriteLine("offset           a hex (0x...) or decimal number");
+            Console.WriteLine("password         a hex (0x...) or decimal number");
+            Console.WriteLine("old-pwd          old password");
+            Console.WriteLine("new-pwd          new password");
             Console.WriteLine("");
         }
     }
