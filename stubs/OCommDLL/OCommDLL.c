@@ -287,14 +287,15 @@ static void readArea(uint8_t code, uint8_t area)
     answer(0x51, NULL, 0);
 }
 
-/* The finish frame (writeNVM or writeNVM_with_MAC_verify) programs the pending bytes, all or none. */
+/* The finish frame (writeNVM or writeNVM_with_MAC_verify) programs the pending bytes, all or none:
+ * none when a byte lies outside the areas, or below the lock offset with a new value. */
 static void finishWrite(uint8_t code)
 {
     int count = 0;
     int allowed = !pendingOutside;
     for (uint32_t a = 0; a < IMAGE; a++)
     {
-        if (pendingMask[a] && (!inArea(chip, a) || a < chip->lockOffset))
+        if (pendingMask[a] && (!inArea(chip, a) || (a < chip->lockOffset && pending[a] != chip->nvm[a])))
         {
             allowed = 0;
         }
