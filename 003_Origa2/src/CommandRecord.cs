@@ -123,7 +123,9 @@ namespace Origa2
             readUnprotectedNVM_GUI = 0x89,
             readProtectedNVM_GUI,
             readUnprotectedNVMMAC_GUI,
-            read_only
+            read_only,
+            programNVM_Origa1 = 0x54,
+            verifyNVM_Origa1 = 0x5A
         }
         const byte CMD_DUMMY = 0;
         const byte CMD_DETECT_UNIQUE_ID = 0x01;

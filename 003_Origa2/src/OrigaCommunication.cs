@@ -464,7 +464,7 @@ namespace Origa2
         {
             int rlen;
             int len = 0;
-            byte[] answer = new byte[64];
+            byte[] answer = new byte[1024];
             CommandExecutedCallback cb = cr.callback;
             bool success;
             int offset = 0;
@@ -484,6 +484,7 @@ namespace Origa2
             dt = DateTime.Now;
             cr.result = OC_RD_PART;
             cr.data = null;
+            cr.RawData = null;
             while (success == false)
             {
                 CommandRecord cr1 = new CommandRecord();
@@ -508,10 +509,13 @@ namespace Origa2
                         {
                             offset = (int)(rtadress + cr1.RawData[6]);
                         }
-                        for (int i = 0; i < answer[6]; i++)
+                        cr1.address = rtadress;
+                        cr1.data = new byte[cr1.RawData[6]];
+                        for (int i = 0; i < cr1.RawData[6]; i++)
                         {
-                            if ((rtadress + i) < cr1.data.Length)
-                                cr1.data[rtadress + i] = cr1.RawData[7 + i];
+                            cr1.data[i] = cr1.RawData[7 + i];
+                            if ((rtadress + i) < answer.Length)
+                                answer[rtadress + i] = cr1.RawData[7 + i];
                         }
 
                         len += cr1.RawData[6];
@@ -523,7 +527,8 @@ namespace Origa2
                     {
                         success = true;
                         cr.result = 0;
-                        cr.data = cr1.data;
+                        cr.data = answer.Skip((int)cr.address).Take(len).ToArray();
+                        cr.RawData = cr1.RawData;
                     }
                     else
                     {
@@ -698,8 +703,6 @@ namespace Origa2
                     cr.result = OC_RD_ERROR;
                 }
             } while (misaligned);
-            // prot 2 is reported back under readProtectedNVM_GUI.
-            cr.code = prot == 0 ? CommandRecord.CommandCode.readUnprotectedNVM_GUI : CommandRecord.CommandCode.readProtectedNVM_GUI;
             cr.state = CommandRecord.CommandState.ready;
         }
 
@@ -796,6 +799,12 @@ namespace Origa2
                                 {
                                     lw.AddMessage("WRITE NVM FINISHED", MessageType.info);
                                 }
+                            }
+                            else if (IsErrorAnswer(cr2.RawData))
+                            {
+                                cr.result = OC_SUCCESS;
+                                cr.code = CommandRecord.CommandCode.error;
+                                cr.data = new byte[] { cr2.RawData[4] };
                             }
                             else
                             {
@@ -1039,9 +1048,9 @@ namespace Origa2
 
         private bool IsErrorAnswer(byte[] data)
         {
-            // Counts as an error answer only when the length byte equals the buffer length, so for
-            // a 64-byte receive buffer only a length byte of 64 qualifies.
-            if (data[2] == 0x88 && data.Length == data[1])
+            // Counts as an error answer when the frame, as long as its length byte says, fits in the
+            // buffer.
+            if (data[2] == 0x88 && data[1] <= data.Length)
             {
                 // error answer && not misaligned
                 return true;
@@ -1195,12 +1204,13 @@ namespace Origa2
                             l = 60;
                         }
 
-                        // Error answers report OC_SUCCESS with the error payload in data, so
-                        // callers have to inspect RawData[2] to tell them apart.
+                        // Error answers report OC_SUCCESS with the code error and the error payload
+                        // (cause, command) in data.
                         if (IsErrorAnswer(cr.RawData))
                         {
                             l = cr.RawData[3]; 
                             cr.result = OC_SUCCESS;
+                            cr.code = CommandRecord.CommandCode.error;
                         }
                         else
                         {
@@ -1297,6 +1307,10 @@ namespace Origa2
                             cr.data = null;
                             return;
                         }
+                        if (IsErrorAnswer(cr.RawData))
+                        {
+                            cr.code = CommandRecord.CommandCode.error;
+                        }
                         if (cr.RawData[2] != (byte)cr.code)
                         {
                             cr.result = OC_WRONG_ANSWER;
@@ -1363,6 +1377,10 @@ namespace Origa2
                             cr.data = null;
                             return;
                         }
+                        if (IsErrorAnswer(cr.RawData))
+                        {
+                            cr.code = CommandRecord.CommandCode.error;
+                        }
                         if (cr.RawData[2] != (byte)cr.code)
                         {
                             cr.result = OC_WRONG_ANSWER;
@@ -1428,6 +1446,11 @@ namespace Origa2
                         {
                             cr.data = null;
                         }
+                        if (IsErrorAnswer(cr.RawData))
+                        {
+                            cr.code = CommandRecord.CommandCode.error;
+                            cr.data = new byte[] { cr.RawData[4] };
+                        }
                         if (cr.RawData[2] == (byte)cr.code)
                         {
                             cr.result = OC_SUCCESS;
@@ -1483,6 +1506,10 @@ namespace Origa2
                             return;
                         }
                         cr.data = null;
+                        if (IsErrorAnswer(cr.RawData))
+                        {
+                            cr.code = CommandRecord.CommandCode.error;
+                        }
                         if (cr.RawData[2] == (byte)cr.code)
                         {
                             cr.result = OC_SUCCESS;

@@ -221,7 +221,7 @@ namespace Origa2
         {
             // The method returns here without setting the event. The worker therefore only ends by
             // its 2 s timeout after a lost connection.
-            if(cr.result == CommandRecord.CommandResult.DEVICE_PROBLEM)
+            if(cr.result == OrigaCommunication.OC_WR_ERROR)
             {
                 StatusMessage(0, "Connection lost"); StatusMessage(1, "Please connect again!");
                 return; // no execution here
@@ -263,6 +263,10 @@ namespace Origa2
 
                 case CommandRecord.CommandCode.responseValue:
                     _responseValue(cr);     // report response
+                    // get_response reads two answers, 0x02 then 0x01. Only the second may release
+                    // the worker, so the first returns without setting the event.
+                    if (cr.data != null && cr.data[0] == 0x02)
+                        return;
                     break;
 
                 case CommandRecord.CommandCode.responseVerify:
@@ -316,14 +320,15 @@ namespace Origa2
             this.listBoxLog.Items.MoveCurrentToLast();
             this.listBoxLog.ScrollIntoView(this.listBoxLog.Items.CurrentItem);
 
-            // This is reached for every answer except DEVICE_PROBLEM, including the cases that do
-            // nothing. The worker waits on this Set before it moves on.
+            // This is reached for every answer except a lost connection and the first of the two
+            // response answers, including the cases that do nothing. The worker waits on this Set
+            // before it moves on.
             Origa2.PageAuthetication2.ewh.Set();    // set event to synchronize the thread for the next step
         }
 
         private void _getPublic(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                     this.listBoxLog.Items.Add("Public key: " + Util.ByteArrayToHex(cr.data, cr.data.Length, 0));
@@ -338,7 +343,7 @@ namespace Origa2
 
          private void _odcRead(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
@@ -367,14 +372,15 @@ namespace Origa2
            }
         private void _odcVerify(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
                     double d = Util.Convert4BytesDouble(cr.data, 0);
                     totalTime += d;
                     // This is a case-insensitive text comparison of the latest ODC read with the
-                    // reference value. It decides the flag that the final verdict checks.
+                    // reference value. It and the chip's verdict in byte 4 (0x01 = genuine) decide
+                    // the flag that the final verdict checks.
                     if (string.Compare(this.textBoxODC_temp.Text, this.textBoxODC.Text, true) == 0)
                     {
                         this.listBoxLog.Items.Add(string.Format("Verified ODC: {0:F1} ms", d));
@@ -382,7 +388,7 @@ namespace Origa2
                             this.listBoxLog.Items.Add(string.Format("Verified Public Key: Success."));
                         else
                             this.listBoxLog.Items.Add(string.Format("Verified Public Key: Failed."));
-                        Failed_PublicKey = false;
+                        Failed_PublicKey = (cr.data[4] != 0x01);
                     }
                     else
                     {
@@ -403,7 +409,7 @@ namespace Origa2
 
         private void _randomChallenge(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
@@ -420,7 +426,7 @@ namespace Origa2
 
         private void _challengeValue(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
@@ -437,7 +443,7 @@ namespace Origa2
 
         private void _genChallenge(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 double d = Util.Convert4BytesDouble(cr.data, 0);
                 totalTime += d;
@@ -453,7 +459,7 @@ namespace Origa2
 
         private void _checkValValue(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
@@ -470,7 +476,7 @@ namespace Origa2
 
         private void _genCheckValue(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 double d = Util.Convert4BytesDouble(cr.data, 0);
                 totalTime += d;
@@ -486,7 +492,7 @@ namespace Origa2
 
         private void _sendChallenge(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 double d = Util.Convert4BytesDouble(cr.data, 0);
                 totalTime += d;
@@ -502,7 +508,7 @@ namespace Origa2
 
         private void _responseValue(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
@@ -525,13 +531,14 @@ namespace Origa2
 
         private void _responseVerify(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.OK)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 double d = Util.Convert4BytesDouble(cr.data, 0);
                 totalTime += d;
                 this.listBoxLog.Items.Add(string.Format("Verifying Origa2 Authenticity: {0:F1} ms", d));
                 // Byte 4 holds the device's verdict, and 0x01 means authentic. Even then, the
-                // result is shown as failed when the last ODC comparison did not match.
+                // result is shown as failed when the last ODC verify did not match or did not
+                // find the chip genuine.
                 if (cr.data[4] == 0x01)
                 {
                     if (Failed_PublicKey != true)
@@ -613,6 +620,15 @@ namespace Origa2
         //  functions related to Origa2 COMMAND handling
         //
 
+
+        /// <summary>
+        /// Bounds of the baud code that swiBaud sends; the other pages clamp it to 2..5 as well.
+        /// </summary>
+        enum SwiBaud
+        {
+            Swi200kbaud = 2,
+            Swi10Mbaud = 5
+        }
 
         /// <summary>
         /// _command_swiBaud()
@@ -815,8 +831,8 @@ namespace Origa2
         {
             CommandRecord cr;
 
-            // The read path sends two commands, 0x02 and then 0x01, so two answers come back and
-            // each of them sets the event.
+            // The read path sends two commands, 0x02 and then 0x01, so two answers come back;
+            // ProcessAnswer sets the event only on the second.
             if (mac == null)                      // no r-value given, ask for response value
             {
                 cr = new CommandRecord();
@@ -896,9 +912,9 @@ namespace Origa2
                 // The kill flag and the repeated Set wake a worker blocked in WaitOne. It then
                 // sees the flag and ends its loop.
                 this.killWorkerThread = true;
-                // The wait spins until the worker reference is cleared or the state is back at
-                // not_started.
-                while (worker != null && this.currentState != Authentication.not_started)
+                // The wait spins until the worker thread has ended. The end-of-run step it posts
+                // runs on this thread afterwards.
+                while (worker != null && worker.IsAlive)
                 {
                     Origa2.PageAuthetication2.ewh.Set();    // set event to synchronize the thread, if blocked
                     Thread.Yield();
@@ -1034,9 +1050,8 @@ namespace Origa2
                 case Authentication.begin_cycle:
                     // Remembers the running time sum at the start of each loop cycle.
                     cycleStartTime = totalTime;
-                    // No device command is sent for this step, so nothing would answer. The event
-                    // is set here so the worker does not wait out its 2 s timeout.
-                    Origa2.PageAuthetication2.ewh.Set(); // incoming event handling, causes thread to continue
+                    // The public key goes to the kit first; its answer releases the worker.
+                    this._command_getPublic(this.PublicKey);
                     break;
 
                 case Authentication.odc_read:

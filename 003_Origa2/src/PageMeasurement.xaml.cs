@@ -65,16 +65,6 @@ namespace Origa2
             }
             callback = null;
 
-            if (App.selectedOriga.IsOriga2)
-            {
-                groupTempMeasurement.Visibility = Visibility.Visible;
-                buttonStandby.Visibility = Visibility.Visible;
-            }
-            else
-            {
-                groupTempMeasurement.Visibility = Visibility.Hidden;
-                buttonStandby.Visibility = Visibility.Hidden;
-            }
             // Stays hidden until a temperature sample falls outside the thresholds.
             gridAlarm.Visibility = Visibility.Hidden;
 
@@ -106,12 +96,6 @@ namespace Origa2
             labelTempDegrees.Content = "";
             labelTempValue.Content = "";
             labelTempRange.Content = "";
-
-            if (App.selectedOriga.IsOriga2)
-            {
-                labelBaudrate.Visibility = Visibility.Hidden;
-                comboBoxBaudrate.Visibility = Visibility.Hidden;
-            }
 
             comboBoxFrequency.Items.Add("1 MHz");
             comboBoxFrequency.Items.Add("2 MHz");
@@ -209,12 +193,14 @@ namespace Origa2
             {
                 groupTempMeasurement.Visibility = Visibility.Visible;
                 buttonStandby.Visibility = Visibility.Visible;
+                labelBaudrate.Visibility = comboBoxBaudrate.Visibility = Visibility.Hidden;
                 cr.data = Util.GetPublicKey(OrigaDescriptor.OrigaType.ORIGA2, out keyLength);
             }
             else
             {
                 groupTempMeasurement.Visibility = Visibility.Hidden;
                 buttonStandby.Visibility = Visibility.Hidden;
+                labelBaudrate.Visibility = comboBoxBaudrate.Visibility = Visibility.Visible;
                 cr.data = Util.GetPublicKey(OrigaDescriptor.OrigaType.ORIGA1, out keyLength);
             }
             cr.callback = _commandCallback;
@@ -732,7 +718,7 @@ namespace Origa2
 
                 CommandRecord cr = new CommandRecord
                 {
-                    code = (start ? CommandRecord.CommandCode.tempStart : CommandRecord.CommandCode.tempStop),
+                    code = (start ? CommandRecord.CommandCode.adcStart : CommandRecord.CommandCode.adcStop),
                     data = null
                 }; oComm.Send(cr);
 
@@ -1294,7 +1280,7 @@ namespace Origa2
         /// Clamps to -64..191°C, a wider range than handleSetThreshold allows. Unparsable text
         /// restores the stored setting.
         /// </summary>
-        private void TempThresholdChanged(object sender, System.Windows.Input.ManipulationCompletedEventArgs e)
+        private void TempThresholdChanged(object sender, RoutedEventArgs e)
         {
             // check valid Temp threshold input
             TextBox tb = sender as TextBox;

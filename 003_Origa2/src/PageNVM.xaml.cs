@@ -127,9 +127,8 @@ namespace Origa2
               tabItem.Header = "User NVM";
               UserControlHexEdit dialog = new UserControlHexEdit();
               dialog.labelTitle.Content = "NVM Data";
-              // The dialog copies the status delegate held right now; assigning status to the page
-              // later does not reach it.
-              dialog.status = status;
+              // The dialog reports through the page, which uses the page's status when called.
+              dialog.status = new StatusMessageCallback(this.StatusMessage);
               tabItem.Content = dialog;
               tabNVM.Items.Add(tabItem);
             }
@@ -140,7 +139,7 @@ namespace Origa2
               tabItem.Header = "Protected";
               UserControlHexEdit dialog = new UserControlHexEdit();
               dialog.labelTitle.Content = "Protected NVM";
-              dialog.status = status;
+              dialog.status = new StatusMessageCallback(this.StatusMessage);
               tabItem.Content = dialog;
               tabNVM.Items.Add(tabItem);
               // Hidden keeps the tab in Items, so Items[1] stays valid while its header is not
@@ -212,7 +211,9 @@ namespace Origa2
           unprotectedData[i] = (dataRead.Length > App.FILE_NVM_PROTECTED + i ? dataRead[App.FILE_NVM_PROTECTED + i] : (byte)0);
         }
 
-        ((this.tabNVM.Items[1] as TabItem).Content as UserControlHexEdit).Set(unprotectedData);
+        ((this.tabNVM.Items[0] as TabItem).Content as UserControlHexEdit)
+          .InitContent(NvmPageType.unprotectedNVM, 0x0000, 0x0000, (uint)unprotectedData.Length);
+        ((this.tabNVM.Items[0] as TabItem).Content as UserControlHexEdit).Set(unprotectedData);
       }
     }
 
@@ -268,7 +269,7 @@ namespace Origa2
         cr.address = App.selectedOriga.protNvmStart + App.selectedOriga.protNvmSize / 2u;
         cr.data = new byte[App.selectedOriga.protNvmSize / 2u];
 
-        byte[] protectedData = ((this.tabNVM.Items[0] as TabItem).Content as UserControlHexEdit).Get();
+        byte[] protectedData = ((this.tabNVM.Items[1] as TabItem).Content as UserControlHexEdit).Get();
 
         for (int i = 0; i < cr.data.Length; i++)
         {
@@ -300,7 +301,7 @@ namespace Origa2
     /// </summary>
     private void ProcessAnswer(CommandRecord cr)
     {
-      if (cr.result == CommandRecord.ResultCode.connectionLost)
+      if (cr.result == OrigaCommunication.OC_WR_ERROR)
       {
         this.StatusMessage(0, "Connection lost");
         this.StatusMessage(1, "Please connect again!");
@@ -371,7 +372,7 @@ namespace Origa2
     {
       // Bytes 4 to 11 are shown as two reversed groups of four: data[7..4], then data[11..8]. A
       // failed answer resends the request, so this repeats until one succeeds.
-      if (cr.result == CommandRecord.ResultCode.success)
+      if (cr.result == OrigaCommunication.OC_SUCCESS)
       {
         uid[0].label.Content = String.Format("{0:X2}", cr.data[7]);
         uid[1].label.Content = String.Format("{0:X2}", cr.data[6]);
@@ -390,7 +391,7 @@ namespace Origa2
 
     private void _readLifespan(CommandRecord cr)
     {
-      if (cr.result == CommandRecord.ResultCode.success)
+      if (cr.result == OrigaCommunication.OC_SUCCESS)
       {
         this.lifeSpan = Util.ConvertBytes(cr.data, 4, 0);
         this.textBoxLifespan.Text = lifeSpan.ToString();
@@ -406,7 +407,7 @@ namespace Origa2
       // The counter is read back whether or not the decrement succeeded, so the box shows the
       // chip's value.
       this._command_readLifespan();
-      if (cr.result != CommandRecord.ResultCode.success)
+      if (cr.result != OrigaCommunication.OC_SUCCESS)
       {
         MessageBox.Show("An error occurred by decrementing the lifespan counter!");
       }
@@ -415,11 +416,11 @@ namespace Origa2
     private void _readNVM(CommandRecord cr)
     {
       this.Cursor = Cursors.Arrow;
-      if (cr.result == CommandRecord.ResultCode.success)
+      if (cr.result == OrigaCommunication.OC_SUCCESS)
       {
-        // An answer at address 0x0000 is taken as the unprotected area, and it chains the
-        // protected read, so one Read click refreshes both tabs.
-        if (cr.address == 0x0000)
+        // The unprotected answer chains the protected read, so one Read click refreshes both
+        // tabs.
+        if (cr.code == CommandRecord.CommandCode.readUnprotectedNVM_GUI)
         {
           ((this.tabNVM.Items[0] as TabItem).Content as UserControlHexEdit)
             .InitContent(NvmPageType.unprotectedNVM, 0x0000, 0x0000, (uint)cr.data.Length);
@@ -484,7 +485,7 @@ namespace Origa2
 
     private void _writeNVM(CommandRecord cr)
     {
-      if (cr.result == CommandRecord.ResultCode.success)
+      if (cr.result == OrigaCommunication.OC_SUCCESS)
       {
         this.StatusMessage(1, "NVM written successful");
         // After a successful write the same area is read back, so the tabs show chip content
@@ -515,7 +516,7 @@ namespace Origa2
 
     private void _readVPID(CommandRecord cr)
     {
-      if (cr.result == CommandRecord.ResultCode.success)
+      if (cr.result == OrigaCommunication.OC_SUCCESS)
       {
         // Needs at least four bytes. Each ID is shown with its two bytes swapped: VID as data[1],
         // data[0].

@@ -124,12 +124,15 @@ namespace Origa2
             lockCounter.btnIncrement.Content = "Lock";
             // All three counters share IncrementCounter, which tells them apart by their x:Name.
             lockCounter.btnIncrement.Click += new RoutedEventHandler(this.IncrementCounter);
-            lockCounter.textBoxCounter.IsReadOnly = true;
+            lockCounter.btnReset.Click += new RoutedEventHandler(this.ResetCounter);
+            // The new lock offset is typed here, then IncrementCounter reads it.
+            lockCounter.textBoxCounter.IsReadOnly = false;
 
             lifespanCounter.groupBox.Header = "Life span counter";
             lifespanCounter.counter = counterLifespan;
             lifespanCounter.ToolTip = "Life span counter step increment to 0xFFFF value";
             lifespanCounter.btnIncrement.Click += new RoutedEventHandler(this.IncrementCounter);
+            lifespanCounter.btnReset.Click += new RoutedEventHandler(this.ResetCounter);
             lifespanCounter.textBoxCounter.IsReadOnly = true;
             lifespanCounter.textBoxCounter.Background = new SolidColorBrush(Colors.Transparent);
 
@@ -137,6 +140,8 @@ namespace Origa2
             transitionCounter.counter = counterTransition;
             transitionCounter.ToolTip = "Transition counter step increment to 0xFFFF value";
             transitionCounter.btnIncrement.Click += new RoutedEventHandler(this.IncrementCounter);
+            // The chip has no command that resets the transition counter.
+            transitionCounter.btnReset.Visibility = Visibility.Collapsed;
             transitionCounter.textBoxCounter.IsReadOnly = true;
             transitionCounter.textBoxCounter.Background = new SolidColorBrush(Colors.Transparent);
 
@@ -182,6 +187,7 @@ namespace Origa2
 
         private void ChangePassword(object sender, RoutedEventArgs e)
         {
+            _command_password(CommandRecord.CommandCode.setPassword, textBoxPW, textBoxNew);
         }
 
         /// <summary>
@@ -254,7 +260,7 @@ namespace Origa2
                             NvmWarningWindow nvmWarningWindow = new NvmWarningWindow();
                             nvmWarningWindow.LockCounter = requestedCounter;
 
-                            nvmWarningWindow.Show();
+                            nvmWarningWindow.ShowDialog();
 
                             if (nvmWarningWindow.Result)
                             {
@@ -289,8 +295,8 @@ namespace Origa2
         }
 
         /// <summary>
-        /// Resets only the values held by the page and shown in its controls; no command goes to
-        /// the device.
+        /// Lifespan and lock are reset on the chip with the current password; their answers read
+        /// the chip's value back. The transition counter's Reset button is hidden.
         /// </summary>
         void ResetCounter(object sender, RoutedEventArgs e)
         {
@@ -305,8 +311,7 @@ namespace Origa2
             switch ((parent as UserControlCounter).Name)
             {
                 case "lifespanCounter":
-                    counterLifespan = 0;
-                    lifespanCounter.counter = counterLifespan;
+                    _command_password(CommandRecord.CommandCode.lifespanReset, textBoxPW);
                     break;
 
                 case "transitionCounter":
@@ -315,10 +320,7 @@ namespace Origa2
                     break;
 
                 case "lockCounter":
-                    counterLock = 0;
-                    lockCounter.counter = counterLock;
-                    
-                    ((tabNVM.Items[PAGE_UNPROTECTED] as TabItem).Content as UserControlHexEdit).SetLockedArea(counterLock);
+                    _command_resetLock();
                     break;
             }
         }
@@ -532,6 +534,7 @@ namespace Origa2
                     _readNVM(cr);
                     break;
 
+                case CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI:
                 case CommandRecord.CommandCode.readProtectedNVM_GUI:
                     _readNVM(cr);
                     break;
@@ -574,6 +577,18 @@ namespace Origa2
 
                 case CommandRecord.CommandCode.lockNVM:
                     _lockNVM(cr);
+                    break;
+
+                case CommandRecord.CommandCode.lockResetNVM:
+                    _command_readLock();
+                    if (cr.result != 0)
+                    {
+                        MessageBox.Show("An error occurred by unlocking the NVM area!");
+                    }
+                    break;
+
+                case CommandRecord.CommandCode.setPassword:
+                    MessageBox.Show(cr.result == 0 ? "Password is changed!" : "An error occurred by changing the password!");
                     break;
 
                 case CommandRecord.CommandCode.error:
@@ -669,8 +684,9 @@ namespace Origa2
             {
                 // No data means this answers a lock request, so the offset requested in
                 // IncrementCounter is applied. With data, it answers _command_readLock, and the
-                // offset is decoded from the first 4 bytes.
-                if (cr.data == null)
+                // offset is decoded from the first 4 bytes, in the order Util.ConvertToBytes
+                // writes it.
+                if (cr.data == null || cr.data.Length == 0)
                 {
                     counterLock = counterLockNew;
                     lockCounter.counter = counterLock;
@@ -680,7 +696,7 @@ namespace Origa2
                 }
                 else
                 {
-                    counterLock = Util.ConvertBytes(cr.data, 4, 0);
+                    counterLock = BitConverter.ToUInt32(cr.data, 0);
                     lockCounter.counter = counterLock;
 
                     // Same 448 threshold as IncrementCounter; above it, Write is disabled.
@@ -729,9 +745,9 @@ namespace Origa2
             {
                 // The editor is resized to the reply length before the bytes are set, so the view
                 // matches what the chip returned.
-                if (cr.code == CommandRecord.CommandCode.readUnprotectedNVM_GUI)
+                if (cr.code == CommandRecord.CommandCode.readUnprotectedNVM_GUI || cr.code == CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI)
                 {
-                    ((tabNVM.Items[PAGE_UNPROTECTED] as TabItem).Content as UserControlHexEdit).InitContent(NvmPageType.unprotectedNVM, 0, 0, (uint)cr.data.Length);
+                    ((tabNVM.Items[PAGE_UNPROTECTED] as TabItem).Content as UserControlHexEdit).InitContent(NvmPageType.unprotectedNVM, 0, counterLock, (uint)cr.data.Length);
                     ((tabNVM.Items[PAGE_UNPROTECTED] as TabItem).Content as UserControlHexEdit).Set(cr.data);
                 }
 
@@ -840,6 +856,33 @@ namespace Origa2
 
         private void _command_resetLock()
         {
+            _command_password(CommandRecord.CommandCode.lockResetNVM, textBoxPW);
+        }
+
+        /// <summary>
+        /// Sends code with the number typed in each box (Util.ToUint) as 4 bytes in the order
+        /// Util.ConvertToBytes writes, one after the other, as the console does: setPassword
+        /// sends the current then the new password.
+        /// </summary>
+        private void _command_password(CommandRecord.CommandCode code, params TextBox[] boxes)
+        {
+            CommandRecord _cr = new CommandRecord();
+            _cr.code = code;
+            _cr.data = new byte[4 * boxes.Length];
+            for (int _i = 0; _i < boxes.Length; _i++)
+            {
+                uint _password;
+                if (!Util.ToUint(boxes[_i].Text, out _password))
+                {
+                    MessageBox.Show("Invalid password: " + boxes[_i].Text);
+                    return;
+                }
+                Util.ConvertToBytes(_password, _cr.data, 4, 4 * _i);
+            }
+            _cr.address = 0;
+            _cr.callback = new CommandExecutedCallback(this._commandCallback);
+
+            oComm.Send(_cr);
         }
 
         private void _command_readLifespan()

@@ -337,6 +337,7 @@ namespace Origa2
 			{
 				selectedORIGA = -1;
 				this.StatusMessage(1, "cannot select OPTIGA");
+				return;
             }
 			// configurationByte is only read from the ID for ORIGA1. For ORIGA2 it stays 0 and
 			// takes case 0.
@@ -380,6 +381,7 @@ namespace Origa2
             OUL_Picture.Visibility = Visibility.Visible;
 
             buttonNVM.IsEnabled = true;
+            buttonMeasurement.IsEnabled = true;
 
             BrokenLink.Visibility = Visibility.Hidden;
             LinkedLink.Visibility = Visibility.Visible;
@@ -519,6 +521,7 @@ namespace Origa2
 			cr.code = CommandRecord.CommandCode.powerTrain;
 			cr.data = new byte[2];
 			cr.data[0] = cr.data[1] = (byte)(enable ? 1 : 0);
+			cr.callback = _commandCallback;
             oComm.Send(cr);
         }
 

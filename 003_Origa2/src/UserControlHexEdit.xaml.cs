@@ -14,9 +14,6 @@ namespace Origa2
     using System.Diagnostics;
     using System.Reflection;
 
-    public delegate void NavigateBackCallback();
-    public delegate void StatusMessageCallback(uint level, string status);
-
     /// <summary>
     /// Interaction logic for UserControlHexEdit.xaml
     /// </summary>
@@ -43,6 +40,7 @@ namespace Origa2
         int currentSearchPos;
         int lastFoundPos;
         int currentPos;
+        bool searchAscii;
         Brush textBrush;
         Brush lockedBrush;
         bool colorCorrect;
@@ -80,6 +78,11 @@ namespace Origa2
                 ThreadStart task = new ThreadStart(ColorizeTask);
                 Thread thread = new Thread(task);
                 thread.Start();
+            }
+            else
+            {
+                // No locked area left (an unlock): one pass repaints the bytes that were red.
+                RefreshLockedColors();
             }
         }
 
@@ -230,9 +233,9 @@ namespace Origa2
                 StringBuilder sb = new StringBuilder();
                 for (int k = 0; k < 16; k++)
                 {
-                    // Two uppercase hex digits per byte. These strings are what Get and SaveNVM
-                    // parse and what Search compares.
-                    s = string.Format("{0:X2}", data[count]);
+                    // Two uppercase hex digits per byte, "--" past the end of data. These strings
+                    // are what Get and SaveNVM parse and what Search compares.
+                    s = count < data.Length ? string.Format("{0:X2}", data[count]) : "--";
                     switch (k)
                     {
                         case 0: row.Byte0 = s; break;
@@ -731,10 +734,12 @@ namespace Origa2
 
         private void SelectHexSearch(object sender, RoutedEventArgs e)
         {
+            searchAscii = false;
         }
 
         private void SelectAsciiSearch(object sender, RoutedEventArgs e)
         {
+            searchAscii = true;
         }
 
         private void Search(bool up)
@@ -847,11 +852,21 @@ namespace Origa2
             lastFoundPos = foundPosInit;
         }
 
+        /// <summary>
+        /// Hex text is read in pairs of digits with spaces ignored ("AA BB" gives AA BB); ASCII
+        /// text gives its character codes.
+        /// </summary>
         private byte[] GetPattern()
         {
-            byte[] pattern = new byte[0];
+            string text = textBoxSearch.Text;
 
-            return (pattern);
+            if (searchAscii)
+            {
+                return (Encoding.ASCII.GetBytes(text));
+            }
+
+            text = text.Replace(" ", "");
+            return (Util.HexToByteArray(text, text.Length / 2));
         }
 
         private void SetFocusToByte(int index, int count = 1)

@@ -154,7 +154,7 @@ namespace Origa2
 		{
             Trace.WriteLine("Answer   : " + cr.code.ToString());
             bool execNext = true;
-            if (cr.result == CommandRecord.CommandResult.CONNECTION_LOST)
+            if (cr.result == OrigaCommunication.OC_WR_ERROR)
             {
                 StatusMessage(0, "Connection lost");
                 StatusMessage(1, "Please connect again!");
@@ -279,8 +279,9 @@ namespace Origa2
 
 		void _getPublic(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
+				ODCPass.Visibility = Visibility.Visible;
 				if (cr.data != null)
 				{
 					listBoxLog.Items.Add("- public key: " + Util.ByteArrayToHex(cr.data, cr.data.Length, 0));
@@ -308,7 +309,7 @@ namespace Origa2
 
         void _randomChallenge(CommandRecord cr)
         {
-            if (cr.result == CommandRecord.CommandResult.SUCCESS)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 if (cr.data != null)
                 {
@@ -334,7 +335,7 @@ namespace Origa2
 
         void _challengeValue(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				if (cr.data != null)
 				{
@@ -359,7 +360,7 @@ namespace Origa2
 
 		void _genChallenge(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				// The first 4 bytes of the answer carry the chip's execution time. It is added to
 				// totalTime, which the label shows in ms.
@@ -375,7 +376,7 @@ namespace Origa2
 
 		void _checkValValue(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				if (cr.data != null)
 				{
@@ -400,7 +401,7 @@ namespace Origa2
 
 		void _genCheckValue(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				double tExec = Util.Convert4BytesDouble(cr.data, 0);
 				this.totalTime += tExec;
@@ -414,7 +415,7 @@ namespace Origa2
 
 		void _sendChallenge(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				double tExec = Util.Convert4BytesDouble(cr.data, 0);
 				this.totalTime += tExec;
@@ -428,7 +429,7 @@ namespace Origa2
 
 		void _responseValue(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				if (cr.data != null)
 				{
@@ -461,7 +462,7 @@ namespace Origa2
 
 		void _responseVerify(CommandRecord cr)
 		{
-			if (cr.result == CommandRecord.CommandResult.SUCCESS)
+			if (cr.result == OrigaCommunication.OC_SUCCESS)
 			{
 				double tExec = Util.Convert4BytesDouble(cr.data, 0);
 				this.totalTime += tExec;
@@ -535,7 +536,7 @@ namespace Origa2
         {
             CommandRecord cc = new CommandRecord();
 
-            cc.code = CommandRecord.CommandCode.randomChallenge;
+            cc.code = CommandRecord.CommandCode.ECCErandomChallenge;
             cc.data = data;
             cc.address = 0x00;
             cc.callback = new CommandExecutedCallback(this._commandCallback);
@@ -696,8 +697,7 @@ namespace Origa2
 				// continues from it instead of starting over.
 				case Authentication.finished:
                     buttonLooptest.Content = "Start Loop Test";
-                    SetButtonState(false);
-                    buttonVerify.IsEnabled = true;
+                    SetButtonState(true);
                     worker = null;
 					processIndex = 0;
 					processTab = null;
@@ -714,7 +714,7 @@ namespace Origa2
                     break;
 				case Authentication.setSWI:
                     listBoxLog.Items.Add(String.Format(">>>>> begin ECCE {0} cycle <<<<<", this.LoopCounterTotal-this.LoopCounter+1));
-					_command_swiBaud(comboBoxBaud.SelectedIndex+1);
+					_command_swiBaud(comboBoxBaud.SelectedIndex+2);
 					break;
 
 				case Authentication.send_public:
@@ -902,10 +902,11 @@ namespace Origa2
         {
             if (processTab != null)
             {
-                // Sets the stop flag and keeps signalling ewh so a waiting worker wakes, sees the
-                // flag and leaves its loop.
+                // Sets the stop flag and keeps signalling ewh until the worker thread has ended, so
+                // a waiting worker wakes, sees the flag and leaves its loop. The end-of-run step it
+                // posts runs on this thread afterwards.
                 killWorkerThread = true;
-                while (worker != null && currentState != Authentication.not_started)
+                while (worker != null && worker.IsAlive)
                 {
                     ewh.Set();
                     Thread.Yield();
@@ -919,9 +920,7 @@ namespace Origa2
             textBoxRandom.Text = "";
             this.labelTotalTime.Content = "Total time: 0.0 ms  (*)";
             listBoxLog.Items.Clear();
-            SetButtonState(false);
-            buttonVerify.IsEnabled = true;
-            buttonLooptest.IsEnabled = true;
+            SetButtonState(true);
             labelResultFail.Visibility = Visibility.Hidden;
             labelResultPass.Visibility = Visibility.Hidden;
             PassImage.Visibility = Visibility.Hidden;
@@ -933,6 +932,7 @@ namespace Origa2
 		{
             this.ResetWindowContent();
 			_command_getPublic(this.ECCEPublicKey);
+			_command_getPublic();
 		}
 
 		// step 1
@@ -1215,12 +1215,15 @@ namespace Origa2
 		}
 
 		/// <summary>
-		/// Resets the page only when the selected chip reports IsOriga1.
+		/// Loads the public key from Config.xml and resets the page only when the selected chip
+		/// reports IsOriga1.
 		/// </summary>
 		public void Init(int selectedORIGA)
 		{
 			if (App.selectedOriga.IsOriga1 == true)
 			{
+				ECCEPublicKey = Util.GetPublicKey(OrigaDescriptor.OrigaType.ORIGA1, out PublicKeyLength);
+				PublicKeyLength_asByte = (PublicKeyLength + 7) / 8;
 				totalTime = 0;
 				resetState();
 				this.ResetWindowContent();
@@ -1252,11 +1255,11 @@ namespace Origa2
                 {
                     cr.data = ECCEPublicKey;
                 }
-                else if (i < 3)
+                else if (i < 4)
                 {
                     str = str.Trim(); 
-                    // Challenge and random must carry the 0x prefix; without it the remaining
-                    // commands are not sent.
+                    // Challenge, random and check value must carry the 0x prefix; without it the
+                    // remaining commands are not sent.
                     if (str.StartsWith("0x") == false)
                         break;
                     cr.data = Util.HexToByteArray(str, 17);
@@ -1276,25 +1279,25 @@ namespace Origa2
                     case 0:
                         cr.code = CommandRecord.CommandCode.ECCEgetPublicKey; break;
                     case 1:
-                        cr.code = CommandRecord.CommandCode.genChallenge;
+                        cr.code = CommandRecord.CommandCode.ECCEchallengeValue;
                         // Writes the parsed bytes back as one hex string, so the box shows exactly
                         // what was sent.
                         this.textBoxChallenge.Text = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
                         break;
                     case 2:
-                        cr.code = CommandRecord.CommandCode.randomChallenge; 
+                        cr.code = CommandRecord.CommandCode.ECCErandomChallenge;
                         this.textBoxRandom.Text = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
                         break;
                     case 3:
-                        cr.code = CommandRecord.CommandCode.genCheckValue;
+                        cr.code = CommandRecord.CommandCode.ECCEcheckValValue;
                         this.textBoxCheck.Text = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
                         break;
                     case 4:
-                        cr.code = CommandRecord.CommandCode.responseValue;
+                        cr.code = CommandRecord.CommandCode.ECCEresponseValue;
                         this.textBoxX.Text = "0x" + Util.ByteArrayToHex(arr, arr.Length, 0);
                         break;
                     case 5:
-                        cr.code = CommandRecord.CommandCode.responseValue;
+                        cr.code = CommandRecord.CommandCode.ECCEresponseValue;
                         this.textBoxZ.Text = "0x" + Util.ByteArrayToHex(arr, arr.Length, 0);
                         break;
                     default:
@@ -1308,7 +1311,7 @@ namespace Origa2
                 this.oComm.Send(cr);
                 while (this.CommandExecuting)
                     Thread.Sleep(20);
-                if (cr.result != CommandRecord.CommandResult.SUCCESS)
+                if (cr.result != OrigaCommunication.OC_SUCCESS)
                 {
                     break;
                 }
@@ -1327,7 +1330,7 @@ namespace Origa2
             {
                 // Changing the selection here raises BaudrateChanged, which sends a baud command
                 // to the chip.
-                this.comboBoxBaud.SelectedIndex = App.OrigaBaud - 1;
+                this.comboBoxBaud.SelectedIndex = App.OrigaBaud - 2;
             }
         }
     }

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Hitex.Common.WPF;
 
 namespace Origa2 {
 
@@ -152,7 +151,7 @@ namespace Origa2 {
 			System.Diagnostics.Trace.WriteLine("Answer   : " + cr.code);
 			// On a lost connection ewh is not set, so a running worker ends by timeout rather than
 			// moving on to the next step.
-			if (cr.result == CommandResult.openError) {
+			if (cr.result == OrigaCommunication.OC_WR_ERROR) {
 				StatusMessage(0, "Connection lost");
 				StatusMessage(1, "Please connect again!");
 				return;
@@ -212,7 +211,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _getPublic(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				if (cr.data != null) {
 					ECCS_listBoxLog.Items.Add("- public key: " + Util.ByteArrayToHex(cr.data, cr.data.Length, 0));
 				}
@@ -229,7 +228,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _randomChallenge(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				if (cr.data != null) {
 					// Printed as five groups. Four groups of four bytes are each shown in the
 					// order 2,3,0,1, so the 16-bit halves are swapped, then byte 16 stands alone.
@@ -255,7 +254,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _challengeValue(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				if (cr.data != null) {
 					// Same 17-byte grouping as the random value.
 					ECCS_textBoxChallenge.Text  = "0x" + Util.ByteArrayToHex(cr.data,1,2) + Util.ByteArrayToHex(cr.data,1,3) +  Util.ByteArrayToHex(cr.data,1,0) +  Util.ByteArrayToHex(cr.data,1,1) +
@@ -278,7 +277,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _genChallenge(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				// The first four reply bytes are converted to a time and summed into totalTime for
 				// the total-time label.
 				double time = Util.Convert4BytesDouble(cr.data, 0);
@@ -296,7 +295,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _checkValValue(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				if (cr.data != null) {
 					// Same 17-byte grouping as the random value.
 					ECCS_textBoxCheck.Text  = "0x" + Util.ByteArrayToHex(cr.data,1,2) + Util.ByteArrayToHex(cr.data,1,3) +  Util.ByteArrayToHex(cr.data,1,0) +  Util.ByteArrayToHex(cr.data,1,1) +
@@ -319,7 +318,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _genCheckValue(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				double time = Util.Convert4BytesDouble(cr.data, 0);
 				totalTime += time;
 			}
@@ -335,7 +334,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _sendChallenge(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				double time = Util.Convert4BytesDouble(cr.data, 0);
 				totalTime += time;
 			}
@@ -351,7 +350,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _responseValue(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				if (cr.data != null) {
 					if (cr.data[0] == 0) {
 						// Same grouping shifted by one (bytes 1..17), because byte 0 tells X (0)
@@ -385,7 +384,7 @@ namespace Origa2 {
 		/// </summary>
 		/// <param name="cr">Result of the execution</param>
 		private void _responseVerify(CommandRecord cr) {
-			if (cr.result == CommandResult.success) {
+			if (cr.result == OrigaCommunication.OC_SUCCESS) {
 				double time = Util.Convert4BytesDouble(cr.data, 0);
 				totalTime += time;
 				// Byte 4, after the four time bytes, holds the verdict. Only the value 1 counts as
@@ -823,11 +822,12 @@ namespace Origa2 {
 		}
 		
 		private void ResetWindowContent() {
-			// While a run is active, set the stop flag and keep pulsing ewh, so a worker blocked
-			// in WaitOne wakes and sees killWorkerThread.
+			// While a run is active, set the stop flag and keep pulsing ewh until the worker thread
+			// has ended, so a worker blocked in WaitOne wakes and sees killWorkerThread. The
+			// end-of-run step it posts runs on this thread afterwards.
 			if (processTab != null) {
 				killWorkerThread = true;
-				while (worker != null && currentState != Authentication.not_started) {
+				while (worker != null && worker.IsAlive) {
 					ewh.Set();
 					Thread.Yield();
 				}
@@ -1127,16 +1127,16 @@ namespace Origa2 {
 				if (i == 0) {			// set public key
 					cr.data = PublicKey;
 				}
-				else if (i<3) {			// call ORIGA commands
+				else if (i<4) {			// call ORIGA commands
 					text = text.Trim();
-					// A challenge or random text without the 0x prefix ends the loop, so later
-					// fields are not sent.
+					// A challenge, random or check value text without the 0x prefix ends the loop,
+					// so later fields are not sent.
 					if (!text.StartsWith("0x"))		// not valid hex value
 						break;
 					cr.data = Util.HexToByteArray(text,17);
 				}
 				else {					// Set response values X or Z
-					// From index 3 on, values are sent as 18 bytes: a selector byte (0 for index
+					// From index 4 on, values are sent as 18 bytes: a selector byte (0 for index
 					// 4, 1 otherwise) followed by 17 value bytes.
 					z = Util.HexToByteArray(text,17);
 					cr.data = new byte[18];
@@ -1145,7 +1145,7 @@ namespace Origa2 {
 				}
 				switch (i) {
 					case 0: cr.code = CommandRecord.CommandCode.getPublicKey;  break;
-					case 1: cr.code = CommandRecord.CommandCode.genChallenge;
+					case 1: cr.code = CommandRecord.CommandCode.challengeValue;
 							// Writes the parsed bytes back as one hex string, showing exactly what
 							// was sent.
 							ECCS_textBoxChallenge.Text = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
@@ -1153,7 +1153,7 @@ namespace Origa2 {
 					case 2: cr.code = CommandRecord.CommandCode.randomChallenge;
 							ECCS_textBoxRandom.Text    = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
 							break;
-					case 3: cr.code = CommandRecord.CommandCode.genCheckValue;
+					case 3: cr.code = CommandRecord.CommandCode.checkValValue;
 							ECCS_textBoxCheck.Text     = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
 							break;
 					case 4: cr.code = CommandRecord.CommandCode.responseValue;
@@ -1173,7 +1173,7 @@ namespace Origa2 {
 					Thread.Sleep(20);
 				}
 				// The first unsuccessful command stops the remaining fields.
-				if (cr.result != CommandResult.success)
+				if (cr.result != OrigaCommunication.OC_SUCCESS)
 					break;
 			}
 			ECCS_buttonLooptest.IsEnabled = true;
