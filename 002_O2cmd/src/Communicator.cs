@@ -519,7 +519,7 @@ namespace O2cmd
             CommandExecutedCallback callback = cr.callback;
             int bytesRead = 0;
             int ret;
-            byte[] read = new byte[64];
+            byte[] read = new byte[0x400];
             int address = 0;
             byte area = cr.data[0];
 
@@ -545,6 +545,7 @@ namespace O2cmd
 
             cr.result = 0x12;
             cr.data = null;
+            cr.RawData = null;
 
             while (!finish)
             {
@@ -580,11 +581,14 @@ namespace O2cmd
                             bytesRead = (int)addrOffset + readCr.RawData[6];
                         }
 
-                        for (int i = 0; i < read[6]; i++)
+                        readCr.address = addrOffset;
+                        readCr.data = new byte[readCr.RawData[6]];
+                        for (int i = 0; i < readCr.RawData[6]; i++)
                         {
-                            if (addrOffset + i < readCr.data.Length)
+                            readCr.data[i] = readCr.RawData[7 + i];
+                            if (addrOffset + i < read.Length)
                             {
-                                readCr.data[addrOffset + i] = readCr.RawData[7 + i];
+                                read[addrOffset + i] = readCr.RawData[7 + i];
                             }
                         }
 
@@ -597,7 +601,9 @@ namespace O2cmd
                     {
                         finish = true;
                         cr.result = 0;
-                        cr.data = readCr.data;
+                        cr.data = new byte[address];
+                        Array.Copy(read, cr.address, cr.data, 0, address);
+                        cr.RawData = readCr.RawData;
                     }
                     else
                     {

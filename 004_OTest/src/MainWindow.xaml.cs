@@ -185,54 +185,54 @@ namespace OTest
                     command = new CommandRecord();
                     command.data = new byte[] {0x10,0x11,0x22,0x33,0x44,0x55,0x66,0x77,
 						       0x88,0x99,0xAA,0xBB,0xCC,0xDD,0xEE,0xFF,0x11};
-                    command.code = CommandRecord.CommandCode.INT_PUBKEY;
+                    command.code = CommandRecord.CommandCode.getPublicKey;
                     break;
                 case "genChallenge":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_GENCHALLENGE;
+                    command.code = CommandRecord.CommandCode.genChallenge;
                     break;
                 case "randomChallenge":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_RANDOMCHALLENGE;
+                    command.code = CommandRecord.CommandCode.randomChallenge;
                     break;
                 case "challengeValue":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_CHALLENGEVALUE;
+                    command.code = CommandRecord.CommandCode.challengeValue;
                     break;
                 case "genCheckValue":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_GENCHECKVALUE;
+                    command.code = CommandRecord.CommandCode.genCheckValue;
                     break;
                 case "checkValValue":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_CHECKVALVALUE;
+                    command.code = CommandRecord.CommandCode.checkValValue;
                     break;
                 case "sendChallenge":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_SENDCHALLENGE;
+                    command.code = CommandRecord.CommandCode.sendChallenge;
                     break;
                 case "responseValue(X)":
                     command = new CommandRecord();
                     // responseValue(X) and responseValue(Z) share a code and differ only in this
                     // one data byte, 0x00 or 0x01.
                     command.data = new byte[1]{0x00};
-                    command.code = CommandRecord.CommandCode.INT_RESPONSEVALUE;
+                    command.code = CommandRecord.CommandCode.responseValue;
                     break;
                 case "responseValue(Z)":
                     command = new CommandRecord();
                     command.data = new byte[1] { 0x01 };
-                    command.code = CommandRecord.CommandCode.INT_RESPONSEVALUE;
+                    command.code = CommandRecord.CommandCode.responseValue;
                     break;
                 case "responseVerify":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_RESPONSEVALUE;
+                    command.code = CommandRecord.CommandCode.responseVerify;
                     break;
 
                 case "Detect UID":
@@ -243,130 +243,131 @@ namespace OTest
                     // The check box is two-state, so IsChecked always has a value. Checked sends
                     // 2, unchecked sends 1.
                     d[id] = (byte)(checkBox1.IsChecked.Value ? 2 : 1);
-                    command.code = CommandRecord.CommandCode.INT_DETECTUID;
+                    command.code = CommandRecord.CommandCode.detectUID;
                     break;
 
                 case "Dummy":
                     command = new CommandRecord();
                     command.data = null;
-                    command.code = CommandRecord.CommandCode.INT_NO_COM;
+                    command.code = CommandRecord.CommandCode.dummy;
                     command.sendOnly = true;
                     break;
                 case "Get UID 0":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_GETUID;
+                    command.code = CommandRecord.CommandCode.uniqueID;
                     command.data = new byte[1];
                     command.data[0] = 0;
                     break;
                 case "Get UID 1":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_GETUID;
+                    command.code = CommandRecord.CommandCode.uniqueID;
                     command.data = new byte[1];
                     command.data[0] = 1;
                     break;
                 case "Select 0":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_SELECT;
+                    command.code = CommandRecord.CommandCode.selectOriga;
                     command.data = new byte[1];
                     command.data[0] = 0;
                     break;
                 case "Select 1":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_SELECT;
+                    command.code = CommandRecord.CommandCode.selectOriga;
                     command.data = new byte[1];
                     command.data[0] = 1;
                     break;
                 case "ADC type 0":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_ADC_SETUP;
+                        command.code = CommandRecord.CommandCode.adcType;
                         command.data = new byte[1] { (byte)0 };
                     }
                     break;
                 case "ADC type 1":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_ADC_SETUP;
+                        command.code = CommandRecord.CommandCode.adcType;
                         command.data = new byte[1] { (byte)1 };
                     }
                     break;
                 case "ADC type 2":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_ADC_SETUP;
+                        command.code = CommandRecord.CommandCode.adcType;
                         command.data = new byte[1] { (byte)2 };
                     }
                     break;
                 case "ADC current":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_ADC_FURTHER_SETUP;
+                        command.code = CommandRecord.CommandCode.adcCurrent;
                         command.data = new byte[2]{1, 0xFF};
                     }
                     break;
 
                 case "Act.Power":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_AP_MON;
+                    command.code = CommandRecord.CommandCode.pwrRead;
                     command.data = null;
                     break;
 
                 case "Power off":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_POW_CONTROL;
+                        command.code = CommandRecord.CommandCode.power;
                         command.data = new byte[1] { 0x00 };
                     }
                     break;
                 case "ADC start":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_ADC_SOC;
+                    command.code = CommandRecord.CommandCode.adcStart;
                     command.data = null;
                     break;
                 case "ADC read":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_ADC_READ;
+                    command.code = CommandRecord.CommandCode.adcReadValue;
                     command.data = null;
                     break;
                 case "Power on":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_POW_CONTROL;
+                        command.code = CommandRecord.CommandCode.power;
                         command.data = new byte[1] { 0x01 };
                     }
                     break;
                 case "Perform AUTH":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_AUTH;
+                    command.code = CommandRecord.CommandCode.performAuthentication;
                     command.data = null;
                     break;
                 case "Read NVM unprotected":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_READ_NVM;
+                        command.code = CommandRecord.CommandCode.readNVM;
                         command.data = new byte[1] { 0x00 };
                     }
                     break;
                 case "Read NVM protected":
                     {
                         command = new CommandRecord();
-                        command.code = CommandRecord.CommandCode.INT_READ_NVM;
+                        command.code = CommandRecord.CommandCode.readNVM;
                         command.data = new byte[1] { 0x01 };
                     }
                     break;
                 case "READ ONLY":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_READ_ONLY;
+                    command.code = CommandRecord.CommandCode.read_only;
                     command.data = null;
                     break;
                 case "Reset":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_RESET;
+                    command.code = CommandRecord.CommandCode.xmcReset;
                     command.data = null;
+                    command.sendOnly = true;
                     break;
                 case "SYNC frame":
                     command = new CommandRecord();
-                    command.code = CommandRecord.CommandCode.INT_SYNC_FRAME;
+                    command.code = CommandRecord.CommandCode.syncFrame;
                     command.data = new byte[1];
                     command.data[0] = CalcSyncPos();
                     // Zero from CalcSyncPos means no valid position, so the SYNC frame is
@@ -399,7 +400,7 @@ namespace OTest
                     command.sendOnly = true;
                 }
 
-                if (command.code != CommandRecord.CommandCode.INT_READ_ONLY)
+                if (command.code != CommandRecord.CommandCode.read_only)
                 {
                     LogRecord("TX->:", command);
                 }
@@ -411,7 +412,7 @@ namespace OTest
                 if (syncSent)
                 {
                     CommandRecord syncRsp = new CommandRecord();
-                    syncRsp.code = CommandRecord.CommandCode.INT_READ_ONLY;
+                    syncRsp.code = CommandRecord.CommandCode.read_only;
                     syncRsp.data = null;
                     syncRsp.DataLength = 0;
                     syncRsp.callback = new CommandExecutedCallback(ProcessAnswerHandler);
@@ -561,7 +562,7 @@ namespace OTest
             {
                 // A successful READ_ONLY or send-only record produces no RX line, matching the TX
                 // side, which never logs READ_ONLY.
-                if (cr.sendOnly || (cr.code == CommandRecord.CommandCode.INT_READ_ONLY))
+                if (cr.sendOnly || (cr.code == CommandRecord.CommandCode.read_only))
                 {
 
                 }
@@ -572,14 +573,14 @@ namespace OTest
             }
             else
             {
-                // A failed READ_ONLY gets only a short marker. A failed INT_NO_COM is silent,
+                // A failed READ_ONLY gets only a short marker. A failed dummy is silent,
                 // because Dummy is always send-only.
-                if (cr.code == CommandRecord.CommandCode.INT_READ_ONLY)
+                if (cr.code == CommandRecord.CommandCode.read_only)
                 {
                     listBox1.Items.Add("----  NOT READ");
                     return;
                 }
-                if (cr.code == CommandRecord.CommandCode.INT_NO_COM)
+                if (cr.code == CommandRecord.CommandCode.dummy)
                 {
                     return;
                 }
