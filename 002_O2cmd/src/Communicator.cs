@@ -179,7 +179,7 @@ namespace O2cmd
 
             switch (cr.code)
             {
-                // RESET is sent with no data and no reply is read. Its result is 0 whatever the
+                // xmcReset is sent with no data and no reply is read. Its result is 0 whatever the
                 // write returned.
                 case CommandRecord.CommandCode.xmcReset:
                     // special case first byte in data is 0x00
@@ -199,7 +199,7 @@ namespace O2cmd
                     break;
 
                 // With no data, a 4-byte reply is expected. With data, 4 bytes are sent and an
-                // empty reply is expected. GET_LIFECYCLE follows the same rule.
+                // empty reply is expected. lockNVM follows the same rule.
                 case CommandRecord.CommandCode.tempThreshold: // 73
                     // Data-Len = 4
                     // set-A and set-B or NVM page (0-3)
@@ -278,7 +278,7 @@ namespace O2cmd
 
                     break;
 
-                // SET_LIFECYCLE has no case of its own and uses the category dispatch.
+                // writeProtectedNVM has no case of its own and uses the category dispatch.
                 case CommandRecord.CommandCode.writeProtectedNVM: // 0x55
                 default:
                     switch (cr.GetCat())
@@ -627,7 +627,7 @@ namespace O2cmd
         }
 
         /// <summary>
-        /// Area 0 is READ_NVM_UD, 1 is READ_NVM_BP, 2 is VERIFY_READ. NVM_R is sent with that area,
+        /// Area 0 is readUnprotectedNVM_GUI, 1 is readProtectedNVM_GUI, 2 is readUnprotectedNVMMAC_GUI. readNVM is sent with that area,
         /// then data replies are collected until a 0x51 frame ends the transfer or no data reply
         /// comes for DefaultTimeout ms.
         /// </summary>
@@ -812,7 +812,7 @@ namespace O2cmd
 
             } while (mis);
 
-            // VERIFY_READ (area 2) is reported back as READ_NVM_BP.
+            // readUnprotectedNVMMAC_GUI (area 2) is reported back as readProtectedNVM_GUI.
             cr.code = area == 0 ? CommandRecord.CommandCode.readUnprotectedNVM_GUI : CommandRecord.CommandCode.readProtectedNVM_GUI;
             cr.state = CommandRecord.CommandState.ready;
 
@@ -1234,7 +1234,7 @@ namespace O2cmd
                 return false;
             }
             
-            // WRITE_NVM_DATA_CMD replies carry no offset field, so they are checked with the short
+            // nvmData chunk replies carry no offset field, so they are checked with the short
             // layout.
             bool mis = IsMisaligned(cr.RawData, cr.code == CommandRecord.CommandCode.nvmData);
             
@@ -1273,7 +1273,7 @@ namespace O2cmd
             int len = 0;
             int timeout = DefaultTimeout;
 
-            // OCMODE waits twice and GET_CONFIGURATION three times the default: 2000 and 3000 ms
+            // detectUID waits twice and performAuthentication three times the default: 2000 and 3000 ms
             // with the constructor's 1000.
             switch (cr.code)
             {
@@ -1674,7 +1674,7 @@ namespace O2cmd
         }
 
         /// <summary>
-        /// lNLN commands are never sent and always end with result 48.
+        /// tbd commands are never sent and always end with result 48.
         /// </summary>
         private void Executetbd(CommandRecord cr)
         {
