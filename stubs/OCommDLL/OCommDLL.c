@@ -106,6 +106,7 @@ static int channel;             /* 1 or 2 once detectUID has run, 0 before */
 static Chip *chip;              /* the selected chip, NULL before selectOriga */
 static uint8_t hostKey[32];     /* the public key last sent to the kit */
 static int hostKeyLength;
+static int certificateRead;     /* odcRead has run since the select: the kit holds the chip's certificate key */
 static uint8_t threshold[4];    /* tempThreshold, kept as sent */
 
 /* NVM bytes sent by 0x53 chunks, waiting for the finish frame that programs them. */
@@ -401,6 +402,7 @@ static void handle(const uint8_t *f)
             else
             {
                 chip = &chips[channel - 1][data[0]];
+                certificateRead = 0;
                 answer(code, NULL, 0);
             }
             break;
@@ -496,13 +498,15 @@ static void handle(const uint8_t *f)
             answer(code, d, 1 + chip->keyLength);
             break;
 
-        case 0x39: /* responseVerify: passes only when the key sent is the chip's */
-            d[0] = (uint8_t)(hostKeyLength == chip->keyLength
-                             && memcmp(hostKey, chip->key, chip->keyLength) == 0);
+        case 0x39: /* responseVerify: an ORIGA passes only when the key sent is the chip's, an ORIGA2
+                    * only against its certificate's key (the chip's own), read by odcRead */
+            d[0] = (uint8_t)(chip->o2 ? certificateRead
+                             : hostKeyLength == chip->keyLength && memcmp(hostKey, chip->key, chip->keyLength) == 0);
             answerTimed(code, T_VERIFY, d, 1);
             break;
 
         case 0x3A: /* odcRead: the certificate, 48 bytes so the frame stays within 64 */
+            certificateRead = 1;
             derive(d, 48, chip, op, 0);
             answerTimed(code, T_ODC_READ, d, 48);
             break;
