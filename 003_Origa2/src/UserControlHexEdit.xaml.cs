@@ -77,6 +77,7 @@ namespace Origa2
                 // until a colouring pass succeeds.
                 ThreadStart task = new ThreadStart(ColorizeTask);
                 Thread thread = new Thread(task);
+                thread.IsBackground = true;
                 thread.Start();
             }
             else
