@@ -106,7 +106,7 @@ static int channel;             /* 1 or 2 once detectUID has run, 0 before */
 static Chip *chip;              /* the selected chip, NULL before selectOriga */
 static uint8_t hostKey[32];     /* the public key last sent to the kit */
 static int hostKeyLength;
-static int certificateRead;     /* odcRead has run since the select: the kit holds the chip's certificate key */
+static int certificateRead;     /* odcRead has run since the select: the kit holds the certificate key */
 static uint8_t threshold[4];    /* tempThreshold, kept as sent */
 
 /* NVM bytes sent by 0x53 chunks, waiting for the finish frame that programs them. */
@@ -501,7 +501,8 @@ static void handle(const uint8_t *f)
         case 0x39: /* responseVerify: an ORIGA passes only when the key sent is the chip's, an ORIGA2
                     * only against its certificate's key (the chip's own), read by odcRead */
             d[0] = (uint8_t)(chip->o2 ? certificateRead
-                             : hostKeyLength == chip->keyLength && memcmp(hostKey, chip->key, chip->keyLength) == 0);
+                             : hostKeyLength == chip->keyLength
+                               && memcmp(hostKey, chip->key, chip->keyLength) == 0);
             answerTimed(code, T_VERIFY, d, 1);
             break;
 
