@@ -169,6 +169,8 @@ namespace O2cmd
             cr.data = new byte[2] { 0x01, 0x01 };
             ans = com.ExecuteCommand(cr);
 
+            if (IsErrorAnswer(ans)) return false;
+
             cr = new CommandRecord();
             cr.code = CommandRecord.CommandCode.adcMeasureMode;
             cr.data = new byte[1] { 0 };
