@@ -143,7 +143,7 @@ namespace O2cmd
             Console.WriteLine("----- ------------------------------------------------------------");
             // Indices are listed 1-based, matching what Select expects.
             Console.WriteLine("   1  " + origas[0].UID);
-            if (origas.Count > 1) Console.WriteLine("   2  " + origas[1].UID);
+            for (int i = 1; i < origas.Count; i++) Console.WriteLine(string.Format("{0,4}  ", i + 1) + origas[i].UID);
             return true;
         }
 
