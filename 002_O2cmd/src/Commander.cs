@@ -1014,7 +1014,7 @@ namespace O2cmd
                 // example, a 163-bit xP_163 sends code 1 plus 21 bytes.
                 cr = new CommandRecord();
                 cr.code = CommandRecord.CommandCode.configuration;
-                cr.data = new byte[1 + key.Length / 2];
+                cr.data = new byte[1 + keyByteLength];
                 cr.data[0] = code;
                 keyData.CopyTo(cr.data, 1);
                 cr.callback = null;
