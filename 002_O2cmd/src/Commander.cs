@@ -874,11 +874,13 @@ namespace O2cmd
                 // With no resolver, DTDs and external entities named in the file are not fetched.
                 xmlReader.XmlResolver = null;
                 xmlDoc.Load(xmlReader);
+                xmlReader.Close();
             }
             catch (Exception )
             {
                 // A null reader marks that loading failed, and the nodes below are read only when
                 // it is set.
+                if (xmlReader != null) xmlReader.Close();
                 xmlReader = null;
             }
             // read all nodes
