@@ -1050,9 +1050,11 @@ namespace O2cmd
                 xmlReader = new XmlTextReader(xmlFile);
                 xmlReader.XmlResolver = null;
                 xmlDoc.Load(xmlReader);
+                xmlReader.Close();
             }
             catch (Exception)
             {
+                if (xmlReader != null) xmlReader.Close();
                 xmlReader = null;
             }
             // read public keys
