@@ -528,13 +528,13 @@ namespace Origa2
             if (byteLen != 0)
             data = new byte[byteLen];
             // Bytes are taken from the hex text in groups of four, and each group is stored in
-            // reverse order. A single leftover byte is copied as is. Example: Length 40 and Value
+            // reverse order, as is a tail of one to three bytes. Example: Length 40 and Value
             // "0102030405" give byteLen 5 and data 04 03 02 01 05. All the bit lengths checked
             // below leave a one-byte tail: 21, 17 and 25 bytes.
             for (int dd = 0; dd < byteLen; dd++)
             {
                 int value = 0;
-                if (dd + 3 > byteLen)
+                if (dd + 4 > byteLen)
                 {
                     switch (byteLen - dd)
                     {
@@ -584,7 +584,7 @@ namespace Origa2
                             }
                             break;
                     }
-                    continue;
+                    break;
                 }
                 // Any hex pair that is missing or cannot be parsed leaves data null and bits 0,
                 // which is reported as a parameter error below.
