@@ -458,10 +458,13 @@ namespace Origa2
                         foreach(XmlNode node in childs)
                         {
                             // Each child needs ID, Value and Length attributes. A comment or text
-                            // child has no attributes and throws here, outside the try block.
-                            string id = node.Attributes["ID"].Value;
-                            string key = node.Attributes["Value"].Value;
-                            string keylen = node.Attributes["Length"].Value;
+                            // child is skipped, and a missing attribute is reported as an invalid
+                            // definition by LoadConfigParameter.
+                            if (node.NodeType != XmlNodeType.Element)
+                                continue;
+                            string id = node.Attributes["ID"]?.Value;
+                            string key = node.Attributes["Value"]?.Value;
+                            string keylen = node.Attributes["Length"]?.Value;
 
                             Util.LoadConfigParameter(keylen, key, id, _commandCallback, oComm);
                         }
@@ -785,12 +788,14 @@ namespace Origa2
                     XmlNodeList childs = nodes[0].ChildNodes;
                     foreach (XmlNode node in childs)
                     {
-                        // Each child must carry ID, Value and Length attributes. A missing
-                        // attribute, or a comment or text child that has no attributes, throws
-                        // here outside the try block.
-                        String id = node.Attributes["ID"].Value;
-                        string key = node.Attributes["Value"].Value;
-                        string keylen = node.Attributes["Length"].Value;
+                        // Each child must carry ID, Value and Length attributes. A comment or
+                        // text child is skipped, and a missing attribute makes LoadConfigParameter
+                        // report an invalid definition.
+                        if (node.NodeType != XmlNodeType.Element)
+                            continue;
+                        String id = node.Attributes["ID"]?.Value;
+                        string key = node.Attributes["Value"]?.Value;
+                        string keylen = node.Attributes["Length"]?.Value;
 
                         // Stops at the first invalid entry, unlike the menu import, which goes on
                         // with the rest. Entries before it have already been sent.
@@ -848,9 +853,11 @@ namespace Origa2
                     XmlNodeList childs = nodes[0].ChildNodes;
                     foreach (XmlNode node in childs)
                     {
-                        String id = node.Attributes["ID"].Value;
-                        string key = node.Attributes["Value"].Value;
-                        string keylen = node.Attributes["Length"].Value;
+                        if (node.NodeType != XmlNodeType.Element)
+                            continue;
+                        String id = node.Attributes["ID"]?.Value;
+                        string key = node.Attributes["Value"]?.Value;
+                        string keylen = node.Attributes["Length"]?.Value;
 
                         if (!LoadConfigParameter(keylen, key, id, _commandCallback, oComm))
                             break;
@@ -908,9 +915,11 @@ namespace Origa2
                     XmlNodeList childs = nodes[0].ChildNodes;
                     foreach (XmlNode node in childs)
                     {
-                        String id = node.Attributes["ID"].Value;
-                        string value = node.Attributes["Value"].Value;
-                        string bitLen = node.Attributes["Length"].Value;
+                        if (node.NodeType != XmlNodeType.Element)
+                            continue;
+                        String id = node.Attributes["ID"]?.Value;
+                        string value = node.Attributes["Value"]?.Value;
+                        string bitLen = node.Attributes["Length"]?.Value;
                         int bits = 0;
                         if (!Int32.TryParse(bitLen, out bits))
                         {
