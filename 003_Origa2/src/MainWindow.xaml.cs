@@ -434,17 +434,21 @@ namespace Origa2
                 doc = new XmlDocument();
                 string filename = dialog.FileName;
 
-                // A file that cannot be read or parsed is dropped without a message.
+                // A file that cannot be read or parsed is reported, and nothing is loaded.
                 try
                 {
                     reader = new XmlTextReader(filename);
                     reader.XmlResolver = null;
                     doc.Load(reader);
+                    reader.Close();
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (reader != null)
+                        reader.Close();
                     reader = null;
+                    MessageBox.Show("Cannot load " + filename + ":\n" + ex.Message);
                     return;
                 }
                 if (reader != null)
@@ -768,10 +772,13 @@ namespace Origa2
                 // fetched.
                 reader.XmlResolver = null;
                 doc.Load(reader);
+                reader.Close();
                 
             }
             catch (Exception)
             {
+                if (reader != null)
+                    reader.Close();
                 reader = null;
             }
             // A missing or malformed Config.xml is ignored without a message, and nothing is sent.
@@ -835,10 +842,13 @@ namespace Origa2
                 reader = new XmlTextReader(filePath);
                 reader.XmlResolver = null;
                 doc.Load(reader);
+                reader.Close();
 
             }
             catch (Exception)
             {
+                if (reader != null)
+                    reader.Close();
                 reader = null;
             }
             if (reader != null)
@@ -901,10 +911,13 @@ namespace Origa2
                 reader = new XmlTextReader(filePath);
                 reader.XmlResolver = null;
                 doc.Load(reader);
+                reader.Close();
 
             }
             catch (Exception)
             {
+                if (reader != null)
+                    reader.Close();
                 reader = null;
             }
             if (reader != null)
