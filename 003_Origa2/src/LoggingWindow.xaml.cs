@@ -54,7 +54,7 @@ namespace Origa2
         // save log content to file
         private void saveContent(object sender, RoutedEventArgs e)
         {
-            var dlgSaveFile = new OpenFileDialog();
+            var dlgSaveFile = new SaveFileDialog();
             dlgSaveFile.CheckFileExists = false;
             dlgSaveFile.CheckPathExists = true;
             dlgSaveFile.FileName = "log";
