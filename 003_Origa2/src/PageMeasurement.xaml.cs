@@ -719,7 +719,8 @@ namespace Origa2
                 CommandRecord cr = new CommandRecord
                 {
                     code = (start ? CommandRecord.CommandCode.adcStart : CommandRecord.CommandCode.adcStop),
-                    data = null
+                    data = null,
+                    callback = _commandCallback
                 }; oComm.Send(cr);
 
                 CommMutex.ReleaseMutex();
