@@ -959,6 +959,7 @@ namespace Origa2
                     {
                     }
 
+                    commandInExecution = true;
                     cr.callback = _commandCallback;
                     oComm.Send(cr);
 
