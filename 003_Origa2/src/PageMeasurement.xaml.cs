@@ -1328,10 +1328,9 @@ namespace Origa2
             double lowValue;
 
 
-            // TryParse yields 0 on failure, so partial text such as "" or "-" stores 0.0 as the
-            // low threshold.
-            double.TryParse(textBoxThresholdLow.Text, out lowValue);
-            Origa2.Properties.Settings.Default.TempThresholdLow = lowValue;
+            // Partial text such as "" or "-" does not parse and leaves the stored low threshold.
+            if (double.TryParse(textBoxThresholdLow.Text, out lowValue))
+                Origa2.Properties.Settings.Default.TempThresholdLow = lowValue;
 
         }
         private void HighValueChange(object sender, TextChangedEventArgs e)
@@ -1340,9 +1339,9 @@ namespace Origa2
 
 
 
-            // Same rule as ValueChange: text that doesn't parse stores 0.0 as the high threshold.
-            double.TryParse(textBoxThresholdHigh.Text, out lowValue);
-            Origa2.Properties.Settings.Default.TempThresholdHigh= lowValue;
+            // Same rule as ValueChange: text that doesn't parse leaves the stored high threshold.
+            if (double.TryParse(textBoxThresholdHigh.Text, out lowValue))
+                Origa2.Properties.Settings.Default.TempThresholdHigh= lowValue;
         }
 
     }
