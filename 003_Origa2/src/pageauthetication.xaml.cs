@@ -574,13 +574,14 @@ namespace Origa2 {
 			//create a command with first data byte 0x01
 			cr2 = new CommandRecord();
 			cr2.code = CommandRecord.CommandCode.responseValue;
-			cr2.data = new byte[1+x.Length];
+			cr2.data = new byte[1+z.Length];
 			cr2.data[0] = 0x01;
-			x.CopyTo (cr2.data, 1);
+			z.CopyTo (cr2.data, 1);
 			cr2.address = 0x00;
 			cr2.callback = _commandCallback;
 			oComm.Send(cr2);
 
+			dataTotal = new byte[x.Length+z.Length];
 			z.CopyTo(dataTotal, x.Length);
 		}
 
