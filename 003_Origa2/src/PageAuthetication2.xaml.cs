@@ -1652,14 +1652,15 @@ namespace Origa2
                 int i;
                 try
                 {
-                    System.IO.StreamWriter file = new System.IO.StreamWriter(fileName);
-
-                    for (i = 0; i < this.listBoxLog.Items.Count; i++)
+                    using (System.IO.StreamWriter file = new System.IO.StreamWriter(fileName))
                     {
-                        file.WriteLine(this.listBoxLog.Items[i].ToString());
-                    }
+                        for (i = 0; i < this.listBoxLog.Items.Count; i++)
+                        {
+                            file.WriteLine(this.listBoxLog.Items[i].ToString());
+                        }
 
-                    file.Close();
+                        file.Close();
+                    }
                 }
                 catch (Exception ex)
                 {

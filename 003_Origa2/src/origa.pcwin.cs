@@ -1182,14 +1182,15 @@ namespace Origa2
 				string filename = dlg.FileName;
 				try
 				{
-					System.IO.StreamWriter file = new System.IO.StreamWriter(filename);
-
-					for (int i = 0; i < listBoxLog.Items.Count; i++)
+					using (System.IO.StreamWriter file = new System.IO.StreamWriter(filename))
 					{
-						file.WriteLine(listBoxLog.Items[i].ToString());
-					}
+						for (int i = 0; i < listBoxLog.Items.Count; i++)
+						{
+							file.WriteLine(listBoxLog.Items[i].ToString());
+						}
 
-					file.Close();
+						file.Close();
+					}
 				}
 				catch (Exception exx)
 				{

@@ -1055,11 +1055,12 @@ namespace Origa2 {
 			if (result == true) {
 				filename = dlg1.FileName;
 				try {
-					System.IO.StreamWriter sw = new System.IO.StreamWriter(filename);
-					for (int i=0;i<ECCS_listBoxLog.Items.Count; i++){
-						sw.WriteLine(ECCS_listBoxLog.Items[i].ToString());
+					using (System.IO.StreamWriter sw = new System.IO.StreamWriter(filename)) {
+						for (int i=0;i<ECCS_listBoxLog.Items.Count; i++){
+							sw.WriteLine(ECCS_listBoxLog.Items[i].ToString());
+						}
+						sw.Close();
 					}
-					sw.Close();
 				} catch (Exception ex) {
 					MessageBox.Show("Write error on file " + filename + "\n" + ex.Message);
 				}
