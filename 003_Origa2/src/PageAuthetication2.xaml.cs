@@ -1723,6 +1723,7 @@ namespace Origa2
                                             Authentication.verify_response,     // verify GET_RESPONSE and ODC
                                             Authentication.finished };          // stop
                             this.processIndex = 0;
+                            this.totalTime = 0;             // reset time summing
                             cycleStartTime = 0;
                             this.currentState = Authentication.not_started;
 

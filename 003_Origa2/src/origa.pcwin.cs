@@ -1123,6 +1123,7 @@ namespace Origa2
 													            Authentication.verify_response,
                                                                 Authentication.finished };
                             this.processIndex = 0;
+                            totalTime = 0;
                             currentState = Authentication.not_started;
                             this.startWorker();
                             this.buttonLooptest.Content = "Stop Loop Test";

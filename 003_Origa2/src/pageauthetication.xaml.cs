@@ -1006,6 +1006,7 @@ namespace Origa2 {
 										Authentication.verify_response,																									// step4
 										Authentication.finished};
 							processIndex = 0;
+							totalTime = 0;
 							currentState = Authentication.not_started;
 							startWorker();
 							ECCS_buttonLooptest.Content = "Stop Loop Test";
