@@ -966,7 +966,9 @@ namespace Origa2
 		// step 2
 		void generateCheck(object sender, RoutedEventArgs e)
 		{
-            this.ResetWindowContent();
+            // Continuing after step 1 keeps its values and log on the page, as steps 3 and 4 do.
+            if (this.currentState != Authentication._step1_)
+                this.ResetWindowContent();
             if (this.mutex.WaitOne(100))
 			{
 				if (this.processTab == null)

@@ -876,7 +876,9 @@ namespace Origa2 {
 		}
 
 		private void generateCheck(object sender,RoutedEventArgs e) {
-			ResetWindowContent();
+			// Continuing after _step1_ keeps its values and log on the page, as verifyResponse does.
+			if (currentState != Authentication._step1_)
+				ResetWindowContent();
 
 			this.Cursor = System.Windows.Input.Cursors.Wait;
 			if (mutex.WaitOne(100)) {
@@ -910,7 +912,8 @@ namespace Origa2 {
 		}
 
 		private void sendChallenge(object sender,RoutedEventArgs e) {
-			ResetWindowContent();
+			if (currentState != Authentication._step2_)
+				ResetWindowContent();
 			this.Cursor = System.Windows.Input.Cursors.Wait;
 			if (mutex.WaitOne(100)) {
 				if (processTab == null) {
