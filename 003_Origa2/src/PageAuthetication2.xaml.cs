@@ -1148,8 +1148,8 @@ namespace Origa2
                 // Blocking mechanism - wait for the foreground event to occur
                 if (!Origa2.PageAuthetication2.ewh.WaitOne(2000))       // timeout after 2 sec.
                 {
-                    // The event is set either by ProcessAnswer after a device reply or directly by
-                    // the begin_cycle step. With no Set within 2 s, the sequence ends with
+                    // The event is set by ProcessAnswer after a device reply, for begin_cycle too
+                    // (it sends the public key). With no Set within 2 s, the sequence ends with
                     // _timeout_, which the step handler logs and turns into finished.
                     this.currentState = Authentication._timeout_;       // report timeout error
                     break;
