@@ -197,7 +197,7 @@ namespace Origa2
                     // Answers to the X read (selector byte 0) do not release the worker;
                     // _command_responseValue queues X and then Z for a single get_response step,
                     // so the worker only moves on once the Z answer arrives.
-                    if (cr.data[0] == 0)
+                    if (cr.data != null && cr.data[0] == 0)
                         execNext = false;
 					break;
 
@@ -227,7 +227,7 @@ namespace Origa2
                     _responseValue(cr);
                     // This keeps one get_response step spanning two answers: the step advances
                     // only on the Z answer, never on the X answer.
-                    if (cr.data[0] == 0)
+                    if (cr.data != null && cr.data[0] == 0)
                         execNext = false;
                     break;
                 case CommandRecord.CommandCode.responseVerify:

@@ -169,7 +169,7 @@ namespace Origa2 {
 					// A response is read as two commands: the X part, whose first data byte is 0,
 					// then the Z part. Only the second answer may release the worker, so the X
 					// answer leaves ewh unset and the worker keeps waiting for Z.
-					if (cr.data[0] == 0)
+					if (cr.data != null && cr.data[0] == 0)
 						callFinished = false;
 					break;
 				case CommandRecord.CommandCode.responseVerify:    _responseVerify(cr); break;
