@@ -108,7 +108,7 @@ namespace Origa2
             { 
                 try
                 {
-                    sdata[0] = value; idata[0] = int.Parse(value, NumberStyles.HexNumber); 
+                    idata[0] = int.Parse(value, NumberStyles.HexNumber); sdata[0] = value; 
                 }
                 catch (Exception)
                 {
@@ -125,7 +125,7 @@ namespace Origa2
             { 
                 try
                 {
-                    sdata[1] = value; idata[1] = int.Parse(value, NumberStyles.HexNumber); 
+                    idata[1] = int.Parse(value, NumberStyles.HexNumber); sdata[1] = value; 
                 }
                 catch (Exception)
                 {
