@@ -17,10 +17,11 @@ namespace Origa2
          int line=0;
          foreach (string hexString in hexLine.SVal)
          {
-            string hVal = hexString;
+            string hVal = hexString ?? "";
 
             // Empty and one-character entries are padded to two digits. For example, "" becomes
-            // "00" and "A" becomes "0A". Longer entries are rejected.
+            // "00" and "A" becomes "0A". Longer entries are rejected. A cell never assigned (null,
+            // as HexLine's constructor leaves it) counts as empty, like its byte value 0.
             switch (hVal.Length)
             {
               case 0:
