@@ -731,6 +731,10 @@ namespace Origa2
             else
             {
                 MessageBox.Show("An error occurred by incrementing the transition counter!");
+
+                // The counter went up on the page before the command was sent; the read puts the
+                // chip's value back.
+                _command_readTransition();
             }
         }
 
