@@ -755,7 +755,9 @@ namespace Origa2
                     ((tabNVM.Items[PAGE_UNPROTECTED] as TabItem).Content as UserControlHexEdit).Set(cr.data);
                 }
 
-                if (checkMacVerification.IsChecked.Value)
+                // Told by the answer's code, not the check box: a plain read (the read-back after a
+                // write, or a retry) is not reported as MAC-verified.
+                if (cr.code == CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI)
                     StatusMessage(1, "NVM read with MAC verification successful");
                 else
                     StatusMessage(1, "NVM read successful");
