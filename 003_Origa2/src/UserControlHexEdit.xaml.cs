@@ -43,7 +43,7 @@ namespace Origa2
         bool searchAscii;
         Brush textBrush;
         Brush lockedBrush;
-        bool colorCorrect;
+        volatile bool colorCorrect;
         RefreshLockedColorsDelegate _refreshColors;
 
         public UserControlHexEdit()
@@ -211,8 +211,10 @@ namespace Origa2
             // the new locked area is painted.
             colorCorrect = false;
             // Keeps posting a recolour to the UI thread every 100 ms until one pass finds every
-            // cell realized and sets colorCorrect to true.
-            while (colorCorrect == false)
+            // cell realized and sets colorCorrect to true. It ends while there is nothing to paint
+            // (the control hidden, no data, or not an unprotected page); HandleVisibilityChanged
+            // starts it again when the control is shown.
+            while (colorCorrect == false && this.Dispatcher.Invoke(() => IsVisible && loaded && nvmType == NvmPageType.unprotectedNVM))
             {
                 // Cells may only be touched on the UI thread, so the work is queued there rather
                 // than run on this thread.
@@ -976,6 +978,12 @@ namespace Origa2
                 // only while the control is visible.
                 colorCorrect = false;
                 RefreshLockedColors();
+
+                // A locked area this pass could not paint yet is retried as SetLockedArea does.
+                if (IsVisible && !colorCorrect && nvmStart > 0)
+                {
+                    SetLockedArea(nvmStart);
+                }
             }
         }
 
