@@ -383,6 +383,8 @@ namespace Origa2
                         {
                             tb.TextWrapping = TextWrapping.NoWrap;
                             tb.TextTrimming = TextTrimming.CharacterEllipsis;
+                            // Removed first, so each resize leaves one handler on the cell.
+                            tb.TextInput -= gridNVM_TextInput;
                             tb.TextInput += gridNVM_TextInput;
                         }
                         else
@@ -392,6 +394,7 @@ namespace Origa2
                             if (textBox != null)
                             {
                                 textBox.TextWrapping = TextWrapping.NoWrap;
+                                textBox.TextInput -= gridNVM_TextInput;
                                 textBox.TextInput += gridNVM_TextInput;
                             }
                         }
