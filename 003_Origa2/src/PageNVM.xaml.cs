@@ -244,7 +244,14 @@ namespace Origa2
           dataToSave[App.FILE_NVM_PROTECTED + i] = (i < tabValue.Length ? tabValue[i] : (byte)0);
         }
 
-        File.WriteAllBytes(filename, dataToSave);
+        try
+        {
+          File.WriteAllBytes(filename, dataToSave);
+        }
+        catch (Exception ex)
+        {
+          MessageBox.Show("Cannot save NVM: " + ex.Message);
+        }
       }
     }
 

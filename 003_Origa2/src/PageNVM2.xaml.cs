@@ -454,7 +454,14 @@ namespace Origa2
                     _fullNVM[App.FILE_NVM_PROTECTED + _i] = (_i < _unprotectedNVM.Length) ? _unprotectedNVM[_i] : (byte)0;
                 }
 
-                System.IO.File.WriteAllBytes(_fileName, _fullNVM);
+                try
+                {
+                    System.IO.File.WriteAllBytes(_fileName, _fullNVM);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Cannot save NVM: " + ex.Message);
+                }
             }
         }
 

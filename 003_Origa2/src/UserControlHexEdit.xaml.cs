@@ -549,12 +549,13 @@ namespace Origa2
                         }
                     }
 
-                    // Writes exactly nvmSize bytes, replacing any existing file. Errors are
-                    // dropped without notice.
+                    // Writes exactly nvmSize bytes, replacing any existing file. An error is
+                    // shown, so a file that could not be written is not taken as saved.
                     System.IO.File.WriteAllBytes(path, data);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Cannot save NVM: " + ex.Message);
                 }
             }
         }
