@@ -1631,9 +1631,9 @@ namespace Origa2
         /// <param name="e">event parameter</param>
         private void listSave(Object sender, RoutedEventArgs e)
         {
-            // This is an open dialog with CheckFileExists off, so a new file name can be chosen.
+            // This is a save dialog with CheckFileExists off, so a new file name can be chosen.
             // StreamWriter then replaces any existing file of that name.
-            OpenFileDialog dlg = new OpenFileDialog();
+            SaveFileDialog dlg = new SaveFileDialog();
 
             dlg.CheckFileExists = false;
             dlg.CheckPathExists = true;

@@ -220,7 +220,7 @@ namespace Origa2
     private void saveNVM(object sender, RoutedEventArgs e)
     {
       // CheckFileExists is false so a new file name can be typed.
-      OpenFileDialog dlg = new OpenFileDialog();
+      SaveFileDialog dlg = new SaveFileDialog();
       dlg.CheckFileExists = false;
       dlg.CheckPathExists = true;
       dlg.FileName = "nvm_content";

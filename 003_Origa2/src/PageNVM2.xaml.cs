@@ -422,9 +422,9 @@ namespace Origa2
 
         private void saveNVM(object sender, RoutedEventArgs e)
         {
-            // An open dialog with CheckFileExists off lets the user name a new file. WriteAllBytes
+            // A save dialog with CheckFileExists off lets the user name a new file. WriteAllBytes
             // replaces any existing file.
-            Microsoft.Win32.OpenFileDialog _dialog = new Microsoft.Win32.OpenFileDialog();
+            Microsoft.Win32.SaveFileDialog _dialog = new Microsoft.Win32.SaveFileDialog();
             _dialog.CheckFileExists = false;
             _dialog.CheckPathExists = true;
             _dialog.FileName = "nvm2_content";

@@ -515,9 +515,8 @@ namespace Origa2
         private void SaveNVM(object sender, RoutedEventArgs e)
         {
             // Configure save file dialog box
-            Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
-            // An open dialog is used for saving. With CheckFileExists off, a new file name can be
-            // typed.
+            Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
+            // With CheckFileExists off, a new file name can be typed.
             dlg.CheckFileExists = false;
             dlg.CheckPathExists = true;
             dlg.FileName = nvmType == NvmPageType.protectedNVM ? "protected" : "unprotected";

@@ -1173,7 +1173,7 @@ namespace Origa2
 		{
 			// CheckFileExists is off so a new file name can be entered. An existing file is
 			// overwritten.
-			OpenFileDialog dlg = new OpenFileDialog();
+			SaveFileDialog dlg = new SaveFileDialog();
 			dlg.CheckFileExists = false;
 			dlg.CheckPathExists = true;
 			dlg.FileName = "authentication";

@@ -1048,7 +1048,7 @@ namespace Origa2 {
 		private void listSave(object sender,RoutedEventArgs e) {
 			// CheckFileExists is false so a new file name can be chosen. StreamWriter overwrites
 			// an existing file, one log entry per line.
-			Microsoft.Win32.OpenFileDialog dlg1 = new Microsoft.Win32.OpenFileDialog();
+			Microsoft.Win32.SaveFileDialog dlg1 = new Microsoft.Win32.SaveFileDialog();
 			dlg1.CheckFileExists = false;
 			dlg1.CheckPathExists = true;
 			dlg1.FileName = "authentication";
