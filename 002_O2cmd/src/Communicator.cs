@@ -491,7 +491,7 @@ namespace O2cmd
             // add protected area to result array
             if (!o2 && j < len)
             {
-                address = 0;
+                address -= (uint)cr1.data.Length;
                 while (address < cr2.data.Length && j < len)
                 {
                     extenedresult[j++] = cr2.data[address++];
