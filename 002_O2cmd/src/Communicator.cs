@@ -686,6 +686,9 @@ namespace O2cmd
                 // Chunks land at their offset in a 1024-byte buffer, the size of OC_MAX_LENGTH.
                 read = new byte[0x400];
                 cr.address = 0;
+                // Each pass counts its own chunks, so a resent read starts its result afresh.
+                bytesReceived = 0;
+                bytesRead = 0;
 
                 CommandRecord readCr = null;
 

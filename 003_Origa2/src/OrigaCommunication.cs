@@ -591,6 +591,9 @@ namespace Origa2
                 cr.RawData = null;
                 byte[] answer = new byte[1024];
                 cr.address = 0;
+                // Each request counts its own frames, so a resent read starts its block afresh.
+                len = 0;
+                offset = 0;
                 CommandRecord cr1 = null;
                 while (success == false)
                 {
