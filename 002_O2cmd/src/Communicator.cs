@@ -871,6 +871,8 @@ namespace O2cmd
                     {
                         // read DATA_REPLY
                         l = _readAnswer(0x40, buffer, 1000);
+                        // The reply, not the sent chunk, is what a resync looks at.
+                        sendCr.RawData = buffer;
 
                         // Chunk replies have no offset field, hence noOffset.
                         mis = IsMisaligned(buffer, true);
@@ -895,6 +897,7 @@ namespace O2cmd
                     {
                         System.Console.WriteLine(string.Format("WRITE NVM ERROR at 0x{0:X4}",
                             (cr.address + offset)));
+                        cr.result = 0x03;
                         break;
                     }
                 }
@@ -957,7 +960,12 @@ namespace O2cmd
                     MisalignmentHandled(answer);
                 }
                 else
+                {
+                    // Resyncs used up: the write failed.
+                    if (mis)
+                        cr.result = 0x03;
                     mis = false;
+                }
 
 
             } while (mis);

@@ -745,6 +745,8 @@ namespace Origa2
                     if (_writeCommand(cr2, (uint)(cr.address + offset)))
                     {
                         rlen = _readAnswer(64, answer, 1000);
+                        // The answer, not the sent chunk, is what a resync looks at.
+                        cr2.RawData = answer;
 
                         misaligned = IsMisaligned(answer, true);
                         if (misaligned)
@@ -767,6 +769,7 @@ namespace Origa2
                         {
                             lw.AddMessage(string.Format("WRITE NVM ERROR at 0x{0:X4}", (cr.address + offset)), MessageType.error);
                         }
+                        cr.result = OC_WR_ERROR;
 
                         break;
                     }
@@ -851,6 +854,11 @@ namespace Origa2
                 }
                 else
                 {
+                    // Resyncs used up: the write failed.
+                    if (misaligned)
+                    {
+                        cr.result = OC_WR_ERROR;
+                    }
                     misaligned = false;
                 }
             } while (misaligned);
