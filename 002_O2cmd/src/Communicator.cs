@@ -1298,7 +1298,9 @@ namespace O2cmd
 
             bool retry = true;
             // The loop repeats only when a reply of at least 5 bytes was garbled and a resync was
-            // sent. Each such reply causes a full resend, with no limit on how many.
+            // sent. As in Executel0ln there are two attempts: a second garbled reply ends with
+            // read error 2.
+            int count = 2;
             do
             {
                 retry = true;
@@ -1324,6 +1326,12 @@ namespace O2cmd
                         if (len >= 5 && MisalignmentHandled(cr))
                         {
                             retry = false;
+                            if (--count <= 0)
+                            {
+                                cr.result = 2;
+                                cr.data = null;
+                                retry = true;
+                            }
                         }
                         else if (len < 5 && !(len == 4 && rlen == 0))
                         {

@@ -1146,7 +1146,8 @@ namespace Origa2
         }
         /// <summary>
         /// slen is the number of data bytes sent, rlen the number expected back. The loop repeats
-        /// the whole write and read only after MisalignmentHandled sent a sync. A continue in a
+        /// the whole write and read only after MisalignmentHandled sent a sync, and as in
+        /// Executel1ln only once: a second misaligned answer ends with OC_RD_ERROR. A continue in a
         /// do-while jumps to the condition, so every other continue ends the loop with the result
         /// already set.
         /// </summary>
@@ -1155,6 +1156,7 @@ namespace Origa2
             int l = 0;
             int tmo = DefaultTimeout;
             bool success = true;
+            int retry = 2;
             // detectUID gets twice and performAuthentication three times DefaultTimeout, which is
             // 2000 ms and 3000 ms with the default 1000 ms.
             switch (cr.code)
@@ -1188,6 +1190,12 @@ namespace Origa2
                     if (l >= 5 && MisalignmentHandled(cr))
                     {
                         success = false;
+                        if (--retry <= 0)
+                        {
+                            cr.result = OC_RD_ERROR;
+                            cr.data = null;
+                            success = true;
+                        }
                         continue;
                     }
                     if (l < 5)
