@@ -241,7 +241,8 @@ namespace O2cmd
                     // L == 5 => DATA = 0
                     if (cr.RawData[1] > 5) // data
                     {
-                        cr.DataLength = cr.RawData[1] - 5;
+                        // At most 60, the bytes after the 4 header bytes of the 64-byte buffer.
+                        cr.DataLength = Math.Min(cr.RawData[1] - 5, 60);
                         cr.data = new byte[cr.DataLength];
                         for (i = 0; i < cr.DataLength; i++)
                         {

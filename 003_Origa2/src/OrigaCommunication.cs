@@ -294,7 +294,9 @@ namespace Origa2
                             // [4..7].
                             if (cr.RawData[1] > 5)
                             {
-                                cr.DataLength = cr.RawData[1] - 5;
+                                // At most 60, the bytes after the 4 header bytes of the
+                                // 64-byte buffer.
+                                cr.DataLength = Math.Min(cr.RawData[1] - 5, 60);
                                 cr.data = new byte[cr.DataLength];
                                 for (int i = 0; i < cr.DataLength; i++)
                                 {
