@@ -439,6 +439,10 @@ namespace Origa2
             {
                 cr.code = CommandRecord.CommandCode.readUnprotectedNVMMAC_GUI;
             }
+            else
+            {
+                cr.code = user ? CommandRecord.CommandCode.readUnprotectedNVM_GUI : CommandRecord.CommandCode.readProtectedNVM_GUI;
+            }
             Send(cr);
         }
         /// <summary>
