@@ -608,10 +608,10 @@ namespace O2cmd
                     }
                     else
                     {
-                        _logInfo(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                            readCr.RawData[2], CommandRecord.CommandCode.nvmData, CommandRecord.CommandCode.readNVM));
-                        Console.WriteLine(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                            readCr.RawData[2], CommandRecord.CommandCode.nvmData, CommandRecord.CommandCode.readNVM));
+                        _logInfo(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed",
+                            readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData, (byte)CommandRecord.CommandCode.readNVM));
+                        Console.WriteLine(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed",
+                            readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData, (byte)CommandRecord.CommandCode.readNVM));
                         readCr.result = 2;
                         callback(readCr);
                     }
@@ -757,14 +757,14 @@ namespace O2cmd
                         {
                             _logInfo(
                                 String.Format(
-                                    "unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                                    readCr.RawData[2], CommandRecord.CommandCode.nvmData,
-                                    CommandRecord.CommandCode.readNVM));
+                                    "unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed",
+                                    readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData,
+                                    (byte)CommandRecord.CommandCode.readNVM));
                             Console.WriteLine(
                                 String.Format(
-                                    "unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed",
-                                    readCr.RawData[2], CommandRecord.CommandCode.nvmData,
-                                    CommandRecord.CommandCode.readNVM));
+                                    "unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed",
+                                    readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData,
+                                    (byte)CommandRecord.CommandCode.readNVM));
                             readCr.result = 2;
                         }
                     }
@@ -935,9 +935,9 @@ namespace O2cmd
                             else if (l > 0)
                             {
                                 _logInfo(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
-                                    l, buffer[2], (byte)answer.code));
+                                    answer.RawData[2], l, (byte)answer.code));
                                 System.Console.WriteLine(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
-                                    l, buffer[2], (byte)answer.code));
+                                    answer.RawData[2], l, (byte)answer.code));
                                 cr.result = 0x03;
                             }
                             else

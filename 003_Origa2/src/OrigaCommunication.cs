@@ -538,7 +538,7 @@ namespace Origa2
                     }
                     else
                     {
-                        Log(string.Format("unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed", cr1.RawData[2], CommandRecord.CommandCode.nvmData, CommandRecord.CommandCode.readNVM), MessageType.error);
+                        Log(string.Format("unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed", cr1.RawData[2], (byte)CommandRecord.CommandCode.nvmData, (byte)CommandRecord.CommandCode.readNVM), MessageType.error);
                         cr1.result = OC_RD_ERROR;
                         cb(cr1);
                     }
@@ -660,7 +660,7 @@ namespace Origa2
                         }
                         else
                         {
-                            Log(string.Format("unexpected command 0x{0:X2}. Only  0x{0:X2} and 0x{0:X2} are allowed", cr1.RawData[2], CommandRecord.CommandCode.nvmData, CommandRecord.CommandCode.readNVM), MessageType.error);
+                            Log(string.Format("unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed", cr1.RawData[2], (byte)CommandRecord.CommandCode.nvmData, (byte)CommandRecord.CommandCode.readNVM), MessageType.error);
                             cr1.result = OC_RD_ERROR;
                             cr.callback(cr1);
                         }
@@ -824,7 +824,7 @@ namespace Origa2
                                 {
                                     if (loggingActive)
                                     {
-                                        lw.AddMessage(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}", rlen, answer[2], (int)cr2.code), MessageType.error);
+                                        lw.AddMessage(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}", cr2.RawData[2], rlen, (int)cr2.code), MessageType.error);
                                     }
                                     cr.result = OC_WR_ERROR;
                                 }
