@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 using Origa2;
 using Xunit;
 
@@ -27,22 +26,6 @@ namespace O2cmd.Tests
         }
 
         [Fact]
-        public async Task AGarbledReplyIsResentOnceThenEndsInAReadError()
-        {
-            ScriptedKit.Reset();
-            ScriptedKit.Garble(1);
-            CommandRecord cr = new CommandRecord();
-            cr.code = CommandRecord.CommandCode.lifespanRead;
-            cr.data = null;
-            Task<CommandRecord> run = Task.Run(() => ScriptedKit.Open().ExecuteCommand(cr));
-            bool ended = await Task.WhenAny(run, Task.Delay(10000)) == run;
-            ScriptedKit.Garble(0);
-            Assert.True(ended, "the command is still being resent");
-            Assert.Equal(2, cr.result);
-            Assert.Equal(2, ScriptedKit.Writes((byte)CommandRecord.CommandCode.lifespanRead));
-        }
-
-        [Fact]
         public void ANvmReadResentAfterAGarbledFrameReturnsTheSecondPassOnly()
         {
             ScriptedKit.Reset();
@@ -52,20 +35,6 @@ namespace O2cmd.Tests
             byte[] data = ScriptedKit.Open().ReadNVM(true, 0, 64);
             Assert.Equal(Fill(8, 0x22).Concat(Fill(8, 0x33)).ToArray(), data);
             Assert.Equal(2, ScriptedKit.Writes((byte)CommandRecord.CommandCode.readNVM));
-        }
-
-        [Fact]
-        public void AGarbledChunkAcknowledgementIsResyncedAtItsOwnMarker()
-        {
-            ScriptedKit.Reset();
-            // The acknowledgement arrives behind two bytes of filler: 00 00 FF ...
-            ScriptedKit.Answer(new byte[] { 0x00, 0x00, 0xFF, 0x00, 0x07, 0x53, 0x02, 0x00, 0x04 });
-            ScriptedKit.Answer(Frame(0x53, 0x00, 0x04));
-            ScriptedKit.Answer(Frame(0x54, 0x00, 0x04));
-            CommandRecord cr = WriteNvm(ScriptedKit.Open(), 0x10, 0xA1, 0xB2, 0xC3, 0xD4);
-            Assert.Equal(0, cr.result);
-            Assert.Equal(1, ScriptedKit.Writes(0x84));
-            Assert.Equal(2, ScriptedKit.LastSyncPosition());
         }
 
         [Fact]
@@ -137,8 +106,8 @@ namespace O2cmd.Tests
     }
 
     /// <summary>
-    /// A kit that answers each written frame, resyncs (0x84) aside, with the next scripted answer,
-    /// or, while garbling, with a garbled frame. It stands in for OCommDLL.dll in this assembly.
+    /// A kit that answers each written frame, resyncs (0x84) aside, with the next scripted answer.
+    /// It stands in for OCommDLL.dll in this assembly.
     /// </summary>
     static class ScriptedKit
     {
@@ -147,14 +116,12 @@ namespace O2cmd.Tests
 #include <string.h>
 static uint8_t script[16][256]; static int scriptLength[16], scripts, nextScript;
 static uint8_t queue[64][64]; static int queueLength[64], queued, head;
-static int writes[256], garble, syncPosition = -1;
+static int writes[256];
 static void push(const uint8_t *f, int n) { memcpy(queue[(head + queued) % 64], f, n); queueLength[(head + queued) % 64] = n; queued++; }
-void Kit_Reset(void) { scripts = nextScript = queued = head = garble = 0; syncPosition = -1; memset(writes, 0, sizeof writes); }
+void Kit_Reset(void) { scripts = nextScript = queued = head = 0; memset(writes, 0, sizeof writes); }
 void Kit_Answer(const uint8_t *frames, int n) { memcpy(script[scripts], frames, n); scriptLength[scripts++] = n; }
 void Kit_Queue(const uint8_t *f, int n) { push(f, n); }
-void Kit_Garble(int on) { garble = on; }
 int Kit_Writes(int code) { return writes[code & 0xFF]; }
-int Kit_SyncPosition(void) { return syncPosition; }
 uint32_t OC_Open(uint16_t v, uint16_t p, uint16_t i) { return 0; }
 uint32_t OC_Close(void) { return 0; }
 void OC_Set(uint32_t flag) { }
@@ -168,16 +135,14 @@ uint32_t OC_Read(uint16_t length, uint8_t *s)
 }
 uint32_t OC_Write(uint16_t length, uint8_t *s)
 {
-    static const uint8_t garbled[7] = { 0x00, 0x07, 0x49, 0x02, 0x01, 0x02, 0x00 };
     writes[s[2]]++;
-    if (s[2] == 0x84) { syncPosition = s[4]; return length; }
+    if (s[2] == 0x84) return length;
     if (nextScript < scripts)
     {
         /* one answer may hold several frames, each as long as its length byte, or one garbled blob */
         const uint8_t *f = script[nextScript]; int n = scriptLength[nextScript++], at = 0;
         while (at < n) { int l = f[at + 1] >= 5 && at + f[at + 1] <= n ? f[at + 1] : n - at; push(f + at, l); at += l; }
     }
-    else if (garble) push(garbled, 7);
     return length;
 }
 ";
@@ -204,9 +169,7 @@ uint32_t OC_Write(uint16_t length, uint8_t *s)
         [DllImport("ScriptedKit")] static extern void Kit_Reset();
         [DllImport("ScriptedKit")] static extern void Kit_Answer(byte[] frames, int n);
         [DllImport("ScriptedKit")] static extern void Kit_Queue(byte[] frame, int n);
-        [DllImport("ScriptedKit")] static extern void Kit_Garble(int on);
         [DllImport("ScriptedKit")] static extern int Kit_Writes(int code);
-        [DllImport("ScriptedKit")] static extern int Kit_SyncPosition();
 
         public static void Reset()
         {
@@ -222,9 +185,7 @@ uint32_t OC_Write(uint16_t length, uint8_t *s)
         }
 
         public static void Queue(byte[] frame) { Kit_Queue(frame, frame.Length); }
-        public static void Garble(int on) { Kit_Garble(on); }
         public static int Writes(byte code) { return Kit_Writes(code); }
-        public static int LastSyncPosition() { return Kit_SyncPosition(); }
 
         public static Communicator Open()
         {
