@@ -624,6 +624,17 @@ namespace Origa2
                     }
 
                     MessageBox.Show(message);
+
+                    // The second byte names the refused command. An increment raised the counter
+                    // on the page before it was sent; the read puts the chip's value back.
+                    if (cr.data.Length > 1 && cr.data[1] == (byte)CommandRecord.CommandCode.transitionIncrement)
+                    {
+                        _command_readTransition();
+                    }
+                    else if (cr.data.Length > 1 && cr.data[1] == (byte)CommandRecord.CommandCode.lifespanIncrement)
+                    {
+                        _command_readLifespan();
+                    }
                     break;
                 }
             }
