@@ -238,11 +238,9 @@ namespace OTest
                 case "Detect UID":
                     command = new CommandRecord();
                     command.data = new byte[1];
-                    byte[] d = command.data;
-                    int id = 0;
                     // The check box is two-state, so IsChecked always has a value. Checked sends
                     // 2, unchecked sends 1.
-                    d[id] = (byte)(checkBox1.IsChecked.Value ? 2 : 1);
+                    command.data[0] = (byte)(checkBox1.IsChecked.Value ? 2 : 1);
                     command.code = CommandRecord.CommandCode.detectUID;
                     break;
 
