@@ -278,21 +278,21 @@ namespace OTest
                     {
                         command = new CommandRecord();
                         command.code = CommandRecord.CommandCode.adcType;
-                        command.data = new byte[1] { (byte)0 };
+                        command.data = new byte[1] { 0 };
                     }
                     break;
                 case "ADC type 1":
                     {
                         command = new CommandRecord();
                         command.code = CommandRecord.CommandCode.adcType;
-                        command.data = new byte[1] { (byte)1 };
+                        command.data = new byte[1] { 1 };
                     }
                     break;
                 case "ADC type 2":
                     {
                         command = new CommandRecord();
                         command.code = CommandRecord.CommandCode.adcType;
-                        command.data = new byte[1] { (byte)2 };
+                        command.data = new byte[1] { 2 };
                     }
                     break;
                 case "ADC current":
