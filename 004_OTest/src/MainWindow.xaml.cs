@@ -177,9 +177,9 @@ namespace OTest
             // Commands are chosen by the button label, so each case string must match the Content
             // set in the constructor exactly. Labels with no case, such as "---", leave command
             // null, and nothing is sent.
-            string result = (sender as Button).Content as string;
+            string label = (sender as Button).Content as string;
 
-            switch (result)
+            switch (label)
             {
                 case "getPublicKey":
                     command = new CommandRecord();
