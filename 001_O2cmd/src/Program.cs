@@ -25,7 +25,7 @@ namespace O2cmd
             else
             {
               // execute commands
-              bool err;
+              bool succeeded;
               Commander c = new Commander();
               // Returning here also skips the closing separator line, so a failed open ends the
               // output right after the banner.
@@ -39,16 +39,15 @@ namespace O2cmd
               {
                 string command = args[i];
                 i++;
-                // Despite its name, err is true when the command succeeded. Every path that makes
-                // no call, such as a missing parameter, leaves it false and so ends the loop
-                // below.
-                err = false; // no successful command yet
+                // Every path that makes no call, such as a missing parameter, leaves it false and
+                // so ends the loop below.
+                succeeded = false; // no successful command yet
 
                 switch( command )
                 {
                   case "reset":
                     // reset stick and ODC
-                    err = c.Reset();
+                    succeeded = c.Reset();
                     break;
                   case "uid-search":
                     // search for UIDs
@@ -58,7 +57,7 @@ namespace O2cmd
                       break;
                     }
                     else
-                      err = c.UidSearch( args[i++] );
+                      succeeded = c.UidSearch( args[i++] );
                     break;
                   case "select":
                     // select device
@@ -68,7 +67,7 @@ namespace O2cmd
                       break;
                     }
                     else
-                      err = c.Select( args[i++] );
+                      succeeded = c.Select( args[i++] );
                     break;
                   case "read-nvm":
                     // read NVM
@@ -79,7 +78,7 @@ namespace O2cmd
                     }
                     else
                     {
-                      err = c.NvmRead( args[i], args[i+1] );
+                      succeeded = c.NvmRead( args[i], args[i+1] );
                       // This advance comes after the call, so both parameters are read before the
                       // index moves. Moving it first would pass the next command name as a
                       // parameter.
@@ -95,7 +94,7 @@ namespace O2cmd
                     }
                     else
                     {
-                      err = c.NvmWrite( args[i], args[i+1] );
+                      succeeded = c.NvmWrite( args[i], args[i+1] );
                       i += 2;
                     }
                     break;
@@ -108,13 +107,13 @@ namespace O2cmd
                     }
                     else
                     {
-                      err = c.NvmVerify( args[i], args[i+1] );
+                      succeeded = c.NvmVerify( args[i], args[i+1] );
                       i += 2;
                     }
                     break;
                   case "read-temp":
                     // read temperature
-                    err = c.TempRead();
+                    succeeded = c.TempRead();
                     break;
                   case "authenticate":
                     // authenticate
@@ -125,25 +124,25 @@ namespace O2cmd
                     }
                     else
                     {
-                      err = c.Authenticate( args[i], args[i+1] );
+                      succeeded = c.Authenticate( args[i], args[i+1] );
                       i += 2;
                     }
                     break;
                   case "odc":
                     // read ODC
-                    err = c.Odc();
+                    succeeded = c.Odc();
                     break;
                   case "show-lifespan":
                     // read lifespan
-                    err = c.Lifespan();
+                    succeeded = c.Lifespan();
                     break;
                   case "dec-lifespan":
                     // decrement lifespan
-                    err = c.LifespanDec();
+                    succeeded = c.LifespanDec();
                     break;
                   case "inc-lifespan":
                     // increment lifespan
-                    err = c.LifespanInc();
+                    succeeded = c.LifespanInc();
                     break;
                   case "reset-lifespan":
                     // reset lifespan counter
@@ -153,15 +152,15 @@ namespace O2cmd
                       break;
                     }
                     else
-                      err = c.LifespanReset( args[i++] );
+                      succeeded = c.LifespanReset( args[i++] );
                     break;
                   case "inc-transition":
                     // increment transition counter
-                    err = c.TransitionInc();
+                    succeeded = c.TransitionInc();
                     break;
                   case "lock-lifespan":
                     // lock lifespan counter forever
-                    err = c.LifespanLock();
+                    succeeded = c.LifespanLock();
                     break;
                   case "lock-nvm":
                     // lock NVM area
@@ -171,7 +170,7 @@ namespace O2cmd
                       break;
                     }
                     else
-                      err = c.NvmLock( args[i++] );
+                      succeeded = c.NvmLock( args[i++] );
                     break;
                   case "unlock-nvm":
                     // unlock NVM
@@ -181,7 +180,7 @@ namespace O2cmd
                       break;
                     }
                     else
-                      err = c.NvmUnlock( args[i++] );
+                      succeeded = c.NvmUnlock( args[i++] );
                     break;
                   case "setpwd":
                     // set password
@@ -192,7 +191,7 @@ namespace O2cmd
                     }
                     else
                     {
-                      err = c.SetPassword( args[i], args[i+1] );
+                      succeeded = c.SetPassword( args[i], args[i+1] );
                       i += 2;
                     }
                     break;
@@ -207,7 +206,7 @@ namespace O2cmd
 
                 // This stops at the first failed command or missing parameter. Any commands left
                 // in the arguments are never run.
-                if( !err )
+                if( !succeeded )
                   break; // stop execution
               }
             }
