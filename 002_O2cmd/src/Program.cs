@@ -8,9 +8,9 @@ namespace O2cmd
     {
         static void Main(string[] args)
         {
-            int x;
+            int argIndex;
             Commander cmder;
-            bool f;
+            bool succeeded;
             Assembly assembly = Assembly.GetExecutingAssembly();
             AssemblyName assemblyName = assembly.GetName();
             Version ver = assemblyName.Version;
@@ -54,149 +54,150 @@ namespace O2cmd
                 {
                     return;
                 }
-                // x is advanced only inside the body. Each command takes its own name plus as many
-                // following arguments as it consumes, so the next pass starts at the next command
-                // word.
-                for (x = 0; x < args.Length; )
+                // argIndex is advanced only inside the body. Each command takes its own name plus
+                // as many following arguments as it consumes, so the next pass starts at the next
+                // command word.
+                for (argIndex = 0; argIndex < args.Length; )
                 {
                     // Reset on every pass so that only a command that reports success keeps the
                     // loop going.
-                    f = false;
-                    string actA = args[x++];
+                    succeeded = false;
+                    string command = args[argIndex++];
 
-                    switch (actA)
+                    switch (command)
                     {
                         case "reset":
-                            f = cmder.Reset();
+                            succeeded = cmder.Reset();
                             break;
                         case "uid-search":
                             // Counts the arguments left before indexing, so a trailing command
                             // without its parameter prints an error instead of running past the
                             // end of args.
-                            if (args.Length - x < 1)
+                            if (args.Length - argIndex < 1)
                             {
                                 Console.WriteLine("ERROR: missing channel for UID search!");
                                 break;
                             }
-                            f = cmder.UidSearch(args[x]);
-                            x++;
+                            succeeded = cmder.UidSearch(args[argIndex]);
+                            argIndex++;
                             break;
                         case "select":
-                            if (args.Length - x < 1)
+                            if (args.Length - argIndex < 1)
                             {
                                 Console.WriteLine("ERROR: missing index for select!");
                                 break;
                             }
-                            f = cmder.Select(args[x]);
-                            x++;
+                            succeeded = cmder.Select(args[argIndex]);
+                            argIndex++;
                             break;
                         case "read-nvm":
-                            // Two-parameter commands need both values present. x moves on by 2
-                            // only after the call.
-                            if ((args.Length - x) < 2)
+                            // Two-parameter commands need both values present. argIndex moves on
+                            // by 2 only after the call.
+                            if ((args.Length - argIndex) < 2)
                             {
                                 Console.WriteLine("ERROR: missing parameter for NVM read!");
                                 break;
                             }
-                            f = cmder.NvmRead(args[x], args[x + 1]);
-                            x += 2;
+                            succeeded = cmder.NvmRead(args[argIndex], args[argIndex + 1]);
+                            argIndex += 2;
                             break;
                         case "write-nvm":
-                            if ((args.Length - x) < 2)
+                            if ((args.Length - argIndex) < 2)
                             {
                                 Console.WriteLine("ERROR: missing parameter for NVM write!");
                                 break;
                             }
-                            f = cmder.NvmWrite(args[x], args[x + 1]);
-                            x += 2;
+                            succeeded = cmder.NvmWrite(args[argIndex], args[argIndex + 1]);
+                            argIndex += 2;
                             break;
                         case "write-nvm-verify":
-                            if ((args.Length - x) < 2)
+                            if ((args.Length - argIndex) < 2)
                             {
                                 Console.WriteLine("ERROR: missing parameter for NVM write and verify via MAC!");
                                 break;
                             }
-                            f = cmder.NvmVerify(args[x], args[x + 1]);
-                            x += 2;
+                            succeeded = cmder.NvmVerify(args[argIndex], args[argIndex + 1]);
+                            argIndex += 2;
                             break;
                         case "read-temp":
-                            f = cmder.TempRead();
+                            succeeded = cmder.TempRead();
                             break;
                         case "authenticate":
-                            if ((args.Length - x) < 2)
+                            if ((args.Length - argIndex) < 2)
                             {
                                 Console.WriteLine("ERROR: missing parameter for authenticate!");
                                 break;
                             }
-                            f = cmder.Authenticate(args[x], args[x + 1]);
-                            x += 2;
+                            succeeded = cmder.Authenticate(args[argIndex], args[argIndex + 1]);
+                            argIndex += 2;
                             break;
                         case "odc":
-                            f = cmder.Odc();
+                            succeeded = cmder.Odc();
                             break;
                         case "show-lifespan":
-                            f = cmder.Lifespan();
+                            succeeded = cmder.Lifespan();
                             break;
                         case "dec-lifespan":
-                            f = cmder.LifespanDec();
+                            succeeded = cmder.LifespanDec();
                             break;
                         case "inc-lifespan":
-                            f = cmder.LifespanInc();
+                            succeeded = cmder.LifespanInc();
                             break;
                         case "reset-lifespan":
-                            if ((args.Length - x) < 1)
+                            if ((args.Length - argIndex) < 1)
                             {
                                 Console.WriteLine("ERROR: missing parameter for reset-lifespan!");
                                 break;
                             }
-                            f = cmder.LifespanReset(args[x]);
-                            x++;
+                            succeeded = cmder.LifespanReset(args[argIndex]);
+                            argIndex++;
                             break;
                         case "inc-transition":
-                            f = cmder.TransitionInc();
+                            succeeded = cmder.TransitionInc();
                             break;
                         case "lock-lifespan":
-                            f = cmder.LifespanLock();
+                            succeeded = cmder.LifespanLock();
                             break;
                         case "lock-nvm":
-                            if ((args.Length - x) < 1)
+                            if ((args.Length - argIndex) < 1)
                             {
                                 Console.WriteLine("ERROR: missing parameter for lock-nvm!");
                                 break;
                             }
-                            f = cmder.NvmLock(args[x]);
-                            x++;
+                            succeeded = cmder.NvmLock(args[argIndex]);
+                            argIndex++;
                             break;
                         case "unlock-nvm":
-                            if ((args.Length - x) < 1)
+                            if ((args.Length - argIndex) < 1)
                             {
                                 Console.WriteLine("ERROR: missing parameter for unlock-nvm!");
                                 break;
                             }
-                            f = cmder.NvmUnlock(args[x]);
-                            x++;
+                            succeeded = cmder.NvmUnlock(args[argIndex]);
+                            argIndex++;
                             break;
                         case "setpwd":
-                            if ((args.Length - x) < 2)
+                            if ((args.Length - argIndex) < 2)
                             {
                                 Console.WriteLine("ERROR: missing parameter for setpwd!");
                                 break;
                             }
-                            f = cmder.SetPassword(args[x], args[x+1]);
-                            x += 2;
+                            succeeded = cmder.SetPassword(args[argIndex], args[argIndex+1]);
+                            argIndex += 2;
                             break;
-                        // f stays false here, so "help" shows the table and then stops any
-                        // commands after it.
+                        // succeeded stays false here, so "help" shows the table and then stops
+                        // any commands after it.
                         case "help":
                             ShowHelp();
                             break;
                         default:
-                            Console.WriteLine("ERROR: unknown command " + actA + " -> ignore");
+                            Console.WriteLine("ERROR: unknown command " + command + " -> ignore");
                             break;
                     }
-                    // Any case that leaves f false ends the run, and later arguments are never
-                    // looked at. This includes a missing parameter, an unknown word and "help".
-                    if (!f)
+                    // Any case that leaves succeeded false ends the run, and later arguments are
+                    // never looked at. This includes a missing parameter, an unknown word and
+                    // "help".
+                    if (!succeeded)
                     {
                         break;
                     }
