@@ -92,22 +92,22 @@ namespace O2cmd
 
         public bool UidSearch(string channel)
         {
-            int red=-1;
-            if (!Int32.TryParse(channel, out red)) red = -1;
-            if (red != 1 && red != 2)
+            int channelNumber=-1;
+            if (!Int32.TryParse(channel, out channelNumber)) channelNumber = -1;
+            if (channelNumber != 1 && channelNumber != 2)
             {
                 Console.WriteLine("ERROR: invalid channel '" + channel + "'");
                 return false;
             }
             // Channel 2 marks every later command as being for Origa2 chips. The same flag picks
             // the XML section and the public key in Select.
-            isOriga2 = red == 2;
+            isOriga2 = channelNumber == 2;
             selectedIndex = -1;
             origas.Clear();
             cr = new CommandRecord();
             cr.code = CommandRecord.CommandCode.detectUID;
             // The count command takes the channel number as its only data byte.
-            cr.data = new byte[] { (byte)red };
+            cr.data = new byte[] { (byte)channelNumber };
             cr.address = 0;
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
@@ -120,7 +120,7 @@ namespace O2cmd
                 ans = com.ExecuteCommand(cr);
                 if (IsErrorAnswer(ans)) return false;
                 OrigaInfo info = new OrigaInfo();
-                info.type = (red == 1) ? OrigaInfo.Type.Origa1 : OrigaInfo.Type.Origa2;
+                info.type = (channelNumber == 1) ? OrigaInfo.Type.Origa1 : OrigaInfo.Type.Origa2;
                 info.UIDdata = new byte[ans.data.Length];
                 ans.data.CopyTo(info.UIDdata, 0);
                 StringBuilder UIDas = new StringBuilder();
@@ -150,16 +150,16 @@ namespace O2cmd
         public bool Select(string index)
         {
             Console.Write("select "+index+" :               ");
-            int red= ToIndex(index);
+            int position= ToIndex(index);
             // Cleared first so that any failure below leaves no chip selected. It is set again
             // only after every step succeeds.
             selectedIndex = -1;
-            if ( red<0 || red>=origas.Count)
+            if ( position<0 || position>=origas.Count)
             {
                 Console.WriteLine("ERROR: invalid index " + index);
                 return false;
             }
-            if (!com.Select(red)) return false;
+            if (!com.Select(position)) return false;
             // Curve parameters go to the kit before the public key. LoadDefaultParam reads
             // isOriga2, so UidSearch must have run on the channel of this chip.
             LoadDefaultParam();
@@ -195,7 +195,7 @@ namespace O2cmd
             ans = com.ExecuteCommand(cr);
 
             if (IsErrorAnswer(ans)) return false;
-            selectedIndex = red;
+            selectedIndex = position;
             Console.WriteLine("success");  
             return true;
         }
@@ -825,14 +825,14 @@ namespace O2cmd
         /// </summary>
         private int ToIndex(string index)
         {
-            int red;
-            if ( !Int32.TryParse(index, out red)) red = -1;
-            if ( red<1 || red>origas.Count )
+            int position;
+            if ( !Int32.TryParse(index, out position)) position = -1;
+            if ( position<1 || position>origas.Count )
             {
-                red = -1;
+                position = -1;
             }
-            else red--;
-            return red;
+            else position--;
+            return position;
         }
 
 
