@@ -897,13 +897,13 @@ namespace O2cmd
                     XmlNodeList boardNodes = nodes[0].ChildNodes;
                     foreach ( XmlNode node in boardNodes)
                     {
-                        string key, ks, paramID;
+                        string length, value, paramID;
                         paramID = node.Attributes["ID"].Value;
-                        ks = node.Attributes["Value"].Value;
-                        key = node.Attributes["Length"].Value;
+                        value = node.Attributes["Value"].Value;
+                        length = node.Attributes["Length"].Value;
                         // Loading stops at the first parameter that is rejected or fails on the
                         // kit. Parameters already sent before it are not undone here.
-                        if (!LoadConfigParameter(key, ks, paramID)) break;
+                        if (!LoadConfigParameter(length, value, paramID)) break;
                         Thread.Sleep(100);
                     }
                 }
@@ -1066,12 +1066,12 @@ namespace O2cmd
                     XmlNodeList boardNodes = nodes[0].ChildNodes;
                     foreach (XmlNode node in boardNodes)
                     {
-                        string key, ks, paramID;
+                        string length, value, paramID;
                         paramID = node.Attributes["ID"].Value;
-                        ks = node.Attributes["Value"].Value;
-                        key = node.Attributes["Length"].Value;
+                        value = node.Attributes["Value"].Value;
+                        length = node.Attributes["Length"].Value;
                         int inLen= 0;
-                        if (!Int32.TryParse(key, out inLen)) inLen = 0;
+                        if (!Int32.TryParse(length, out inLen)) inLen = 0;
                         // Length in bits rounds up to bytes, e.g. 163 gives 21.
                         int keyLen = (inLen + 7) / 8;
                         if (keyLen != 0)
@@ -1082,7 +1082,7 @@ namespace O2cmd
                                 int bb = 0;
                                 try
                                 {
-                                    bb = int.Parse(ks.Substring(2 * b, 2), System.Globalization.NumberStyles.HexNumber);
+                                    bb = int.Parse(value.Substring(2 * b, 2), System.Globalization.NumberStyles.HexNumber);
                                     kk[b] = (byte)bb;
                                 }
                                 catch (Exception)
@@ -1109,8 +1109,8 @@ namespace O2cmd
                         {
                             Console.WriteLine("CONFIGURATION ERROR: invalid definition in the configuration file:\n" +
                                         "<Configuration ID=\"" + paramID + "\" " +
-                                                    "VALUE=\"" + ks + "\" " +
-                                                    "LENGTH=\"" + key + "\"/>");
+                                                    "VALUE=\"" + value + "\" " +
+                                                    "LENGTH=\"" + length + "\"/>");
                         }
                     }
                 }
