@@ -123,14 +123,14 @@ namespace O2cmd
                 info.type = (channelNumber == 1) ? OrigaInfo.Type.Origa1 : OrigaInfo.Type.Origa2;
                 info.UIDdata = new byte[ans.data.Length];
                 ans.data.CopyTo(info.UIDdata, 0);
-                StringBuilder UIDas = new StringBuilder();
+                StringBuilder uidText = new StringBuilder();
                 foreach (byte uidByte in info.UIDdata)
                 {
                     // UID bytes become uppercase hex with no separator, e.g. {0x0A, 0xFF} gives
                     // "0AFF".
-                    UIDas.Append(string.Format("{0:X2}",uidByte));
+                    uidText.Append(string.Format("{0:X2}",uidByte));
                 }
-                info.UID = UIDas.ToString();
+                info.UID = uidText.ToString();
                 origas.Add(info);
             }
             if (origas.Count == 0)
@@ -228,21 +228,21 @@ namespace O2cmd
                 return false;
             }
             Console.WriteLine("");
-            int c=0;
+            int column=0;
             foreach (byte b in ret)
             {
                 // Each row starts with the address of its first byte in three hex digits. Bytes
                 // are grouped by four and wrap every 16. For example, address 0x10 with 20 bytes
                 // prints row 0x010 with 16 bytes, then row 0x020 with 4.
-                if (c == 0) Console.Write( string.Format("0x{0:X3} ", saddr));
+                if (column == 0) Console.Write( string.Format("0x{0:X3} ", saddr));
                 Console.Write(string.Format("{0:X2}", b));
                 saddr++;
-                c++;
-                if ((c & 3) == 0) Console.Write(" ");
-                if (c == 16)
+                column++;
+                if ((column & 3) == 0) Console.Write(" ");
+                if (column == 16)
                 {
                     Console.WriteLine("");
-                    c = 0;
+                    column = 0;
                 }
             }
             Console.WriteLine("");
@@ -607,7 +607,7 @@ namespace O2cmd
                 Console.WriteLine("ERROR: not an ORIGA2 device selected");
                 return false;
             }
-            double ALLCYCLE = 0;
+            double allCycle = 0;
             Console.WriteLine("");
             Console.Write(" - ODC read:             ");
             cr = new CommandRecord();
@@ -616,7 +616,7 @@ namespace O2cmd
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
             double cyc = Util.Convert4BytesDouble(ans.data, 0);
-            ALLCYCLE += cyc;
+            allCycle += cyc;
             Console.WriteLine(string.Format("{0:F1} ms", cyc));
             Console.WriteLine(" - certificate:          " + Util.ByteArrayToHex(ans.data, ans.data.Length, 4));
 
@@ -627,10 +627,10 @@ namespace O2cmd
             ans = com.ExecuteCommand(cr);
             if (IsErrorAnswer(ans)) return false;
             cyc = Util.Convert4BytesDouble(ans.data, 0);
-            ALLCYCLE += cyc;
+            allCycle += cyc;
             Console.WriteLine(string.Format("{0:F1} ms", cyc));
             Console.WriteLine(" - Verify Certificate:          " + ((ans.data[4] == 1) ? "success" : "failed"));
-            Console.WriteLine(string.Format(" total cycle time:       {0:F1} ms", ALLCYCLE));
+            Console.WriteLine(string.Format(" total cycle time:       {0:F1} ms", allCycle));
             return true;
         }
 
@@ -924,7 +924,7 @@ namespace O2cmd
             const byte coeff_a_193 = 5;
             // order_193 maps to 7 and coeff_sqrt_b_193 to 6, so the order of these constants does
             // not follow their code values.
-            const byte orderk_193 = 7;
+            const byte order_193 = 7;
             const byte coeff_sqrt_b_193 = 6;
             byte code = unknownParam;
             bool success = true;
@@ -994,7 +994,7 @@ namespace O2cmd
                         break;
                     case "order_193":
                         if ((!isOriga2) || (keyBitSize != 193)) invalidData = true;
-                        else code = orderk_193;
+                        else code = order_193;
                         break;
                     default:
                         invalidData = true;
@@ -1076,32 +1076,32 @@ namespace O2cmd
                         int keyLen = (inLen + 7) / 8;
                         if (keyLen != 0)
                         {
-                            byte[] kk = new byte[keyLen];
+                            byte[] keyData = new byte[keyLen];
                             for (int b = 0; b < keyLen; b++)
                             {
                                 int bb = 0;
                                 try
                                 {
                                     bb = int.Parse(value.Substring(2 * b, 2), System.Globalization.NumberStyles.HexNumber);
-                                    kk[b] = (byte)bb;
+                                    keyData[b] = (byte)bb;
                                 }
                                 catch (Exception)
                                 {
                                     // A bad hex pair stores a null key with bit size 0 under its
                                     // ID.
                                     inLen = 0;
-                                    kk = null;
+                                    keyData = null;
                                     break;
                                 }
                             }
                             if (paramID == "KEY1")
                             {
-                                publicKeyOrigaI = kk;
+                                publicKeyOrigaI = keyData;
                                 orgI_bits = inLen;
                             }
                             else if (paramID == "KEY2")
                             {
-                                publicKeyOrigaII = kk;
+                                publicKeyOrigaII = keyData;
                                 orgII_bits = inLen;
                             }
                         }
