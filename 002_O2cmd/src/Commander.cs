@@ -325,7 +325,7 @@ namespace O2cmd
             // The two answer bytes are read as a signed 16-bit count of tenths of a degree. So
             // 0x00FA prints 25.0°C and 0xFF9C prints -10.0°C.
             short temp = (short)Util.ConvertBytes(ret.data,2, 1);
-            double ctemp = ((double)temp)/10.0;
+            double ctemp = temp/10.0;
             Console.WriteLine( string.Format( "{0:F1}°C / 0x{1:X4}",ctemp,temp));
             return true;
         }
