@@ -47,7 +47,6 @@ namespace O2cmd
             // raising it.
             Communicator.DefaultTimeout = 1000;
             origas = new List<OrigaInfo>();
-            origas.Clear();
         }
 
         /// <summary>
@@ -366,7 +365,6 @@ namespace O2cmd
             double allCycle = 0;
             double cycle;
             Console.Write(" - send public key:      ");
-            cr = new CommandRecord();
             cr = new CommandRecord();
             cr.code = CommandRecord.CommandCode.getPublicKey;
             // The byte count comes from the bit count rounded up, e.g. 163 bits gives 21 bytes.
