@@ -105,9 +105,8 @@ namespace O2cmd
                 return true;
             }
 
-            // Arguments are vendor ID, product ID and interface number, in OC_Open's order. 0 is
-            // OC_SUCCESS.
-            if (OCommDll.OC_Open(1600, 50, 2) == 0)
+            // Arguments are vendor ID, product ID and interface number, in OC_Open's order.
+            if (OCommDll.OC_Open(1600, 50, 2) == OCommDll.OC_SUCCESS)
             {
                 Trace.WriteLine("OPEN : success", ToString());
                 _connected = true;
@@ -157,7 +156,7 @@ namespace O2cmd
                 cr.code = CommandRecord.CommandCode.selectOriga;
                 cr.data = new byte[] { (byte)index };
                 CommandRecord answer = ExecuteCommand(cr);
-                if (answer.result == 0)
+                if (answer.result == OCommDll.OC_SUCCESS)
                 {
                     lastIndex = index;
                     result = true;
@@ -186,7 +185,7 @@ namespace O2cmd
                     cr.DataLength = 0;
                     _writeCommand(cr);
                     cr.state = CommandRecord.CommandState.ready;
-                    cr.result = 0;
+                    cr.result = OCommDll.OC_SUCCESS;
                     cr.RawData = null;
                     cr.data = null;
                     break;
@@ -227,11 +226,11 @@ namespace O2cmd
 
                     if (len < 3)
                     {
-                        cr.result = 2;
+                        cr.result = OCommDll.OC_RD_ERROR;
                         break;
                     }
 
-                    cr.result = 0;
+                    cr.result = OCommDll.OC_SUCCESS;
                     cr.sendOnly = false;
                     cr.code = (CommandRecord.CommandCode)cr.RawData[2];
 
@@ -361,38 +360,38 @@ namespace O2cmd
 
             switch (code)
             {
-                case 0:
+                case OCommDll.OC_SUCCESS:
                     text = "success"; break;
 
-                case 1:
+                case OCommDll.OC_NODEVICE:
                     text = "no device connected (1)";
                     break;
 
-                case 2:
+                case OCommDll.OC_RD_ERROR:
                     text = "read error (2)";
                     break;
 
-                case 3:
+                case OCommDll.OC_WR_ERROR:
                     text = "write error (3)";
                     break;
 
-                case 4:
+                case OCommDll.OC_OPEN_ERROR:
                     text = "open error (4)";
                     break;
 
-                case 48:
+                case OCommDll.OC_WRONG_ANSWER:
                     text = "unexpected command code in the answer (" + code +  ")";
                     break;
 
-                case 33:
+                case OCommDll.OC_BUSY:
                     text = "data not written (" + code + ")";
                     break;
 
-                case 18:
+                case OCommDll.OC_RD_PART:
                     text = "not all bytes read (" + code + ")";
                     break;
 
-                case 17:
+                case OCommDll.OC_EMPTY:
                     text = "data not read (" + code + ")";
                     break;
 
@@ -444,7 +443,7 @@ namespace O2cmd
             CommandRecord cr1 = _readNVM(cr);
 
             // failed?
-            if (cr1.result != 0 || cr1.data == null)
+            if (cr1.result != OCommDll.OC_SUCCESS || cr1.data == null)
                 return result;
 
             // second protected area if not origa2
@@ -461,7 +460,7 @@ namespace O2cmd
                 cr2 = _readNVM(cr);
 
                 // failed?
-                if (cr2.result != 0 || cr2.data == null)
+                if (cr2.result != OCommDll.OC_SUCCESS || cr2.data == null)
                     return result;
             }
 
@@ -534,7 +533,7 @@ namespace O2cmd
             sendCr.callback = callback;
             if (!_writeCommand(sendCr))
             {
-                cr.result = 0x03;
+                cr.result = OCommDll.OC_WR_ERROR;
                 cr.data = null;
                 cr.state = CommandRecord.CommandState.ready;
 
@@ -544,7 +543,7 @@ namespace O2cmd
             bool finish = false;
             DateTime start = System.DateTime.Now;
 
-            cr.result = 0x12;
+            cr.result = OCommDll.OC_RD_PART;
             cr.data = null;
             cr.RawData = null;
 
@@ -594,14 +593,14 @@ namespace O2cmd
                         }
 
                         address += readCr.RawData[6];
-                        readCr.result = 0;
+                        readCr.result = OCommDll.OC_SUCCESS;
 
                         callback(readCr);
                     }
                     else if (readCr.RawData[2] == 0x51)
                     {
                         finish = true;
-                        cr.result = 0;
+                        cr.result = OCommDll.OC_SUCCESS;
                         cr.data = new byte[address];
                         Array.Copy(read, cr.address, cr.data, 0, address);
                         cr.RawData = readCr.RawData;
@@ -612,14 +611,14 @@ namespace O2cmd
                             readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData, (byte)CommandRecord.CommandCode.readNVM));
                         Console.WriteLine(string.Format("ERROR: unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed",
                             readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData, (byte)CommandRecord.CommandCode.readNVM));
-                        readCr.result = 2;
+                        readCr.result = OCommDll.OC_RD_ERROR;
                         callback(readCr);
                     }
                 }
 
                 if (System.DateTime.Now.Subtract(start).TotalMilliseconds > DefaultTimeout)
                 {
-                    cr.result = 2;
+                    cr.result = OCommDll.OC_RD_ERROR;
                     break;
                 }
             }
@@ -671,7 +670,7 @@ namespace O2cmd
                 sendCr.callback = cr.callback;
                 if (!_writeCommand(sendCr))
                 {
-                    cr.result = 0x03;
+                    cr.result = OCommDll.OC_WR_ERROR;
                     cr.data = null;
                     cr.state = CommandRecord.CommandState.ready;
 
@@ -716,7 +715,7 @@ namespace O2cmd
                         {
                             if (ret < 8)
                             {
-                                readCr.result = 2;
+                                readCr.result = OCommDll.OC_RD_ERROR;
                                 cr.callback(readCr);
                                 continue;
                             }
@@ -765,7 +764,7 @@ namespace O2cmd
                                     "unexpected command 0x{0:X2}. Only  0x{1:X2} and 0x{2:X2} are allowed",
                                     readCr.RawData[2], (byte)CommandRecord.CommandCode.nvmData,
                                     (byte)CommandRecord.CommandCode.readNVM));
-                            readCr.result = 2;
+                            readCr.result = OCommDll.OC_RD_ERROR;
                         }
                     }
 
@@ -787,12 +786,12 @@ namespace O2cmd
                     {
                         if (bytesReceived == 0)
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.data = null;
                         }
                         else if (bytesReceived < 0x08)
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.data = null;
                         }
                         else
@@ -804,13 +803,13 @@ namespace O2cmd
                                 cr.data[i] = read[cr.address + i];
                             }
 
-                            cr.result = 0;
+                            cr.result = OCommDll.OC_SUCCESS;
                         }
                     }
                     else
                     {
                         cr.data = null;
-                        cr.result = 2;
+                        cr.result = OCommDll.OC_RD_ERROR;
                     }
                 }
 
@@ -898,7 +897,7 @@ namespace O2cmd
                     {
                         System.Console.WriteLine(string.Format("WRITE NVM ERROR at 0x{0:X4}",
                             (cr.address + offset)));
-                        cr.result = 0x03;
+                        cr.result = OCommDll.OC_WR_ERROR;
                         break;
                     }
                 }
@@ -923,12 +922,12 @@ namespace O2cmd
                             // ms per chunk.
                             if ((l >= 0x07) && (answer.RawData[2] == (byte)answer.code))
                             {
-                                cr.result = 0;
+                                cr.result = OCommDll.OC_SUCCESS;
                                 _logInfo("WRITE NVM FINISHED");
                             }
                             else if (IsErrorAnswer(answer.RawData))
                             {
-                                cr.result = 0;
+                                cr.result = OCommDll.OC_SUCCESS;
                                 cr.code = CommandRecord.CommandCode.error;
                                 cr.data = new byte[] { answer.RawData[4] };
                             }
@@ -938,20 +937,20 @@ namespace O2cmd
                                     answer.RawData[2], l, (byte)answer.code));
                                 System.Console.WriteLine(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
                                     answer.RawData[2], l, (byte)answer.code));
-                                cr.result = 0x03;
+                                cr.result = OCommDll.OC_WR_ERROR;
                             }
                             else
                             {
 
                                 _logInfo("read timeout / no answer");
-                                cr.result = 0x03;
+                                cr.result = OCommDll.OC_WR_ERROR;
                             }
                         }
                     }
                     else if (!mis)
                     {
                         Trace.WriteLine("WRITE NVM ERROR");
-                        cr.result = 0x03;
+                        cr.result = OCommDll.OC_WR_ERROR;
                         finish = false;
                     }
                 }
@@ -964,7 +963,7 @@ namespace O2cmd
                 {
                     // Resyncs used up: the write failed.
                     if (mis)
-                        cr.result = 0x03;
+                        cr.result = OCommDll.OC_WR_ERROR;
                     mis = false;
                 }
 
@@ -1314,7 +1313,7 @@ namespace O2cmd
                 {
                     if (cr.sendOnly)
                     {
-                        cr.result = 0;
+                        cr.result = OCommDll.OC_SUCCESS;
                         cr.RawData = null;
                         cr.state = CommandRecord.CommandState.ready;
                     }
@@ -1329,14 +1328,14 @@ namespace O2cmd
                             retry = false;
                             if (--count <= 0)
                             {
-                                cr.result = 2;
+                                cr.result = OCommDll.OC_RD_ERROR;
                                 cr.data = null;
                                 retry = true;
                             }
                         }
                         else if (len < 5 && !(len == 4 && rlen == 0))
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.RawData = null;
                         }
                         else
@@ -1361,23 +1360,23 @@ namespace O2cmd
                                 if (IsErrorAnswer(cr.RawData))
                                 {
                                     len = cr.RawData[3];
-                                    cr.result = 0;
+                                    cr.result = OCommDll.OC_SUCCESS;
                                     cr.code = CommandRecord.CommandCode.error;
                                 }
                                 else if (cr.RawData[2] == (byte)cr.code)
                                 {
                                     if (rlen == len)
                                     {
-                                        cr.result = 0;
+                                        cr.result = OCommDll.OC_SUCCESS;
                                     }
                                     else
                                     {
-                                        cr.result = 48;
+                                        cr.result = OCommDll.OC_WRONG_ANSWER;
                                     }
                                 }
                                 else
                                 {
-                                    cr.result = 48;
+                                    cr.result = OCommDll.OC_WRONG_ANSWER;
                                 }
                                 cr.data = new byte[len];
 
@@ -1388,7 +1387,7 @@ namespace O2cmd
                             }
                             else
                             {
-                                cr.result = 0;
+                                cr.result = OCommDll.OC_SUCCESS;
                                 cr.data = null;
                             }
                         }
@@ -1396,7 +1395,7 @@ namespace O2cmd
                 }
                 else
                 {
-                    cr.result = 3;
+                    cr.result = OCommDll.OC_WR_ERROR;
                 }
 
             } while (!retry);
@@ -1423,7 +1422,7 @@ namespace O2cmd
                 {
                     if (cr.sendOnly)
                     {
-                        cr.result = 0;
+                        cr.result = OCommDll.OC_SUCCESS;
                         cr.RawData = null;
                         cr.state = CommandRecord.CommandState.ready;
                         return;
@@ -1440,14 +1439,14 @@ namespace O2cmd
                         {
                             if (count <= 0)
                             {
-                                cr.result = 2;
+                                cr.result = OCommDll.OC_RD_ERROR;
                                 cr.data = null;
                                 return;
                             }
                         }
                         else if (len < 5)
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.data = null;
                             return;
                         }
@@ -1459,11 +1458,11 @@ namespace O2cmd
                             }
                             if (cr.RawData[2] == (byte)cr.code)
                             {
-                                cr.result = 0;
+                                cr.result = OCommDll.OC_SUCCESS;
                             }
                             else
                             {
-                                cr.result = 48;
+                                cr.result = OCommDll.OC_WRONG_ANSWER;
                             }
                             len = cr.RawData[3];
                             cr.data = new byte[len];
@@ -1478,7 +1477,7 @@ namespace O2cmd
                 }
                 else
                 {
-                    cr.result = 3;
+                    cr.result = OCommDll.OC_WR_ERROR;
                 }
             }
         }
@@ -1502,7 +1501,7 @@ namespace O2cmd
                 {
                     if (cr.sendOnly)
                     {
-                        cr.result = 0;
+                        cr.result = OCommDll.OC_SUCCESS;
                         cr.RawData = null;
                         cr.state = CommandRecord.CommandState.ready;
                         return;
@@ -1517,14 +1516,14 @@ namespace O2cmd
                         {
                             if (count <= 0)
                             {
-                                cr.result = 2;
+                                cr.result = OCommDll.OC_RD_ERROR;
                                 cr.data = null;
                                 return;
                             }
                         }
                         else if (len < 5)
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.data = null;
                             return;
                         }
@@ -1536,11 +1535,11 @@ namespace O2cmd
                             }
                             if (cr.RawData[2] == (byte)cr.code)
                             {
-                                cr.result = 0;
+                                cr.result = OCommDll.OC_SUCCESS;
                             }
                             else
                             {
-                                cr.result = 48;
+                                cr.result = OCommDll.OC_WRONG_ANSWER;
                             }
                             len = cr.RawData[3];
                             cr.data = new byte[len];
@@ -1555,7 +1554,7 @@ namespace O2cmd
                 }
                 else
                 {
-                    cr.result = 3;
+                    cr.result = OCommDll.OC_WR_ERROR;
                     return;
                 }
             }
@@ -1587,14 +1586,14 @@ namespace O2cmd
                     {
                         if (count <= 0)
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.data = null;
                             return;
                         }
                     }
                     else if (len < 4)
                     {
-                        cr.result = 2;
+                        cr.result = OCommDll.OC_RD_ERROR;
                         cr.data = null;
                         return;
                     }
@@ -1609,19 +1608,19 @@ namespace O2cmd
                         }
                         if (cr.RawData[2] == (byte)cr.code)
                         {
-                            cr.result = 0;
+                            cr.result = OCommDll.OC_SUCCESS;
                             return;
                         }
                         else
                         {
-                            cr.result = 48;
+                            cr.result = OCommDll.OC_WRONG_ANSWER;
                             return;
                         }
                     }
                 }
                 else
                 {
-                    cr.result = 3;
+                    cr.result = OCommDll.OC_WR_ERROR;
                     return;
                 }
             }
@@ -1652,14 +1651,14 @@ namespace O2cmd
                     {
                         if (count <= 0)
                         {
-                            cr.result = 2;
+                            cr.result = OCommDll.OC_RD_ERROR;
                             cr.data = null;
                             return;
                         }
                     }
                     else if (len < 6)
                     {
-                        cr.result = 2;
+                        cr.result = OCommDll.OC_RD_ERROR;
                         cr.data = null;
                         return;
                     }
@@ -1675,19 +1674,19 @@ namespace O2cmd
                         {
                             cr.data = new byte[] { cr.RawData[4] };
 
-                            cr.result = 0;
+                            cr.result = OCommDll.OC_SUCCESS;
                             return;
                         }
                         else
                         {
-                            cr.result = 48;
+                            cr.result = OCommDll.OC_WRONG_ANSWER;
                             return;
                         }
                     }
                 }
                 else
                 {
-                    cr.result = 3;
+                    cr.result = OCommDll.OC_WR_ERROR;
                     return;
                 }
             }
@@ -1698,7 +1697,7 @@ namespace O2cmd
         /// </summary>
         private void Executetbd(CommandRecord cr)
         {
-            cr.result = 48;
+            cr.result = OCommDll.OC_WRONG_ANSWER;
         }
 
         /// <summary>
@@ -1707,7 +1706,7 @@ namespace O2cmd
         public bool IsErrorAnswer(CommandRecord cr)
         {
             // error through communcation
-            if (cr.result != 0)
+            if (cr.result != OCommDll.OC_SUCCESS)
                 Console.WriteLine("ERROR: " + ErrorText(cr.result));
 
             // logical error
