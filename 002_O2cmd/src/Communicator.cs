@@ -597,7 +597,7 @@ namespace O2cmd
 
                         callback(readCr);
                     }
-                    else if (readCr.RawData[2] == 0x51)
+                    else if (readCr.RawData[2] == (byte)CommandRecord.CommandCode.readNVM)
                     {
                         finish = true;
                         cr.result = OCommDll.OC_SUCCESS;
@@ -748,7 +748,7 @@ namespace O2cmd
 
                             bytesReceived += readCr.RawData[6];
                         }
-                        else if (readCr.RawData[2] == 0x51)
+                        else if (readCr.RawData[2] == (byte)CommandRecord.CommandCode.readNVM)
                         {
                             finish = true;
                         }
@@ -850,7 +850,7 @@ namespace O2cmd
 
                 while (offset < cr.data.Length)
                 {
-                    int length = Math.Min(cr.data.Length - offset, 0x38);
+                    int length = Math.Min(cr.data.Length - offset, OCommDll.MAX_EXTENDED_PACKET_DATA_LENGTH);
 
                     // send WRITE command with at most 56 bytes of data
                     CommandRecord sendCr = new CommandRecord();
@@ -881,7 +881,7 @@ namespace O2cmd
 
                         // A chunk counts as written only when the reply has at least 7 bytes and
                         // command 0x53. The first chunk without one ends the pass.
-                        if (l >= 0x07 && buffer[2] == 0x53)
+                        if (l >= 0x07 && buffer[2] == (byte)CommandRecord.CommandCode.nvmData)
                         {
                             offset += length;
                             finish = true;
@@ -1186,7 +1186,7 @@ namespace O2cmd
         /// </summary>
         private bool IsErrorAnswer(byte[] data)
         {
-            if (data[2] == 0x88 && data[1] <= data.Length)
+            if (data[2] == (byte)CommandRecord.CommandCode.error && data[1] <= data.Length)
             {
                 return true;
             }
@@ -1260,7 +1260,7 @@ namespace O2cmd
                 // reply 00 00 FF ... sends 2.
                 buf[0] = 0x00;
                 buf[1] = 0x06;
-                buf[2] = 0x84;
+                buf[2] = (byte)CommandRecord.CommandCode.syncFrame;
                 buf[3] = 0x01;
 
                 // get first found 0xFF position, as it can only be in the begining of the response,
@@ -1710,7 +1710,7 @@ namespace O2cmd
                 Console.WriteLine("ERROR: " + ErrorText(cr.result));
 
             // logical error
-            else if ((int)cr.code == 0x88)
+            else if (cr.code == CommandRecord.CommandCode.error)
                 Console.WriteLine("ERROR: " + cr.ErroText());
             else
                 return false;
