@@ -422,15 +422,15 @@ namespace O2cmd
 
         /// <summary>
         /// address indexes the unprotected area followed directly by the protected one, which is
-        /// read only when o2 is false. Example: with 200 unprotected and 100 protected bytes,
-        /// address 150 and len 100 return bytes 150..199 of the first area, then 0..49 of the
-        /// second.
+        /// read only when isOriga2 is false. Example: with 200 unprotected and 100 protected
+        /// bytes, address 150 and len 100 return bytes 150..199 of the first area, then 0..49 of
+        /// the second.
         /// </summary>
-        public byte[] ReadNVM(bool o2, uint address, uint len)
+        public byte[] ReadNVM(bool isOriga2, uint address, uint len)
         {
             byte[] result = null;
 
-            _logInfo(string.Format("READ {2} NVM 0x{0:X4} - 0x{1:X4}", address, address + len -1, (o2 ? "ORIGA2" : "ORIGA ")));
+            _logInfo(string.Format("READ {2} NVM 0x{0:X4} - 0x{1:X4}", address, address + len -1, (isOriga2 ? "ORIGA2" : "ORIGA ")));
 
             CommandRecord cr = new CommandRecord();
             cr.data = null;
@@ -448,7 +448,7 @@ namespace O2cmd
 
             // second protected area if not origa2
             CommandRecord cr2 = null;
-            if (!o2)
+            if (!isOriga2)
             {
                 cr = new CommandRecord();
                 cr.data = null;
@@ -478,23 +478,23 @@ namespace O2cmd
             if (address + len > total)
                 len = (uint)total - address;
 
-            byte[] extenedresult = new byte[(int)len];
+            byte[] extendedResult = new byte[(int)len];
 
             // add unprotected area to result array
 
             int j = 0;
             while ((address < cr1.data.Length) && (j < len))
             {
-                extenedresult[j++] = cr1.data[address++];
+                extendedResult[j++] = cr1.data[address++];
             }
 
             // add protected area to result array
-            if (!o2 && j < len)
+            if (!isOriga2 && j < len)
             {
                 address -= (uint)cr1.data.Length;
                 while (address < cr2.data.Length && j < len)
                 {
-                    extenedresult[j++] = cr2.data[address++];
+                    extendedResult[j++] = cr2.data[address++];
                 }
 
             }
@@ -504,7 +504,7 @@ namespace O2cmd
             j = 0;
             for (; j < result.Length; j++)
             {
-                result[j] = extenedresult[j];
+                result[j] = extendedResult[j];
             }
 
             return result;
@@ -640,7 +640,7 @@ namespace O2cmd
             byte[] read;
             int i;
             byte area = 0;
-            Boolean mis = false;
+            Boolean misaligned = false;
             int tries = 3;
 
             switch (cr.code)
@@ -705,10 +705,10 @@ namespace O2cmd
                     if (ret > 0)
                     {
                         // not misaligned, check badly flash
-                        mis = IsMisaligned(readCr.RawData, false);
+                        misaligned = IsMisaligned(readCr.RawData, false);
                         // A garbled frame stops collecting at once; the resync and resend follow
                         // after the loop.
-                        if (mis)
+                        if (misaligned)
                             break;
 
                         if (readCr.RawData[2] == (byte)CommandRecord.CommandCode.nvmData)
@@ -774,13 +774,13 @@ namespace O2cmd
                     }
                 }
 
-                if (mis && tries >= 0)
+                if (misaligned && tries >= 0)
                 {
                     MisalignmentHandled(readCr);
                 }
                 else
                 {
-                    mis = false;
+                    misaligned = false;
 
                     if (finish)
                     {
@@ -813,7 +813,7 @@ namespace O2cmd
                     }
                 }
 
-            } while (mis);
+            } while (misaligned);
 
             // readUnprotectedNVMMAC_GUI (area 2) is reported back as readProtectedNVM_GUI.
             cr.code = area == 0 ? CommandRecord.CommandCode.readUnprotectedNVM_GUI : CommandRecord.CommandCode.readProtectedNVM_GUI;
@@ -832,10 +832,10 @@ namespace O2cmd
         private CommandRecord _writeNVM(CommandRecord cr)
         {
             byte[] buffer = new byte[64];
-            int l;
+            int received;
             int offset = 0;
             bool finish = false;
-            bool mis = false;
+            bool misaligned = false;
             CommandRecord answer = null;
 
             int tries = 3;
@@ -870,18 +870,18 @@ namespace O2cmd
                     if (_writeCommand(sendCr, (uint)(cr.address + offset)))
                     {
                         // read DATA_REPLY
-                        l = _readAnswer(0x40, buffer, 1000);
+                        received = _readAnswer(0x40, buffer, 1000);
                         // The reply, not the sent chunk, is what a resync looks at.
                         sendCr.RawData = buffer;
 
                         // Chunk replies have no offset field, hence noOffset.
-                        mis = IsMisaligned(buffer, true);
-                        if (mis)
+                        misaligned = IsMisaligned(buffer, true);
+                        if (misaligned)
                             break;
 
                         // A chunk counts as written only when the reply has at least 7 bytes and
                         // command 0x53. The first chunk without one ends the pass.
-                        if (l >= 0x07 && buffer[2] == (byte)CommandRecord.CommandCode.nvmData)
+                        if (received >= 0x07 && buffer[2] == (byte)CommandRecord.CommandCode.nvmData)
                         {
                             offset += length;
                             finish = true;
@@ -913,14 +913,14 @@ namespace O2cmd
                     {
                         answer.RawData = new byte[0x40];
                         // read write result
-                        l = _readAnswer(0x40, answer.RawData, 2000);
+                        received = _readAnswer(0x40, answer.RawData, 2000);
                         
-                        mis = IsMisaligned(answer.RawData, false);
-                        if (!mis)
+                        misaligned = IsMisaligned(answer.RawData, false);
+                        if (!misaligned)
                         {
                             // The final reply must echo cr.code. Its wait is 2000 ms, against 1000
                             // ms per chunk.
-                            if ((l >= 0x07) && (answer.RawData[2] == (byte)answer.code))
+                            if ((received >= 0x07) && (answer.RawData[2] == (byte)answer.code))
                             {
                                 cr.result = OCommDll.OC_SUCCESS;
                                 _logInfo("WRITE NVM FINISHED");
@@ -931,12 +931,12 @@ namespace O2cmd
                                 cr.code = CommandRecord.CommandCode.error;
                                 cr.data = new byte[] { answer.RawData[4] };
                             }
-                            else if (l > 0)
+                            else if (received > 0)
                             {
                                 _logInfo(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
-                                    answer.RawData[2], l, (byte)answer.code));
+                                    answer.RawData[2], received, (byte)answer.code));
                                 System.Console.WriteLine(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
-                                    answer.RawData[2], l, (byte)answer.code));
+                                    answer.RawData[2], received, (byte)answer.code));
                                 cr.result = OCommDll.OC_WR_ERROR;
                             }
                             else
@@ -947,7 +947,7 @@ namespace O2cmd
                             }
                         }
                     }
-                    else if (!mis)
+                    else if (!misaligned)
                     {
                         Trace.WriteLine("WRITE NVM ERROR");
                         cr.result = OCommDll.OC_WR_ERROR;
@@ -955,20 +955,20 @@ namespace O2cmd
                     }
                 }
 
-                if (mis && tries >= 0)
+                if (misaligned && tries >= 0)
                 {
                     MisalignmentHandled(answer);
                 }
                 else
                 {
                     // Resyncs used up: the write failed.
-                    if (mis)
+                    if (misaligned)
                         cr.result = OCommDll.OC_WR_ERROR;
-                    mis = false;
+                    misaligned = false;
                 }
 
 
-            } while (mis);
+            } while (misaligned);
 
             return cr;
         }
@@ -1061,10 +1061,10 @@ namespace O2cmd
         /// </summary>
         private void logError(byte[] answer)
         {
-            int CC = answer[4];
+            int errorCode = answer[4];
             CommandRecord.CommandCode cmd = (CommandRecord.CommandCode)answer[5];
 
-            switch (CC)
+            switch (errorCode)
             {
                 case 0xFF:
                     Console.WriteLine("ERROR: generic error occurred by " + cmd.ToString(), MessageType.error);
@@ -1213,7 +1213,7 @@ namespace O2cmd
                 Length = DL + 5 + 3;
             }
 
-            bool mis = true;
+            bool misaligned = true;
 
             if (CL >= 5 && CL <= 64 && CL == Length)
             {
@@ -1226,11 +1226,11 @@ namespace O2cmd
 
                 if (data[Length - 1] == crc)
                 {
-                    mis = false;
+                    misaligned = false;
                 }
             }
 
-            return mis;
+            return misaligned;
         }
         
         /// <summary>
@@ -1247,9 +1247,9 @@ namespace O2cmd
             
             // nvmData chunk replies carry no offset field, so they are checked with the short
             // layout.
-            bool mis = IsMisaligned(cr.RawData, cr.code == CommandRecord.CommandCode.nvmData);
+            bool misaligned = IsMisaligned(cr.RawData, cr.code == CommandRecord.CommandCode.nvmData);
             
-            if (mis)
+            if (misaligned)
             {
                 // misalignment detected => sent RESYNC and ignore data
 
@@ -1276,7 +1276,7 @@ namespace O2cmd
                 _readAnswer(0x40, buf, 100);
             }
 
-            return mis;
+            return misaligned;
         }
 
         private CommandRecord Execute(CommandRecord cr, int slen, int rlen)
