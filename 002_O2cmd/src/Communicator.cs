@@ -1204,12 +1204,12 @@ namespace O2cmd
         /// </summary>
         private bool IsMisaligned(byte[] data, bool noOffset)
         {
-            int CL = (int)data[1];
-            int DL = (int)data[3];
+            int CL = data[1];
+            int DL = data[3];
             int Length = DL + 5;
             if (!noOffset && CommandRecord.WithOffset(data[2]))
             {
-                DL = (int)data[6];
+                DL = data[6];
                 Length = DL + 5 + 3;
             }
 
