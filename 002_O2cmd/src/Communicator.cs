@@ -44,23 +44,23 @@ namespace O2cmd
             // Import dlls functions
 
             // Open the USB device with vendor and Product ID and Interface number
-            [DllImport("OCommDLL.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            [DllImport("OCommDLL.dll", CharSet = CharSet.Unicode)]
             public static extern UInt32 OC_Open(ushort vid, ushort pid, ushort ifNumber);
 
             // This function close the USB device which has be opened by OC_Open
-            [DllImport("OCommDLL.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            [DllImport("OCommDLL.dll", CharSet = CharSet.Unicode)]
             public static extern UInt32 OC_Close();
 
             // Read length bytes from USB device and store to data
-            [DllImport("OCommDLL.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            [DllImport("OCommDLL.dll", CharSet = CharSet.Unicode)]
             public static extern UInt32 OC_Read(UInt16 length, byte[] s);
 
             // Write length bytes in data to USB device
-            [DllImport("OCommDLL.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            [DllImport("OCommDLL.dll", CharSet = CharSet.Unicode)]
             public static extern UInt32 OC_Write(UInt16 length, byte[] s);
 
             // Set some mode of operation. For example Simulation mode (OC_SIMULATE)
-            [DllImport("OCommDLL.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            [DllImport("OCommDLL.dll", CharSet = CharSet.Unicode)]
             public static extern void OC_Set(UInt32 flag);
         }
 
@@ -93,7 +93,7 @@ namespace O2cmd
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("ERROR: cannot load the communication DLL \"OCommDLL.dll\"!" + "\n" + ex.Message + "\n------ Please check your environment!");
+                Trace.WriteLine("ERROR: cannot load the communication DLL \"OCommDLL.dll\"!" + "\n" + ex.Message + "\n------ Please check your environment!");
                 return false;
             }
 
@@ -541,7 +541,7 @@ namespace O2cmd
             }
 
             bool finish = false;
-            DateTime start = System.DateTime.Now;
+            DateTime start = DateTime.Now;
 
             cr.result = OCommDll.OC_RD_PART;
             cr.data = null;
@@ -567,7 +567,7 @@ namespace O2cmd
                             continue;
                         }
 
-                        start = System.DateTime.Now;
+                        start = DateTime.Now;
 
                         uint addrOffset = Util.ConvertBytes(readCr.RawData, 3, 3);
 
@@ -616,7 +616,7 @@ namespace O2cmd
                     }
                 }
 
-                if (System.DateTime.Now.Subtract(start).TotalMilliseconds > DefaultTimeout)
+                if (DateTime.Now.Subtract(start).TotalMilliseconds > DefaultTimeout)
                 {
                     cr.result = OCommDll.OC_RD_ERROR;
                     break;
@@ -895,7 +895,7 @@ namespace O2cmd
                     // at least 600 ms.
                     if (!finish)
                     {
-                        System.Console.WriteLine(string.Format("WRITE NVM ERROR at 0x{0:X4}",
+                        Console.WriteLine(string.Format("WRITE NVM ERROR at 0x{0:X4}",
                             (cr.address + offset)));
                         cr.result = OCommDll.OC_WR_ERROR;
                         break;
@@ -935,7 +935,7 @@ namespace O2cmd
                             {
                                 _logInfo(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
                                     answer.RawData[2], received, (byte)answer.code));
-                                System.Console.WriteLine(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
+                                Console.WriteLine(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}",
                                     answer.RawData[2], received, (byte)answer.code));
                                 cr.result = OCommDll.OC_WR_ERROR;
                             }
