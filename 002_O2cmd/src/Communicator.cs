@@ -520,7 +520,7 @@ namespace O2cmd
             int bytesRead = 0;
             int ret;
             byte[] read = new byte[0x400];
-            int address = 0;
+            int bytesReceived = 0;
             byte area = cr.data[0];
 
             cr.address = 0;
@@ -592,7 +592,7 @@ namespace O2cmd
                             }
                         }
 
-                        address += readCr.RawData[6];
+                        bytesReceived += readCr.RawData[6];
                         readCr.result = OCommDll.OC_SUCCESS;
 
                         callback(readCr);
@@ -601,8 +601,8 @@ namespace O2cmd
                     {
                         finish = true;
                         cr.result = OCommDll.OC_SUCCESS;
-                        cr.data = new byte[address];
-                        Array.Copy(read, cr.address, cr.data, 0, address);
+                        cr.data = new byte[bytesReceived];
+                        Array.Copy(read, cr.address, cr.data, 0, bytesReceived);
                         cr.RawData = readCr.RawData;
                     }
                     else
