@@ -840,7 +840,7 @@ namespace O2cmd
         /// </summary>
         private bool IsErrorAnswer(CommandRecord ans)
         {
-            if ( ans.result!=0)
+            if ( ans.result!=Communicator.OCommDll.OC_SUCCESS)
             {
                 Console.WriteLine("ERROR: " + com.ErrorText(ans.result));
                 return true;
