@@ -353,23 +353,23 @@ namespace Origa2
         /// <returns></returns>
         public string GetResult()
         {
-            string cat = null;
+            string text = null;
 
             // Unlisted codes, -1 included, are shown with their number instead of being dropped.
             switch (result)
             {
-                case 0: cat = "success"; break;
-                case 1: cat = "no device connected"; break;
-                case 2: cat = "read error"; break;
-                case 3: cat = "write error"; break;
-                case 4: cat = "open error"; break;
-                case 17: cat = "no data read (empty)"; break;
-                case 18: cat = "not all bytes read"; break;
-                case 33: cat = "no data written (full)"; break;
-                case 48: cat = "unexpected command code in the answer"; break;
-                default: cat = string.Format("unknown({0})", result); break;
+                case 0: text = "success"; break;
+                case 1: text = "no device connected"; break;
+                case 2: text = "read error"; break;
+                case 3: text = "write error"; break;
+                case 4: text = "open error"; break;
+                case 17: text = "no data read (empty)"; break;
+                case 18: text = "not all bytes read"; break;
+                case 33: text = "no data written (full)"; break;
+                case 48: text = "unexpected command code in the answer"; break;
+                default: text = string.Format("unknown({0})", result); break;
             }
-            return cat;
+            return text;
         }
 
         /// <summary>
