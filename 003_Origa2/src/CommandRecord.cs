@@ -410,7 +410,7 @@ namespace Origa2
 
             switch (code)
             {
-                    case (byte)Origa2.CommandRecord.CommandCode.nvmData: offset = true; break;
+                case (byte)CommandCode.nvmData: offset = true; break;
                 default: break;
             }
             return offset;
