@@ -449,13 +449,13 @@ namespace Origa2
             byte lrc = (byte)(RawData[2] ^ RawData[3]);
             // The byte casts keep only the low 24 bits of offset, so any higher byte is dropped
             // without notice.
-            RawData[3] = (byte)((offset >> 16) );
+            RawData[3] = (byte)(offset >> 16);
             lrc ^= RawData[3];
-            RawData[4] = (byte)((offset >> 8) );
+            RawData[4] = (byte)(offset >> 8);
             lrc ^= RawData[4];
-            RawData[5] = (byte)((offset));
+            RawData[5] = (byte)offset;
             lrc ^= RawData[5];
-            RawData[6] = (byte)(DataLength );
+            RawData[6] = (byte)DataLength;
             lrc ^= RawData[6];
             for (int index = 0; index < DataLength; index++)
             {
