@@ -266,7 +266,7 @@ namespace Origa2
                         cr.DataLength = 0;
                         _writeCommand(cr);
                         cr.state = CommandRecord.CommandState.ready;
-                        cr.result = 0;
+                        cr.result = OC_SUCCESS;
                         cr.RawData = null;
                         cr.data = null;
                         break;
@@ -286,7 +286,7 @@ namespace Origa2
                         }
                         else
                         {
-                            cr.result = 0;
+                            cr.result = OC_SUCCESS;
                             cr.sendOnly = false;
                             cr.code = (CommandRecord.CommandCode)cr.RawData[2];
                             // The payload length is the frame length minus 5 bytes of header and
@@ -525,14 +525,14 @@ namespace Origa2
                         }
 
                         len += cr1.RawData[6];
-                        cr1.result = 0;
+                        cr1.result = OC_SUCCESS;
 
                         cb(cr1);
                     }
                     else if (cr1.RawData[2] == (byte)CommandRecord.CommandCode.readNVM)
                     {
                         success = true;
-                        cr.result = 0;
+                        cr.result = OC_SUCCESS;
                         cr.data = answer.Skip((int)cr.address).Take(len).ToArray();
                         cr.RawData = cr1.RawData;
                     }
