@@ -962,7 +962,7 @@ namespace Origa2
                     }
                     // Code 0x88 at [2] marks an error answer. It is logged but still returned as a
                     // normal frame.
-                    if (b[2] == 0x88) logError(b);
+                    if (b[2] == (byte)CommandRecord.CommandCode.error) logError(b);
 
                     l = (int)(rl & 0xFFFF);
                     break;
@@ -1067,7 +1067,7 @@ namespace Origa2
         {
             // Counts as an error answer when the frame, as long as its length byte says, fits in the
             // buffer.
-            if (data[2] == 0x88 && data[1] <= data.Length)
+            if (data[2] == (byte)CommandRecord.CommandCode.error && data[1] <= data.Length)
             {
                 // error answer && not misaligned
                 return true;
@@ -1136,7 +1136,7 @@ namespace Origa2
                 // send sync command
                 byte[] cmd = new byte[LEN_SYNCCMD];
                 cmd[POS_LEN] = LEN_SYNCCMD;
-                cmd[POS_CODE] = 0x84;    // command code for syncpos command
+                cmd[POS_CODE] = (byte)CommandRecord.CommandCode.syncFrame;    // command code for syncpos command
                 cmd[POS_DATALEN] = 1;
                 // CalcSyncPos returns index + 1, so subtracting 1 sends the index of the 0xFF
                 // marker. A result of 0 wraps to 0xFF in the byte cast.
