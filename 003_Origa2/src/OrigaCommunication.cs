@@ -1463,7 +1463,7 @@ namespace Origa2
                             cr.data = null;
                             return;
                         }
-                        if ((byte)cr.code == MAX_STANDARD_PACKET_DATA_LENGTH)
+                        if ((byte)cr.code == (byte)CommandRecord.CommandCode.odcVerify)
                         {
                             cr.result = OC_SUCCESS;
                         }
