@@ -980,9 +980,9 @@ namespace Origa2
             byte crc = cmd[2];
             for (int i = 1; i < l; i++)
             {
-                crc = (byte)((int)crc ^ (int)cmd[2 + i]);
+                crc = (byte)(crc ^ cmd[2 + i]);
             }
-            cmd[2 + l] = cmd[2 + l] = crc;
+            cmd[2 + l] = crc;
         }
 
         /// <summary>
