@@ -112,11 +112,11 @@ namespace Origa2
             }
         }
 
-        public void Log(string s, MessageType info)
+        public void Log(string s, MessageType type)
         {
             if (loggingActive)
             {
-                lw.AddMessage(s, info);
+                lw.AddMessage(s, type);
             }
         }
 
