@@ -475,10 +475,10 @@ namespace Origa2
             bool success;
             int offset = 0;
             DateTime dt;
-            byte x = cr.data[0];
+            byte prot = cr.data[0];
             cr.address = 0;
             CommandRecord cr2 = new CommandRecord();
-            cr2.code = CommandRecord.CommandCode.readNVM; cr2.DataLength = 1; cr2.data = new byte[] { x }; cr2.callback = cb;
+            cr2.code = CommandRecord.CommandCode.readNVM; cr2.DataLength = 1; cr2.data = new byte[] { prot }; cr2.callback = cb;
             if (!_writeCommand(cr2))
             {
                 cr.result = OC_WR_ERROR;
