@@ -61,7 +61,7 @@ namespace Origa2
 
         private static bool fullPacketLog = false;               // debug var to indicate whether all data or length are read and logged
         private static bool loggingActive = false;
-        private static LoggingWindow lw = null;
+        private static LoggingWindow logWindow = null;
 
         public bool connected
         {
@@ -96,12 +96,12 @@ namespace Origa2
                     loggingActive = (App.CommandLineArgs["/LOG"].ToString() == "1");
                     if (loggingActive)
                     {
-                        if (lw == null)
+                        if (logWindow == null)
                         {
-                            lw = new LoggingWindow();
+                            logWindow = new LoggingWindow();
                         }
-                        lw.Show();
-                        lw.AddMessage("communication thread starting...", MessageType.info);
+                        logWindow.Show();
+                        logWindow.AddMessage("communication thread starting...", MessageType.info);
                     }
                 }
                 else
@@ -116,7 +116,7 @@ namespace Origa2
         {
             if (loggingActive)
             {
-                lw.AddMessage(s, type);
+                logWindow.AddMessage(s, type);
             }
         }
 
@@ -149,7 +149,7 @@ namespace Origa2
             {
                 if (loggingActive)
                 {
-                    lw.AddMessage("OPEN : already connected!", MessageType.warning);
+                    logWindow.AddMessage("OPEN : already connected!", MessageType.warning);
                 }
                 System.Diagnostics.Trace.WriteLine("OPEN : already connected!", ToString());
                 return true;
@@ -162,7 +162,7 @@ namespace Origa2
             {
                 if (loggingActive)
                 {
-                    lw.AddMessage("OPEN success ...", MessageType.info);
+                    logWindow.AddMessage("OPEN success ...", MessageType.info);
                 }
                 System.Diagnostics.Trace.WriteLine("OPEN : success", ToString());
                 _connected = true;
@@ -180,7 +180,7 @@ namespace Origa2
             {
                 if (loggingActive)
                 {
-                    lw.AddMessage("OPEN error ...", MessageType.error);
+                    logWindow.AddMessage("OPEN error ...", MessageType.error);
 
                 }
                 System.Diagnostics.Trace.WriteLine("OPEN : error", ToString());
@@ -207,18 +207,18 @@ namespace Origa2
                 OCommDll.OC_Close();
                 if (loggingActive)
                 {
-                    lw.AddMessage("CLOSE success ...", MessageType.info);
+                    logWindow.AddMessage("CLOSE success ...", MessageType.info);
                 }
                 System.Diagnostics.Trace.WriteLine("CLOSE : success", ToString());
                 _connected = false;
                 worker = null;
                 if (shutdownThread)
                 {
-                    if (lw != null)
+                    if (logWindow != null)
                     {
-                        lw.Close();
+                        logWindow.Close();
                     }
-                    lw = null;
+                    logWindow = null;
                     loggingActive = false;
                 }
             }
@@ -773,7 +773,7 @@ namespace Origa2
                     {
                         if (loggingActive)
                         {
-                            lw.AddMessage(string.Format("WRITE NVM ERROR at 0x{0:X4}", (cr.address + offset)), MessageType.error);
+                            logWindow.AddMessage(string.Format("WRITE NVM ERROR at 0x{0:X4}", (cr.address + offset)), MessageType.error);
                         }
                         cr.result = OC_WR_ERROR;
 
@@ -809,7 +809,7 @@ namespace Origa2
                                 cr.result = OC_SUCCESS;
                                 if (loggingActive)
                                 {
-                                    lw.AddMessage("WRITE NVM FINISHED", MessageType.info);
+                                    logWindow.AddMessage("WRITE NVM FINISHED", MessageType.info);
                                 }
                             }
                             else if (IsErrorAnswer(cr2.RawData))
@@ -824,7 +824,7 @@ namespace Origa2
                                 {
                                     if (loggingActive)
                                     {
-                                        lw.AddMessage(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}", cr2.RawData[2], rlen, (int)cr2.code), MessageType.error);
+                                        logWindow.AddMessage(string.Format("Unexpected answer CMD=0x{0:X2}, L=0x{1:X2}. Expected command 0x{2:X2}", cr2.RawData[2], rlen, (int)cr2.code), MessageType.error);
                                     }
                                     cr.result = OC_WR_ERROR;
                                 }
@@ -832,7 +832,7 @@ namespace Origa2
                                 {
                                     if (loggingActive)
                                     {
-                                        lw.AddMessage("read timeout / no answer", MessageType.error);
+                                        logWindow.AddMessage("read timeout / no answer", MessageType.error);
                                     }
                                     cr.result = OC_WR_ERROR;
                                 }
@@ -845,7 +845,7 @@ namespace Origa2
                         {
                             if (loggingActive)
                             {
-                                lw.AddMessage("WRITE NVM ERROR", MessageType.error);
+                                logWindow.AddMessage("WRITE NVM ERROR", MessageType.error);
                             }
                             cr.result = OC_WR_ERROR;
                             success = false;
@@ -883,7 +883,7 @@ namespace Origa2
                 {
                     // The upper 16 bits carry the error code and the lower 16 bits the number of
                     // bytes written.
-                    lw.AddMessage(string.Format("WRITE ERROR {0}, written {1} bytes, expected {2}", (ret >> 16), ret & 0xFFFF, cmd.Length), MessageType.error);
+                    logWindow.AddMessage(string.Format("WRITE ERROR {0}, written {1} bytes, expected {2}", (ret >> 16), ret & 0xFFFF, cmd.Length), MessageType.error);
                 }
                 return false;
             }
@@ -905,7 +905,7 @@ namespace Origa2
             {
                 if (loggingActive)
                 {
-                    lw.AddMessage(string.Format("WRITE ERROR {0}, written {1} bytes, expected {2}", (ret >> 16), ret & 0xFFFF, cr.RawData.Length), MessageType.error);
+                    logWindow.AddMessage(string.Format("WRITE ERROR {0}, written {1} bytes, expected {2}", (ret >> 16), ret & 0xFFFF, cr.RawData.Length), MessageType.error);
                 }
                 return false;
             }
@@ -927,7 +927,7 @@ namespace Origa2
             {
                 if (loggingActive)
                 {
-                    lw.AddMessage(string.Format("WRITE ERROR {0}, written {1} bytes, expected {2}", (ret >> 16), ret & 0xFFFF, cr.RawData.Length), MessageType.error);
+                    logWindow.AddMessage(string.Format("WRITE ERROR {0}, written {1} bytes, expected {2}", (ret >> 16), ret & 0xFFFF, cr.RawData.Length), MessageType.error);
                 }
                 return false;
             }
@@ -1008,18 +1008,18 @@ namespace Origa2
             CommandRecord.CommandCode cmd = (CommandRecord.CommandCode)answer[5];
             switch (answer[4])
             {
-                case 0xff: lw.AddMessage("ERROR: generic error occurred by " + cmd.ToString(), MessageType.error); break;
-                case 0xFE: lw.AddMessage("ERROR: command not allowed by " + cmd.ToString(), MessageType.error); break;
-                case 0xFD: lw.AddMessage("ERROR: unknown command by " + cmd.ToString(), MessageType.error); break;
-                case 0xFC: lw.AddMessage("ERROR: command execution failed by " + cmd.ToString(), MessageType.error); break;
-                default: lw.AddMessage("ERROR: unknown error occurred by " + cmd.ToString(), MessageType.error); break;
+                case 0xff: logWindow.AddMessage("ERROR: generic error occurred by " + cmd.ToString(), MessageType.error); break;
+                case 0xFE: logWindow.AddMessage("ERROR: command not allowed by " + cmd.ToString(), MessageType.error); break;
+                case 0xFD: logWindow.AddMessage("ERROR: unknown command by " + cmd.ToString(), MessageType.error); break;
+                case 0xFC: logWindow.AddMessage("ERROR: command execution failed by " + cmd.ToString(), MessageType.error); break;
+                default: logWindow.AddMessage("ERROR: unknown error occurred by " + cmd.ToString(), MessageType.error); break;
             }
         }
 
         private void _log(CommandRecord.CommandCode code)
         {
             if (!loggingActive) return;
-            lw.AddMessage("*** " + code.ToString() + "***", MessageType.info);
+            logWindow.AddMessage("*** " + code.ToString() + "***", MessageType.info);
         }
 
         private void _log(byte[] b, int len, bool input)
@@ -1038,7 +1038,7 @@ namespace Origa2
                     sb.Append(string.Format("{0:X2}", b[i]));
                 }
             }
-            lw.AddMessage(sb.ToString(), input ? MessageType.input : MessageType.output);
+            logWindow.AddMessage(sb.ToString(), input ? MessageType.input : MessageType.output);
         }
 
         /// <summary>
