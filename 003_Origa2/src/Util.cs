@@ -7,8 +7,8 @@ namespace Origa2
         public static byte[] PopulateByteArray(int size, byte value)
         {
             byte[] data = new byte[size];
-            for (int dd = 0; dd < data.Length; dd++)
-                data[dd] = value;
+            for (int i = 0; i < data.Length; i++)
+                data[i] = value;
             return data;
         }
 
