@@ -71,9 +71,7 @@ namespace Origa2
                 else
                     bb[i] = 0x00;
             }
-            float ret = BitConverter.ToSingle(bb, 0);
-            
-            return ret;
+            return BitConverter.ToSingle(bb, 0);
         }
 
         /// <summary>
