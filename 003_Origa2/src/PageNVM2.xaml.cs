@@ -526,9 +526,9 @@ namespace Origa2
         /// </summary>
         private void ProcessAnswer(CommandRecord cr)
         {
-            // A result of 3 returns before the cursor is reset, so the wait cursor stays after a
+            // OC_WR_ERROR returns before the cursor is reset, so the wait cursor stays after a
             // lost connection.
-            if(cr.result == 3) {
+            if(cr.result == OrigaCommunication.OC_WR_ERROR) {
                 StatusMessage(0, "Connection lost");
                 StatusMessage(1, "Please connect again!");
                 return;
@@ -588,14 +588,14 @@ namespace Origa2
 
                 case CommandRecord.CommandCode.lockResetNVM:
                     _command_readLock();
-                    if (cr.result != 0)
+                    if (cr.result != OrigaCommunication.OC_SUCCESS)
                     {
                         MessageBox.Show("An error occurred by unlocking the NVM area!");
                     }
                     break;
 
                 case CommandRecord.CommandCode.setPassword:
-                    MessageBox.Show(cr.result == 0 ? "Password is changed!" : "An error occurred by changing the password!");
+                    MessageBox.Show(cr.result == OrigaCommunication.OC_SUCCESS ? "Password is changed!" : "An error occurred by changing the password!");
                     break;
 
                 case CommandRecord.CommandCode.error:
@@ -643,7 +643,7 @@ namespace Origa2
 
         private void _readLifespan(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 counterLifespan = Util.ConvertBytes(cr.data, 4, 0);
                 lifespanCounter.textBoxCounter.Text = counterLifespan.ToString();
@@ -657,7 +657,7 @@ namespace Origa2
 
         private void _incrementLifespan(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 MessageBox.Show("Lifespan counter is increased!");
             }
@@ -677,7 +677,7 @@ namespace Origa2
         {
             _command_readLifespan();
 
-            if (cr.result != 0)
+            if (cr.result != OrigaCommunication.OC_SUCCESS)
             {
                 MessageBox.Show("An error occurred by reseting the lifespan counter!");
             }
@@ -685,7 +685,7 @@ namespace Origa2
 
         private void _transitionRead(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 counterTransition = Util.ConvertBytes(cr.data, 4, 0);
                 transitionCounter.textBoxCounter.Text = counterTransition.ToString();
@@ -698,7 +698,7 @@ namespace Origa2
 
         private void _lockNVM(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 // No data means this answers a lock request, so the offset requested in
                 // IncrementCounter is applied. With data, it answers _command_readLock, and the
@@ -740,7 +740,7 @@ namespace Origa2
 
         private void _transitionIncrement(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 // The counter is shown only after a fresh read from the device confirms the
                 // increment.
@@ -763,7 +763,7 @@ namespace Origa2
 
         private void _readNVM(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 // The editor is resized to the reply length before the bytes are set, so the view
                 // matches what the chip returned.
@@ -794,7 +794,7 @@ namespace Origa2
 
         private void _writeNVM(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 StatusMessage(1, "NVM written successful");
 
