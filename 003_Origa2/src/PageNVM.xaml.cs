@@ -26,38 +26,38 @@ namespace Origa2
     private byte[] protectedNVM;
     private byte[] vid_pid;
     private OrigaCommunication oComm;
-    private ComandEventHandler ck;
+    private ComandEventHandler commandEvent;
     public NavigateBackCallback callback { get; set; }
     public StatusMessageCallback status { get; set; }
     private int selectedORIGA;
     private bool contentValid;
 
     /// <summary>
-    /// Lock-free add and remove: if another thread changes ck between the read and CompareExchange,
-    /// the loop retries with the newer list, so no handler is lost or revived.
+    /// Lock-free add and remove: if another thread changes commandEvent between the read and
+    /// CompareExchange, the loop retries with the newer list, so no handler is lost or revived.
     /// </summary>
     public event ComandEventHandler CommandEvent
     {
       add
       {
-        ComandEventHandler handler = ck;
+        ComandEventHandler handler = commandEvent;
         ComandEventHandler check;
         do
         {
           check = handler;
           ComandEventHandler combine = (ComandEventHandler)Delegate.Combine(check, value);
-          handler = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref ck, combine, check);
+          handler = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandEvent, combine, check);
         } while (handler != check);
       }
       remove
       {
-        ComandEventHandler handler = ck;
+        ComandEventHandler handler = commandEvent;
         ComandEventHandler check;
         do
         {
           check = handler;
           ComandEventHandler combine = (ComandEventHandler)Delegate.Remove(check, value);
-          handler = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref ck, combine, check);
+          handler = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandEvent, combine, check);
         } while (handler != check);
       }
     }
@@ -545,9 +545,9 @@ namespace Origa2
     /// </summary>
     private void _commandCallback(CommandRecord cr)
     {
-      if (this.ck != null)
+      if (this.commandEvent != null)
       {
-        this.Dispatcher.BeginInvoke(this.ck, new object[] { cr });
+        this.Dispatcher.BeginInvoke(this.commandEvent, new object[] { cr });
       }
     }
 

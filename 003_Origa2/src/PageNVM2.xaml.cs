@@ -38,19 +38,19 @@ namespace Origa2
 
         private int selectedORIGA;
         private OrigaCommunication oComm;
-        private ComandEventHandler cn;
+        private ComandEventHandler commandEvent;
         private bool contentValid;
 
         public NavigateBackCallback callback { get; set; }
 
         /// <summary>
         /// Lock-free add and remove: each retries the Interlocked.CompareExchange until no other
-        /// thread swapped cn in between, so concurrent subscriptions are never lost.
+        /// thread swapped commandEvent in between, so concurrent subscriptions are never lost.
         /// </summary>
         public event ComandEventHandler CommandEvent
         {
-            add { ComandEventHandler handler = cn; ComandEventHandler expected; do { expected = handler; ComandEventHandler newvalue = (ComandEventHandler)Delegate.Combine(expected, value); handler = System.Threading.Interlocked.CompareExchange(ref cn, newvalue, expected); } while ((object)handler != (object)expected); }
-            remove { ComandEventHandler handler = cn; ComandEventHandler expected; do { expected = handler; ComandEventHandler newvalue = (ComandEventHandler)Delegate.Remove(expected, value); handler = System.Threading.Interlocked.CompareExchange(ref cn, newvalue, expected); } while ((object)handler != (object)expected); }
+            add { ComandEventHandler handler = commandEvent; ComandEventHandler expected; do { expected = handler; ComandEventHandler newvalue = (ComandEventHandler)Delegate.Combine(expected, value); handler = System.Threading.Interlocked.CompareExchange(ref commandEvent, newvalue, expected); } while ((object)handler != (object)expected); }
+            remove { ComandEventHandler handler = commandEvent; ComandEventHandler expected; do { expected = handler; ComandEventHandler newvalue = (ComandEventHandler)Delegate.Remove(expected, value); handler = System.Threading.Interlocked.CompareExchange(ref commandEvent, newvalue, expected); } while ((object)handler != (object)expected); }
 
         }
 
@@ -827,8 +827,8 @@ namespace Origa2
         /// </summary>
         private void _commandCallback(CommandRecord cr)
         {
-            if (this.cn != null)
-                this.Dispatcher.BeginInvoke(this.cn, cr);
+            if (this.commandEvent != null)
+                this.Dispatcher.BeginInvoke(this.commandEvent, cr);
         }
 
 
