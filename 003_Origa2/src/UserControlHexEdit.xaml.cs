@@ -707,13 +707,13 @@ namespace Origa2
 
             if (hexEditor != null)
             {
-                PropertyInfo pi = typeof(TextBox).GetProperty("TextEditor", BindingFlags.Instance | BindingFlags.NonPublic);
-                object p = pi.GetValue(hexEditor, null);
+                PropertyInfo textEditorProperty = typeof(TextBox).GetProperty("TextEditor", BindingFlags.Instance | BindingFlags.NonPublic);
+                object textEditor = textEditorProperty.GetValue(hexEditor, null);
                 // Switches the TextBox's internal editor to overtype mode, so a typed digit
                 // replaces the one under the caret instead of lengthening the text. It reaches
                 // non-public WPF members by name.
-                PropertyInfo textEditorProperty = p.GetType().GetProperty("_OvertypeMode", BindingFlags.Instance | BindingFlags.NonPublic);
-                textEditorProperty.SetValue(p, true, null);
+                PropertyInfo overtypeModeProperty = textEditor.GetType().GetProperty("_OvertypeMode", BindingFlags.Instance | BindingFlags.NonPublic);
+                overtypeModeProperty.SetValue(textEditor, true, null);
 
                 // Cells showing "--" cannot be edited.
                 if (hexEditor.Text == "--")
