@@ -77,21 +77,21 @@ namespace Origa2
             TextBox tb = sender as TextBox;
 
             string text = tb.Text;
-            bool b = false;
+            bool mayStayEmpty = false;
 
             if (text.Length == 0)
             {
                 switch (tb.Name)
                 {
-                    case "tb0": b = false; break;
-                    case "tb3": b = true; break;
-                    case "tb1": if (tb2.Text.Length == 0 && tb3.Text.Length == 0) b = true; break;
-                    case "tb2": if (tb3.Text.Length == 0) b = true; break;
+                    case "tb0": mayStayEmpty = false; break;
+                    case "tb3": mayStayEmpty = true; break;
+                    case "tb1": if (tb2.Text.Length == 0 && tb3.Text.Length == 0) mayStayEmpty = true; break;
+                    case "tb2": if (tb3.Text.Length == 0) mayStayEmpty = true; break;
                     default: break;
                 }
             }
 
-            if ((text.Length == 0) && (b == false))
+            if ((text.Length == 0) && (mayStayEmpty == false))
                 text = "00";
 
             // Assigning "00" raises TextChanged again, but the text is no longer empty, so it
@@ -107,17 +107,17 @@ namespace Origa2
             {
                 // Switches the box to overtype mode through non-public WPF members, so typing
                 // replaces digits instead of inserting them.
-                PropertyInfo pi = typeof(TextBox).GetProperty("TextEditor", BindingFlags.NonPublic | BindingFlags.Instance);
-                Object textEditor = pi.GetValue(textbox, null);
-                PropertyInfo pi2 = textEditor.GetType().GetProperty("_OvertypeMode", BindingFlags.NonPublic | BindingFlags.Instance);
-                pi2.SetValue(textEditor, true, null);
-                int n = 0;
-                Int32.TryParse(textbox.Name.Substring(2), out n);
+                PropertyInfo textEditorProperty = typeof(TextBox).GetProperty("TextEditor", BindingFlags.NonPublic | BindingFlags.Instance);
+                Object textEditor = textEditorProperty.GetValue(textbox, null);
+                PropertyInfo overtypeModeProperty = textEditor.GetType().GetProperty("_OvertypeMode", BindingFlags.NonPublic | BindingFlags.Instance);
+                overtypeModeProperty.SetValue(textEditor, true, null);
+                int index = 0;
+                Int32.TryParse(textbox.Name.Substring(2), out index);
                 // Focus moves to an earlier empty field. Because that raises this handler again,
                 // it cascades to the first empty field, so bytes are entered left to right.
-                if ((n > 0) && (tbTab[n - 1].Text.Length == 0))
+                if ((index > 0) && (tbTab[index - 1].Text.Length == 0))
                 {
-                    tbTab[n - 1].Focus();
+                    tbTab[index - 1].Focus();
                 }
             }
         }
