@@ -591,7 +591,7 @@ namespace Origa2
 
             // Read before the edit is committed, so the table still holds the value from before
             // this edit.
-            string s = (string)ds.DataTableBytes.Rows[row].ItemArray[column];
+            string oldHex = (string)ds.DataTableBytes.Rows[row].ItemArray[column];
 
             DataGridColumn c = gridNVM.Columns[column];
             FrameworkElement fe = c.GetCellContent(e.Row);
@@ -635,7 +635,7 @@ namespace Origa2
                         // after the first position, the new digits were typed in front of it, so
                         // "73A" with old "3A" keeps "73". Otherwise the first two digits are kept,
                         // so "7A3" keeps "7A".
-                        if (txtHex.IndexOf(s) > 0)
+                        if (txtHex.IndexOf(oldHex) > 0)
                         {
                             txtHex = txtHex.Substring(txtHex.Length - 3, 2);
                         }
@@ -649,7 +649,7 @@ namespace Origa2
                 // The committed value is always exactly two hex digits.
                 hexEditor.Text = txtHex;
 
-                if (s != txtHex)
+                if (oldHex != txtHex)
                 {
                     c = gridNVM.Columns[16];
                     fe = c.GetCellContent(e.Row);
@@ -685,9 +685,9 @@ namespace Origa2
                     }
                     else
                     {
-                        string t1 = tb.Text.Substring(column + 1, 15 - column);
-                        string t0 = tb.Text.Substring(0, column);
-                        tb.Text = t0 + sb.ToString() + t1;
+                        string after = tb.Text.Substring(column + 1, 15 - column);
+                        string before = tb.Text.Substring(0, column);
+                        tb.Text = before + sb.ToString() + after;
                     }
                 }
             }
@@ -940,13 +940,13 @@ namespace Origa2
                 return;
             }
 
-            int dx = cell.Column.DisplayIndex;
+            int column = cell.Column.DisplayIndex;
             DataGridRow row = dep as DataGridRow;
-            int dy = gridNVM.ItemContainerGenerator.IndexFromContainer(row);
+            int rowIndex = gridNVM.ItemContainerGenerator.IndexFromContainer(row);
 
             // The display index is the byte column here too, so row 3 column 4 gives position
             // 0x34.
-            currentPos = dy * 16 + dx;
+            currentPos = rowIndex * 16 + column;
             lastFoundPos = -1;
 
             // Only on other page types is a position at or beyond nvmStart pulled back to nvmStart
