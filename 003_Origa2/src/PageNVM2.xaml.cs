@@ -444,7 +444,7 @@ namespace Origa2
                 {
                     // The protected part of the image is only 0xCC filler, which keeps the file
                     // layout that loadNVM expects.
-                    _fullNVM[_i] = (byte)0xCC;
+                    _fullNVM[_i] = 0xCC;
                 }
 
                 for (int _i = 0; _i < App.FILE_NVM_UNPROTECTED; _i++)
@@ -942,7 +942,7 @@ namespace Origa2
             {
                 ((tabNVM.Items[PAGE_UNPROTECTED] as TabItem).Content as UserControlHexEdit).InitContent(NvmPageType.unprotectedNVM, 0, 0, 352);
                 StatusMessage(1, "NVM read in progress...");
-                oComm.ReadNVM(true, (uint)0x8000, (uint)64, new CommandExecutedCallback(this._commandCallback));
+                oComm.ReadNVM(true, 0x8000, 64, new CommandExecutedCallback(this._commandCallback));
 
                 // These sleeps block the UI thread for about 1.2 s in total and space out the
                 // read, lifespan and transition requests.
