@@ -151,10 +151,9 @@ namespace Origa2
             {
                 // The array needs at least 16 bytes, and extra bytes are ignored. A shorter one
                 // throws partway, after the earlier cells were already overwritten.
-                byte[] val = value;
                 for (int i = 0; i < content.Length; i++)
                 {
-                    content[i].ValueHex = val[i];
+                    content[i].ValueHex = value[i];
                 }
             }
         }

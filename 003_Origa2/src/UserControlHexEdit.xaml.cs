@@ -927,8 +927,7 @@ namespace Origa2
                 return;
             }
 
-            DataGridCell cell = new DataGridCell();
-            cell = (DataGridCell)dep;
+            DataGridCell cell = (DataGridCell)dep;
 
             while ((dep != null) && !(dep is DataGridRow))
             {
