@@ -25,7 +25,7 @@ namespace Origa2
             }
         }
 
-        protected virtual void OnTemplateChanged(PropertyChangedEventArgs e)
+        protected virtual void OnPropertyChanged(PropertyChangedEventArgs e)
         {
             if (PropertyChanged != null)
             {
