@@ -14,7 +14,7 @@ namespace Origa2
       HexLine hexLine = (value as BindingGroup).Items[0] as HexLine;
       if (hexLine != null)
       {
-         int line=0;
+         int cell=0;
          foreach (string hexString in hexLine.SVal)
          {
             string hVal = hexString ?? "";
@@ -34,17 +34,17 @@ namespace Origa2
                 break;
             }
             if (hVal.Length > 2)
-              return new ValidationResult(false, string.Format("[{0}] : hex value to long", line ));
+              return new ValidationResult(false, string.Format("[{0}] : hex value to long", cell ));
 
             // Upper-casing lets lower-case digits such as "ff" pass IsHex.
             hVal = hVal.ToUpper();
             foreach (char c in hVal)
             {
               if (!IsHex(c))
-                return new ValidationResult(false, string.Format("[{1}] : '{0}' is not a hex number", c, line));
+                return new ValidationResult(false, string.Format("[{1}] : '{0}' is not a hex number", c, cell));
             }
             // The index in error messages counts entries in SVal, starting at 0.
-            line++;
+            cell++;
          }
       }
       return ValidationResult.ValidResult;
