@@ -44,14 +44,14 @@ namespace Origa2
                 int bytecounter = 0;
                 // A '.' leaves that byte unchanged but still advances the position, so "A.B" sets
                 // bytes 0 and 2. Characters past the sixteenth are ignored.
-                foreach (char i in value)
+                foreach (char c in value)
                 {
                     if (bytecounter >= idata.Length)
                         break;
-                    if (i != '.')
+                    if (c != '.')
                     {
                         // Keeps only the low byte of the UTF-16 character.
-                        idata[bytecounter] = i & 0xff;
+                        idata[bytecounter] = c & 0xff;
                         sdata[bytecounter] = string.Format("{0:X2}", idata[bytecounter]);
                         OnPropertyChanged("SVal[" + bytecounter + "]");
                     }
