@@ -491,9 +491,9 @@ namespace Origa2
 
         private void ProcessAnswer(CommandRecord cr)
         {
-            // A result of 3 is shown as a lost connection, but the state is not changed. Other
-            // results are ignored here.
-            if (cr.result == 3)
+            // A result of OC_WR_ERROR is shown as a lost connection, but the state is not
+            // changed. Other results are ignored here.
+            if (cr.result == OrigaCommunication.OC_WR_ERROR)
             {
                 StatusMessage(0, "Connection lost");
                 StatusMessage(1, "Please connect again!");

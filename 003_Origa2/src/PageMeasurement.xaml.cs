@@ -228,13 +228,13 @@ namespace Origa2
 
 
         /// <summary>
-        /// This runs on the dispatcher thread, queued by _commandCallback. A result of 3 is
-        /// reported as a lost connection.
+        /// This runs on the dispatcher thread, queued by _commandCallback. A result of
+        /// OC_WR_ERROR is reported as a lost connection.
         /// </summary>
         private void ProcessAnswer(CommandRecord cr)
         {
 
-            if (cr.result == 3)
+            if (cr.result == OrigaCommunication.OC_WR_ERROR)
             {
                 status(0, "Connection lost");
                 status(1, "Please connect again!");
@@ -273,7 +273,7 @@ namespace Origa2
 
         private void _tempThresholdSet(CommandRecord cr)
         {
-            if (cr.result != 0)
+            if (cr.result != OrigaCommunication.OC_SUCCESS)
             {
                 oComm.Log("CMD_ADC_TEMP_THRESHOLD sent with error " + cr.result.ToString(), MessageType.error);
             }
@@ -281,7 +281,7 @@ namespace Origa2
 
         private void _performAuthentication(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 authenticationFinished = true;
             }
@@ -296,7 +296,7 @@ namespace Origa2
 
         private void _powertrain(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
             }
             else
@@ -307,7 +307,7 @@ namespace Origa2
 
         private void _origaAdcValue(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 // The cast to short reads the low 16 bits as signed tenths of a degree. For
                 // example, 0x00FB gives 25.1°C and 0xFF9C gives -100, i.e. -10.0°C.
@@ -351,7 +351,7 @@ namespace Origa2
 
         private void _origaPowerRead(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 UInt32 power = Util.ConvertBytes(cr.data, 2, 0);
                 // One count is 1.22 µA. For example, 1000 counts gives 1220 µA, shown as "1.22

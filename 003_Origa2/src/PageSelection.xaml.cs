@@ -89,9 +89,9 @@ namespace Origa2
 
         private void ProcessAnswer(CommandRecord cr)
         {
-            // Result 3 is checked before the command code, so it ends processing for any command
-            // type.
-            if (cr.result == 3)
+            // OC_WR_ERROR is checked before the command code, so it ends processing for any
+            // command type.
+            if (cr.result == OrigaCommunication.OC_WR_ERROR)
             {
                 this.StatusMessage(0, "Connection lost");
                 this.StatusMessage(1, "Please connect again!");
@@ -159,7 +159,7 @@ namespace Origa2
             }
             // A failed answer leaves the counter in place, so the next request asks for the same
             // index again and the stored bytes get overwritten.
-            if (cr.result == 0) knownUniqueIDs++;
+            if (cr.result == OrigaCommunication.OC_SUCCESS) knownUniqueIDs++;
 
             if (detectedOrigaCount > knownUniqueIDs)
             {
@@ -264,7 +264,7 @@ namespace Origa2
         private void _powertrain(CommandRecord cr)
         {
 		    // A failed powertrain answer triggers another enable request.
-		    if (cr.result != 0)
+		    if (cr.result != OrigaCommunication.OC_SUCCESS)
             {
                 setPowertrain(true);
             }
@@ -272,7 +272,7 @@ namespace Origa2
 
         private void _detected(CommandRecord cr)
         {
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 // data[0] is the chip count. It controls how many uniqueID requests follow and how
                 // many radio labels are filled.
@@ -303,7 +303,7 @@ namespace Origa2
         private void _selected(CommandRecord cr)
         {
             int configurationByte = 0;
-            if (cr.result == 0)
+            if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
                 // Example: ORIGA1 with the second chip selected gives "OPTIGA1-2".
                 UID_Value = String.Format("OPTIGA{0}-{1}", App.selectedOriga.IsOriga1 ? 1 : 2, (radioS1.IsChecked == true ? 1 : 2));
