@@ -241,7 +241,7 @@ namespace Origa2
             }
             else
             {
-                switch ((CommandRecord.CommandCode)cr.code)
+                switch (cr.code)
                 {
                      case CommandRecord.CommandCode.power:
                         _powertrain(cr);
@@ -860,7 +860,7 @@ namespace Origa2
             CommandRecord cr;
             // At the default 200 ms, a power reading that has not completed within 600 ms counts
             // as a timeout.
-            int maxRepetition = (int)refreshRate * 3;
+            int maxRepetition = refreshRate * 3;
             while (killWorkerThread == false)
             {
                 // With no chip selected, the worker idles and drops any pending power measurement
