@@ -1335,13 +1335,13 @@ namespace Origa2
         }
         private void HighValueChange(object sender, TextChangedEventArgs e)
         {
-            double lowValue;
+            double highValue;
 
 
 
             // Same rule as ValueChange: text that doesn't parse leaves the stored high threshold.
-            if (double.TryParse(textBoxThresholdHigh.Text, out lowValue))
-                Origa2.Properties.Settings.Default.TempThresholdHigh= lowValue;
+            if (double.TryParse(textBoxThresholdHigh.Text, out highValue))
+                Origa2.Properties.Settings.Default.TempThresholdHigh= highValue;
         }
 
     }
