@@ -34,37 +34,38 @@ namespace Origa2
         private uint ticks;
         private OrigaState state;
         private OrigaCommunication oComm;
-        private ComandEventHandler ce;
+        private ComandEventHandler commandHandlers;
         #endregion
 
         #region constructors
         /// <summary>
         /// Adds and removes handlers without a lock. The new delegate is swapped in with
-        /// CompareExchange, and the loop retries if another thread changed ce in between.
+        /// CompareExchange, and the loop retries if another thread changed commandHandlers in
+        /// between.
         /// </summary>
         public event ComandEventHandler CommandEvent
         {
             add
             {
                 ComandEventHandler prevEvents;
-                ComandEventHandler current = ce;
+                ComandEventHandler current = commandHandlers;
                 do
                 {
                     prevEvents = current;
                     ComandEventHandler newEvents = (ComandEventHandler)Delegate.Combine(prevEvents, value);
-                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref ce, newEvents, prevEvents);
+                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandHandlers, newEvents, prevEvents);
                 }
                 while (current != prevEvents);
             }
             remove
             {
                 ComandEventHandler prevEvents;
-                ComandEventHandler current = ce;
+                ComandEventHandler current = commandHandlers;
                 do
                 {
                     prevEvents = current;
                     ComandEventHandler newEvents = (ComandEventHandler)Delegate.Remove(prevEvents, value);
-                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref ce, newEvents, prevEvents);
+                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandHandlers, newEvents, prevEvents);
                 }
                 while (current != prevEvents);
             }
@@ -483,9 +484,9 @@ namespace Origa2
         /// </summary>
         private void _commandCallback(CommandRecord cr)
         {
-            if (ce != null)
+            if (commandHandlers != null)
             {
-                Dispatcher.BeginInvoke(ce, new Object[] { cr });
+                Dispatcher.BeginInvoke(commandHandlers, new Object[] { cr });
             }
         }
 

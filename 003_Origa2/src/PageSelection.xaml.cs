@@ -21,11 +21,11 @@ namespace Origa2
         public NavigateBackCallback callback { get; set; }
         public StatusMessageCallback status { get; set; }
 
-        private event ComandEventHandler ch = null;
+        private event ComandEventHandler commandHandlers = null;
         public event ComandEventHandler CommandEvent
         {
-            add { ch += value; }
-            remove { ch -= value; }
+            add { commandHandlers += value; }
+            remove { commandHandlers -= value; }
         }
 
         private int detectedOrigaCount;
@@ -41,8 +41,8 @@ namespace Origa2
             InitializeComponent();
             callback = null;
             oComm = new OrigaCommunication();
-            // Subscribed before ResetConnection and before any send, so no answer can reach ch
-            // without a handler.
+            // Subscribed before ResetConnection and before any send, so no answer can reach
+            // commandHandlers without a handler.
             CommandEvent += new ComandEventHandler(ProcessAnswer);
 
             this.ResetConnection();
@@ -487,12 +487,12 @@ namespace Origa2
         }
         private void _commandCallback(CommandRecord cr)
         {
-            if (this.ch != null)   // Only call delegate if there is any subscriber
+            if (this.commandHandlers != null)   // Only call delegate if there is any subscriber
             {
                 // Answers may arrive on a non-UI thread. BeginInvoke queues them on the UI thread
                 // in arrival order, so handlers can touch controls. While the UI thread is
                 // blocked, as in the Sleep in buttonSelectClicked, no answer is processed.
-                Dispatcher.BeginInvoke(this.ch, cr);
+                Dispatcher.BeginInvoke(this.commandHandlers, cr);
             }
         }
 
