@@ -419,15 +419,15 @@ namespace Origa2
         {
             this.SelectionChanged = true;
             selectedORIGA = -1;
-            var cr2 = new CommandRecord();
-            cr2.code = CommandRecord.CommandCode.selectOriga;
-            cr2.data = new byte[1];
+            var cr = new CommandRecord();
+            cr.code = CommandRecord.CommandCode.selectOriga;
+            cr.data = new byte[1];
             // 0 for the first listed chip, 1 for the second. This matches the index order used
             // when the IDs were read.
             this.selectedORIGA = (radioS1.IsChecked == true ? 0 : 1);
-            cr2.data[0] = (byte)(selectedORIGA);
-            cr2.callback = _commandCallback;
-            oComm.Send(cr2);
+            cr.data[0] = (byte)(selectedORIGA);
+            cr.callback = _commandCallback;
+            oComm.Send(cr);
             // add small delay to wait for OPTIGA response
             Thread.Sleep(100);
             // Load register default settings
