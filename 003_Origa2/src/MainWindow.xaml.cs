@@ -30,7 +30,7 @@ namespace Origa2
         private PageNVM              pageNVM;
         private PageNVM2             pageNVM2;
 
-        private DispatcherTimer timer1;
+        private DispatcherTimer connectionTimer;
         private uint ticks;
         private OrigaState state;
         private OrigaCommunication oComm;
@@ -125,12 +125,12 @@ namespace Origa2
 
             // open communication channel:
             // initial timer settings
-            timer1 = new DispatcherTimer();
-            timer1.Tick += new EventHandler(dispatcherTimer_Tick);
-            timer1.Interval = new TimeSpan(0, 0, 0, 0, 200);
+            connectionTimer = new DispatcherTimer();
+            connectionTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+            connectionTimer.Interval = new TimeSpan(0, 0, 0, 0, 200);
 
             ticks = 0;
-            timer1.Start();
+            connectionTimer.Start();
 
             progressBarLoad.Value = 0;
         }
@@ -386,14 +386,14 @@ namespace Origa2
             oComm.Close(false);
             // open communication channel:
             // initial timer settings
-           if (timer1 != null)
-               timer1.Stop();
-           timer1 = new DispatcherTimer();
-           timer1.Tick += new EventHandler(dispatcherTimer_Tick);
-           timer1.Interval = new TimeSpan(0, 0, 0, 0, 200);
+           if (connectionTimer != null)
+               connectionTimer.Stop();
+           connectionTimer = new DispatcherTimer();
+           connectionTimer.Tick += new EventHandler(dispatcherTimer_Tick);
+           connectionTimer.Interval = new TimeSpan(0, 0, 0, 0, 200);
 
            ticks = 0;
-           timer1.Start();
+           connectionTimer.Start();
 
            progressBarLoad.Value = 0;
  
