@@ -34,13 +34,13 @@ namespace Origa2
         private uint ticks;
         private OrigaState state;
         private OrigaCommunication oComm;
-        private ComandEventHandler commandHandlers;
+        private ComandEventHandler commandEvent;
         #endregion
 
         #region constructors
         /// <summary>
         /// Adds and removes handlers without a lock. The new delegate is swapped in with
-        /// CompareExchange, and the loop retries if another thread changed commandHandlers in
+        /// CompareExchange, and the loop retries if another thread changed commandEvent in
         /// between.
         /// </summary>
         public event ComandEventHandler CommandEvent
@@ -48,24 +48,24 @@ namespace Origa2
             add
             {
                 ComandEventHandler prevEvents;
-                ComandEventHandler current = commandHandlers;
+                ComandEventHandler current = commandEvent;
                 do
                 {
                     prevEvents = current;
                     ComandEventHandler newEvents = (ComandEventHandler)Delegate.Combine(prevEvents, value);
-                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandHandlers, newEvents, prevEvents);
+                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandEvent, newEvents, prevEvents);
                 }
                 while (current != prevEvents);
             }
             remove
             {
                 ComandEventHandler prevEvents;
-                ComandEventHandler current = commandHandlers;
+                ComandEventHandler current = commandEvent;
                 do
                 {
                     prevEvents = current;
                     ComandEventHandler newEvents = (ComandEventHandler)Delegate.Remove(prevEvents, value);
-                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandHandlers, newEvents, prevEvents);
+                    current = System.Threading.Interlocked.CompareExchange<ComandEventHandler>(ref commandEvent, newEvents, prevEvents);
                 }
                 while (current != prevEvents);
             }
@@ -484,9 +484,9 @@ namespace Origa2
         /// </summary>
         private void _commandCallback(CommandRecord cr)
         {
-            if (commandHandlers != null)
+            if (commandEvent != null)
             {
-                Dispatcher.BeginInvoke(commandHandlers, new Object[] { cr });
+                Dispatcher.BeginInvoke(commandEvent, new Object[] { cr });
             }
         }
 

@@ -18,7 +18,7 @@ namespace Origa2
         /// OrigaCommunication instance.
         /// </summary>
         private OrigaCommunication oComm;
-        private ComandEventHandler commandHandlers;
+        private ComandEventHandler commandEvent;
         /// <summary>
         /// Serializes Send calls between the UI thread and the worker thread. A Mutex is owned by
         /// the thread that acquired it, so every WaitOne must be released on that same thread.
@@ -35,13 +35,13 @@ namespace Origa2
         public StatusMessageCallback status { get; set; }
 
         /// <summary>
-        /// This is a custom accessor over the commandHandlers delegate. _commandCallback raises
-        /// commandHandlers for every answer that carries a callback.
+        /// This is a custom accessor over the commandEvent delegate. _commandCallback raises
+        /// commandEvent for every answer that carries a callback.
         /// </summary>
         public event ComandEventHandler CommandEvent
         {
-            add { commandHandlers += value; }
-            remove { commandHandlers -= value; }
+            add { commandEvent += value; }
+            remove { commandEvent -= value; }
         }
 
         public PageMeasurement()
@@ -659,11 +659,11 @@ namespace Origa2
 
         private void _commandCallback(CommandRecord cr)
         {
-            if (commandHandlers != null)
+            if (commandEvent != null)
             {
                 // BeginInvoke queues the call, so ProcessAnswer runs on the page's dispatcher and
                 // may update controls.
-                Dispatcher.BeginInvoke(commandHandlers, cr);
+                Dispatcher.BeginInvoke(commandEvent, cr);
             }
         }
 

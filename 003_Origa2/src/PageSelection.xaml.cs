@@ -21,11 +21,11 @@ namespace Origa2
         public NavigateBackCallback callback { get; set; }
         public StatusMessageCallback status { get; set; }
 
-        private event ComandEventHandler commandHandlers = null;
+        private event ComandEventHandler commandEvent = null;
         public event ComandEventHandler CommandEvent
         {
-            add { commandHandlers += value; }
-            remove { commandHandlers -= value; }
+            add { commandEvent += value; }
+            remove { commandEvent -= value; }
         }
 
         private int detectedOrigaCount;
@@ -42,7 +42,7 @@ namespace Origa2
             callback = null;
             oComm = new OrigaCommunication();
             // Subscribed before ResetConnection and before any send, so no answer can reach
-            // commandHandlers without a handler.
+            // commandEvent without a handler.
             CommandEvent += new ComandEventHandler(ProcessAnswer);
 
             this.ResetConnection();
@@ -487,12 +487,12 @@ namespace Origa2
         }
         private void _commandCallback(CommandRecord cr)
         {
-            if (this.commandHandlers != null)   // Only call delegate if there is any subscriber
+            if (this.commandEvent != null)   // Only call delegate if there is any subscriber
             {
                 // Answers may arrive on a non-UI thread. BeginInvoke queues them on the UI thread
                 // in arrival order, so handlers can touch controls. While the UI thread is
                 // blocked, as in the Sleep in buttonSelectClicked, no answer is processed.
-                Dispatcher.BeginInvoke(this.commandHandlers, cr);
+                Dispatcher.BeginInvoke(this.commandEvent, cr);
             }
         }
 
