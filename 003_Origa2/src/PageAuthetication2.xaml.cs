@@ -827,13 +827,13 @@ namespace Origa2
         /// _command_responseValue()
         /// Send command to set the value of the challenge secret
         /// </summary>
-        private void _command_responseValue(byte[] mac = null, byte[] z = null)
+        private void _command_responseValue(byte[] x = null, byte[] z = null)
         {
             CommandRecord cr;
 
             // The read path sends two commands, 0x02 and then 0x01, so two answers come back;
             // ProcessAnswer sets the event only on the second.
-            if (mac == null)                      // no r-value given, ask for response value
+            if (x == null)                      // no r-value given, ask for response value
             {
                 cr = new CommandRecord();
                 cr.code = CommandRecord.CommandCode.responseValue;
@@ -857,15 +857,15 @@ namespace Origa2
             {
                 // The write path prefixes each value with the same selector byte used when
                 // reading. X goes with 0x02 and Z with 0x01, which matches how set_response passes
-                // the X and Z boxes. When mac is given, z must not be null, because its Length is
+                // the X and Z boxes. When x is given, z must not be null, because its Length is
                 // read.
                 cr = new CommandRecord();
                 cr.code = CommandRecord.CommandCode.responseValue;
                 // The buffer is 1 + value length. For example, a 17-byte value becomes 18 bytes,
                 // with the selector in byte 0.
-                cr.data = Util.PopulateByteArray(1 + (int)mac.Length, 0);
+                cr.data = Util.PopulateByteArray(1 + (int)x.Length, 0);
                 cr.data[0] = 0x02;                                    // s-Value
-                mac.CopyTo(cr.data, 1);
+                x.CopyTo(cr.data, 1);
                 cr.address = 0;
                 cr.callback = new CommandExecutedCallback(_commandCallback);
 
