@@ -863,7 +863,7 @@ namespace Origa2
                 cr.code = CommandRecord.CommandCode.responseValue;
                 // The buffer is 1 + value length. For example, a 17-byte value becomes 18 bytes,
                 // with the selector in byte 0.
-                cr.data = Util.PopulateByteArray(1 + (int)x.Length, 0);
+                cr.data = Util.PopulateByteArray(1 + x.Length, 0);
                 cr.data[0] = 0x02;                                    // s-Value
                 x.CopyTo(cr.data, 1);
                 cr.address = 0;
@@ -874,7 +874,7 @@ namespace Origa2
 
                 cr = new CommandRecord();
                 cr.code = CommandRecord.CommandCode.responseValue;
-                cr.data = Util.PopulateByteArray(1 + (int)z.Length, 0);
+                cr.data = Util.PopulateByteArray(1 + z.Length, 0);
                 cr.data[0] = 0x01;                                    // r-Value
                 z.CopyTo(cr.data, 1);
                 cr.address = 0;
