@@ -96,7 +96,7 @@ namespace Origa2
 
         // communication with the device
         private OrigaCommunication oComm;
-        private ComandEventHandler cg;
+        private ComandEventHandler commandEvent;
 
         // public key settings
         private byte[] PublicKey;
@@ -578,7 +578,7 @@ namespace Origa2
         {
             // ProcessAnswer updates WPF controls, so the answer is marshalled to the page's
             // dispatcher. BeginInvoke returns without waiting for the handler.
-            if (this.cg != null) this.Dispatcher.BeginInvoke(this.cg, cr);
+            if (this.commandEvent != null) this.Dispatcher.BeginInvoke(this.commandEvent, cr);
         }
 
 
@@ -591,27 +591,27 @@ namespace Origa2
             // and the CompareExchange, the combine is retried on the newer value.
             add
             {
-                ComandEventHandler lcg = this.cg;
+                ComandEventHandler current = this.commandEvent;
                 ComandEventHandler assumed;
                 do
                 {
-                    assumed = lcg;
-                    ComandEventHandler nextcg = (ComandEventHandler)Delegate.Combine(assumed, value);
-                    lcg = System.Threading.Interlocked.CompareExchange(ref this.cg, nextcg, assumed);
-                } while (lcg != assumed);
+                    assumed = current;
+                    ComandEventHandler updated = (ComandEventHandler)Delegate.Combine(assumed, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.commandEvent, updated, assumed);
+                } while (current != assumed);
             }
             // The remove works the same way, retrying until the delegate it removed from is still
             // the current one.
             remove
             {
-                ComandEventHandler lcg = this.cg;
+                ComandEventHandler current = this.commandEvent;
                 ComandEventHandler assumed;
                 do
                 {
-                    assumed = lcg;
-                    ComandEventHandler nextcg = (ComandEventHandler)Delegate.Remove(assumed, value);
-                    lcg = System.Threading.Interlocked.CompareExchange(ref this.cg, nextcg, assumed);
-                } while (lcg != assumed);
+                    assumed = current;
+                    ComandEventHandler updated = (ComandEventHandler)Delegate.Remove(assumed, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.commandEvent, updated, assumed);
+                } while (current != assumed);
             }
         }
 
