@@ -274,28 +274,28 @@ namespace Origa2
                     break;
 
                 case CommandRecord.CommandCode.error:
-                    string s;
+                    string msg;
                     // The first data byte carries the error kind. Any value other than FC to FF is
                     // reported as an unknown error.
                     switch (cr.data[0])
                     {
                         case 0xFF:
-                            s = "ERROR: generic error occurred by " + cr.code;
+                            msg = "ERROR: generic error occurred by " + cr.code;
                             break;
                         case 0xFE:
-                            s = "ERROR: command not allowed by " + cr.code;
+                            msg = "ERROR: command not allowed by " + cr.code;
                             break;
                         case 0xFD:
-                            s = "ERROR: unknown command by " + cr.code;
+                            msg = "ERROR: unknown command by " + cr.code;
                             break;
                         case 0xFC:
-                            s = "ERROR: command execution failed by " + cr.code;
+                            msg = "ERROR: command execution failed by " + cr.code;
                             break;
                         default:
-                            s = "ERROR: unknown error occurred by " + cr.code;
+                            msg = "ERROR: unknown error occurred by " + cr.code;
                             break;
                     }
-                    MessageBox.Show(s);
+                    MessageBox.Show(msg);
                     // After MessageBox.Show returns, marking the step as failed makes the worker
                     // end the sequence or loop test.
                     this.StepSuccess = false;               // report execution failed, stop loop test
@@ -349,9 +349,9 @@ namespace Origa2
                 {
                     // The first 4 data bytes hold the device-side time in ms. That time is added
                     // to the running sum, and the hex text is taken from offset 4.
-                    double d = Util.Convert4BytesDouble(cr.data, 0);
-                    totalTime += d;
-                    this.listBoxLog.Items.Add(string.Format("Retrieving ODC: {0:F1} ms", d));
+                    double time = Util.Convert4BytesDouble(cr.data, 0);
+                    totalTime += time;
+                    this.listBoxLog.Items.Add(string.Format("Retrieving ODC: {0:F1} ms", time));
                     // The first ODC read after the box was emptied becomes the reference value.
                     // Later reads only go to the hidden box, and odc verify compares the two.
                     if (this.textBoxODC.Text.Length == 0)
@@ -376,14 +376,14 @@ namespace Origa2
             {
                 if (cr.data != null)
                 {
-                    double d = Util.Convert4BytesDouble(cr.data, 0);
-                    totalTime += d;
+                    double time = Util.Convert4BytesDouble(cr.data, 0);
+                    totalTime += time;
                     // This is a case-insensitive text comparison of the latest ODC read with the
                     // reference value. It and the chip's verdict in byte 4 (0x01 = genuine) decide
                     // the flag that the final verdict checks.
                     if (string.Compare(this.textBoxODC_temp.Text, this.textBoxODC.Text, true) == 0)
                     {
-                        this.listBoxLog.Items.Add(string.Format("Verified ODC: {0:F1} ms", d));
+                        this.listBoxLog.Items.Add(string.Format("Verified ODC: {0:F1} ms", time));
                         if (cr.data[4] == 0x01)
                             this.listBoxLog.Items.Add(string.Format("Verified Public Key: Success."));
                         else
@@ -445,9 +445,9 @@ namespace Origa2
         {
             if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
-                double d = Util.Convert4BytesDouble(cr.data, 0);
-                totalTime += d;
-                this.listBoxLog.Items.Add(string.Format("Generated challenge: {0:F1} ms", d));
+                double time = Util.Convert4BytesDouble(cr.data, 0);
+                totalTime += time;
+                this.listBoxLog.Items.Add(string.Format("Generated challenge: {0:F1} ms", time));
             }
             else
             {
@@ -478,9 +478,9 @@ namespace Origa2
         {
             if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
-                double d = Util.Convert4BytesDouble(cr.data, 0);
-                totalTime += d;
-                this.listBoxLog.Items.Add(string.Format("Generate check value: {0:F1} ms", d));
+                double time = Util.Convert4BytesDouble(cr.data, 0);
+                totalTime += time;
+                this.listBoxLog.Items.Add(string.Format("Generate check value: {0:F1} ms", time));
             }
             else
             {
@@ -494,9 +494,9 @@ namespace Origa2
         {
             if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
-                double d = Util.Convert4BytesDouble(cr.data, 0);
-                totalTime += d;
-                this.listBoxLog.Items.Add(string.Format("Send challenge: {0:F1} ms", d));
+                double time = Util.Convert4BytesDouble(cr.data, 0);
+                totalTime += time;
+                this.listBoxLog.Items.Add(string.Format("Send challenge: {0:F1} ms", time));
             }
             else
             {
@@ -533,9 +533,9 @@ namespace Origa2
         {
             if (cr.result == OrigaCommunication.OC_SUCCESS)
             {
-                double d = Util.Convert4BytesDouble(cr.data, 0);
-                totalTime += d;
-                this.listBoxLog.Items.Add(string.Format("Verifying Origa2 Authenticity: {0:F1} ms", d));
+                double time = Util.Convert4BytesDouble(cr.data, 0);
+                totalTime += time;
+                this.listBoxLog.Items.Add(string.Format("Verifying Origa2 Authenticity: {0:F1} ms", time));
                 // Byte 4 holds the device's verdict, and 0x01 means authentic. Even then, the
                 // result is shown as failed when the last ODC verify did not match or did not
                 // find the chip genuine.
