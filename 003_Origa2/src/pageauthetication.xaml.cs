@@ -1129,7 +1129,7 @@ namespace Origa2 {
 					case 5: text = ECCS_textBoxZ.Text; break;			// 5
 				}
 				CommandRecord cr = new CommandRecord();
-				byte [] z = null;
+				byte [] response = null;
 				if (i == 0) {			// set public key
 					cr.data = PublicKey;
 				}
@@ -1144,9 +1144,9 @@ namespace Origa2 {
 				else {					// Set response values X or Z
 					// From index 4 on, values are sent as 18 bytes: a selector byte (0 for index
 					// 4, 1 otherwise) followed by 17 value bytes.
-					z = Util.HexToByteArray(text,17);
+					response = Util.HexToByteArray(text,17);
 					cr.data = new byte[18];
-					z.CopyTo(cr.data, 1);
+					response.CopyTo(cr.data, 1);
 					cr.data[0] = (byte) (i==4 ? 0 : 1);
 				}
 				switch (i) {
@@ -1163,10 +1163,10 @@ namespace Origa2 {
 							ECCS_textBoxCheck.Text     = "0x" + Util.ByteArrayToHex(cr.data, cr.data.Length, 0);
 							break;
 					case 4: cr.code = CommandRecord.CommandCode.responseValue;
-							ECCS_textBoxX.Text         = "0x" + Util.ByteArrayToHex(z, z.Length, 0);
+							ECCS_textBoxX.Text         = "0x" + Util.ByteArrayToHex(response, response.Length, 0);
 							break;
 					case 5: cr.code = CommandRecord.CommandCode.responseValue;
-							ECCS_textBoxZ.Text         = "0x" + Util.ByteArrayToHex(z, z.Length, 0);
+							ECCS_textBoxZ.Text         = "0x" + Util.ByteArrayToHex(response, response.Length, 0);
 							break;
 				}
 				CommandExecuting = true;
