@@ -1254,7 +1254,7 @@ namespace Origa2
                     default: break;
                 }
                 CommandRecord cr = new CommandRecord();
-                byte [] arr = null;
+                byte [] response = null;
                 if (i == 0)
                 {
                     cr.data = ECCEPublicKey;
@@ -1272,9 +1272,9 @@ namespace Origa2
                 {
                     // Both values are parsed to 17 bytes and framed with a selector byte, 0 for X
                     // (i == 4) and 1 for Z, giving an 18-byte payload.
-                    arr = Util.HexToByteArray(str, 17);
+                    response = Util.HexToByteArray(str, 17);
                     cr.data = new byte[18];
-                    arr.CopyTo(cr.data, 1);
+                    response.CopyTo(cr.data, 1);
                     cr.data[0] = (byte)((i==4)?0:1);
                 }
                 
@@ -1298,11 +1298,11 @@ namespace Origa2
                         break;
                     case 4:
                         cr.code = CommandRecord.CommandCode.ECCEresponseValue;
-                        this.textBoxX.Text = "0x" + Util.ByteArrayToHex(arr, arr.Length, 0);
+                        this.textBoxX.Text = "0x" + Util.ByteArrayToHex(response, response.Length, 0);
                         break;
                     case 5:
                         cr.code = CommandRecord.CommandCode.ECCEresponseValue;
-                        this.textBoxZ.Text = "0x" + Util.ByteArrayToHex(arr, arr.Length, 0);
+                        this.textBoxZ.Text = "0x" + Util.ByteArrayToHex(response, response.Length, 0);
                         break;
                     default:
                         break;
