@@ -1195,9 +1195,9 @@ namespace Origa2
 						file.Close();
 					}
 				}
-				catch (Exception exx)
+				catch (Exception ex)
 				{
-					MessageBox.Show("Write error on file " + filename + "\n" + exx.Message);
+					MessageBox.Show("Write error on file " + filename + "\n" + ex.Message);
 				}
 			}
 		}

@@ -1048,16 +1048,16 @@ namespace Origa2 {
 		private void listSave(object sender,RoutedEventArgs e) {
 			// CheckFileExists is false so a new file name can be chosen. StreamWriter overwrites
 			// an existing file, one log entry per line.
-			Microsoft.Win32.SaveFileDialog dlg1 = new Microsoft.Win32.SaveFileDialog();
-			dlg1.CheckFileExists = false;
-			dlg1.CheckPathExists = true;
-			dlg1.FileName = "authentication";
-			dlg1.DefaultExt = ".txt";
-			dlg1.Filter = "Text (.txt)|*.txt";
-			bool? result = dlg1.ShowDialog();
+			Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
+			dlg.CheckFileExists = false;
+			dlg.CheckPathExists = true;
+			dlg.FileName = "authentication";
+			dlg.DefaultExt = ".txt";
+			dlg.Filter = "Text (.txt)|*.txt";
+			bool? result = dlg.ShowDialog();
 			string filename;
 			if (result == true) {
-				filename = dlg1.FileName;
+				filename = dlg.FileName;
 				try {
 					using (System.IO.StreamWriter sw = new System.IO.StreamWriter(filename)) {
 						for (int i=0;i<ECCS_listBoxLog.Items.Count; i++){
