@@ -77,7 +77,7 @@ namespace Origa2
 			// Baud codes 2..5 map to items 0..3. The handler is attached after this assignment, so
 			// setting the initial selection sends no command.
 			comboBoxBaud.SelectedIndex = App.OrigaBaud - 2;
-			comboBoxBaud.SelectionChanged += new SelectionChangedEventHandler(BaudrateChanged); ;
+			comboBoxBaud.SelectionChanged += new SelectionChangedEventHandler(BaudrateChanged);
 
 
             comboBoxFrequency.Items.Add("1 MHz");
