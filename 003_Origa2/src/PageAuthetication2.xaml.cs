@@ -323,7 +323,7 @@ namespace Origa2
             // This is reached for every answer except a lost connection and the first of the two
             // response answers, including the cases that do nothing. The worker waits on this Set
             // before it moves on.
-            Origa2.PageAuthetication2.ewh.Set();    // set event to synchronize the thread for the next step
+            ewh.Set();    // set event to synchronize the thread for the next step
         }
 
         private void _getPublic(CommandRecord cr)
@@ -916,7 +916,7 @@ namespace Origa2
                 // runs on this thread afterwards.
                 while (worker != null && worker.IsAlive)
                 {
-                    Origa2.PageAuthetication2.ewh.Set();    // set event to synchronize the thread, if blocked
+                    ewh.Set();    // set event to synchronize the thread, if blocked
                     Thread.Yield();
                 }
             }
@@ -1134,7 +1134,7 @@ namespace Origa2
                 // Every device answer sets this event. Clearing it here drops any Set left over
                 // from a previous step, so the wait below only counts answers to the step posted
                 // in this pass.
-                Origa2.PageAuthetication2.ewh.Reset();
+                ewh.Reset();
 
                 // ask for processing the next state
                 if (this.NextStep == null)
@@ -1146,7 +1146,7 @@ namespace Origa2
                 this.Dispatcher.BeginInvoke(this.NextStep, processTab[processIndex]);       // pass current state to owner thread to execute it
 
                 // Blocking mechanism - wait for the foreground event to occur
-                if (!Origa2.PageAuthetication2.ewh.WaitOne(2000))       // timeout after 2 sec.
+                if (!ewh.WaitOne(2000))       // timeout after 2 sec.
                 {
                     // The event is set by ProcessAnswer after a device reply, for begin_cycle too
                     // (it sends the public key). With no Set within 2 s, the sequence ends with

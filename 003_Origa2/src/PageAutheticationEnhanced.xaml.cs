@@ -657,7 +657,7 @@ namespace Origa2
 
         void resetState()
         {
-            currentState = PageAutheticationEnhanced.Authentication.not_started;
+            currentState = Authentication.not_started;
             labelResultPass.Visibility = Visibility.Hidden;
             labelResultFail.Visibility = Visibility.Hidden;
             PassImage.Visibility = Visibility.Hidden;
@@ -842,7 +842,7 @@ namespace Origa2
                                 // step, reporting finished.
                                 if (StepSuccess == false | killWorkerThread == true)
                                 {
-                                    currentState = PageAutheticationEnhanced.Authentication.finished;
+                                    currentState = Authentication.finished;
                                     LoopCounter = 0;
                                 }
                                 break;
@@ -953,7 +953,7 @@ namespace Origa2
 															Authentication.get_challenge,
 															Authentication._step1_ };
 					this.processIndex = 0;
-					this.currentState = PageAutheticationEnhanced.Authentication.not_started;
+					this.currentState = Authentication.not_started;
                     this.LoopCounter = 1;
                     this.LoopCounterTotal = 1;
                     cycleStartTime = 0;
@@ -999,7 +999,7 @@ namespace Origa2
 												Authentication._step2_ };
 					}
 					this.processIndex = 0;
-					this.currentState = PageAutheticationEnhanced.Authentication.not_started;
+					this.currentState = Authentication.not_started;
                     this.LoopCounter = 1;
                     this.startWorker();
 				}
@@ -1042,7 +1042,7 @@ namespace Origa2
 													Authentication._step3_ };
 					}
 					this.processIndex = 0;
-					this.currentState = PageAutheticationEnhanced.Authentication.not_started;
+					this.currentState = Authentication.not_started;
                     this.LoopCounter = 1;
 					this.startWorker();
 				}
@@ -1085,7 +1085,7 @@ namespace Origa2
 													Authentication._step4_ };
 					}
 					this.processIndex = 0;
-					this.currentState = PageAutheticationEnhanced.Authentication.not_started;
+					this.currentState = Authentication.not_started;
                     this.LoopCounter = 1;
 					this.startWorker();
 				}
